@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ZiweiPro.Desktop.Views;
+
+public partial class DashboardView : UserControl
+{
+    public DashboardView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using FortuneKit.Domain.Astrology;
+namespace ZiweiPro.Core.Domain;
+
+// ── 四化飛星 ──────────────────────────────────────────────────────────────
+public sealed record FlyTransform(
+    string       FromPalace,
+    EarthBranch       FromBranch,
+    string       ToPalace,
+    EarthBranch       ToBranch,
+    SihuaKind    Kind,
+    string       StarName);
