@@ -133,11 +133,11 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "ZIWEI_STANDARD",
                     DisplayName: "標準（旧正月・飛星派）",
-                    YearBoundaryMode: YearBoundaryMode.LunarNewYear,
-                    GengSihuaMode: GengSihuaMode.FlyingStar,
-                    FuBiSihuaMode: FuBiSihuaMode.Enabled,
-                    NightZiMode: NightZiMode.SameDay,
-                    LeapMonthMode: LeapMonthMode.Half)),
+                    YearBoundary: YearBoundaryMode.LunarNewYear,
+                    GengSihua: GengSihuaMode.Feixing,
+                    FuBiSihua: FuBiSihuaMode.Enabled,
+                    NightZi: NightZiMode.SameDay,
+                    LeapMonth: LeapMonthMode.Split15)),
 
             new RuleSetDescriptor(
                 RuleSetId: "ZIWEI_LICHUN",
@@ -148,11 +148,11 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "ZIWEI_LICHUN",
                     DisplayName: "立春境界版",
-                    YearBoundaryMode: YearBoundaryMode.Lichun,
-                    GengSihuaMode: GengSihuaMode.FlyingStar,
-                    FuBiSihuaMode: FuBiSihuaMode.Enabled,
-                    NightZiMode: NightZiMode.SameDay,
-                    LeapMonthMode: LeapMonthMode.Half)),
+                    YearBoundary: YearBoundaryMode.Lichun,
+                    GengSihua: GengSihuaMode.Feixing,
+                    FuBiSihua: FuBiSihuaMode.Enabled,
+                    NightZi: NightZiMode.SameDay,
+                    LeapMonth: LeapMonthMode.Split15)),
 
             new RuleSetDescriptor(
                 RuleSetId: "ZIWEI_ZHONGZHOU",
@@ -163,11 +163,11 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "ZIWEI_ZHONGZHOU",
                     DisplayName: "中州派（陸斌兆系）",
-                    YearBoundaryMode: YearBoundaryMode.LunarNewYear,
-                    GengSihuaMode: GengSihuaMode.Zhongzhou,
-                    FuBiSihuaMode: FuBiSihuaMode.Enabled,
-                    NightZiMode: NightZiMode.SameDay,
-                    LeapMonthMode: LeapMonthMode.Half)),
+                    YearBoundary: YearBoundaryMode.LunarNewYear,
+                    GengSihua: GengSihuaMode.ZhongzhouLu,
+                    FuBiSihua: FuBiSihuaMode.Enabled,
+                    NightZi: NightZiMode.SameDay,
+                    LeapMonth: LeapMonthMode.Split15)),
 
             new RuleSetDescriptor(
                 RuleSetId: "ZIWEI_WANGTINGZHI",
@@ -178,11 +178,11 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "ZIWEI_WANGTINGZHI",
                     DisplayName: "王亭之系",
-                    YearBoundaryMode: YearBoundaryMode.LunarNewYear,
-                    GengSihuaMode: GengSihuaMode.Wangtingzhi,
-                    FuBiSihuaMode: FuBiSihuaMode.Enabled,
-                    NightZiMode: NightZiMode.SameDay,
-                    LeapMonthMode: LeapMonthMode.Half)),
+                    YearBoundary: YearBoundaryMode.LunarNewYear,
+                    GengSihua: GengSihuaMode.WangTingzhi,
+                    FuBiSihua: FuBiSihuaMode.Enabled,
+                    NightZi: NightZiMode.SameDay,
+                    LeapMonth: LeapMonthMode.Split15)),
 
             new RuleSetDescriptor(
                 RuleSetId: "ZIWEI_NORTH",
@@ -193,11 +193,11 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "ZIWEI_NORTH",
                     DisplayName: "北派系",
-                    YearBoundaryMode: YearBoundaryMode.LunarNewYear,
-                    GengSihuaMode: GengSihuaMode.North,
-                    FuBiSihuaMode: FuBiSihuaMode.Enabled,
-                    NightZiMode: NightZiMode.SameDay,
-                    LeapMonthMode: LeapMonthMode.Half)),
+                    YearBoundary: YearBoundaryMode.LunarNewYear,
+                    GengSihua: GengSihuaMode.North,
+                    FuBiSihua: FuBiSihuaMode.Enabled,
+                    NightZi: NightZiMode.SameDay,
+                    LeapMonth: LeapMonthMode.Split15)),
 
             new RuleSetDescriptor(
                 RuleSetId: "ZIWEI_CLASSIC_NAMING",
@@ -208,12 +208,12 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "ZIWEI_CLASSIC_NAMING",
                     DisplayName: "古典名称（奴僕・事業）",
-                    YearBoundaryMode: YearBoundaryMode.LunarNewYear,
-                    GengSihuaMode: GengSihuaMode.FlyingStar,
-                    FuBiSihuaMode: FuBiSihuaMode.Enabled,
-                    NightZiMode: NightZiMode.SameDay,
-                    LeapMonthMode: LeapMonthMode.Half,
-                    PalaceNamingMode: PalaceNamingMode.Classic)),
+                    YearBoundary: YearBoundaryMode.LunarNewYear,
+                    GengSihua: GengSihuaMode.Feixing,
+                    FuBiSihua: FuBiSihuaMode.Enabled,
+                    NightZi: NightZiMode.SameDay,
+                    LeapMonth: LeapMonthMode.Split15,
+                    PalaceNaming: PalaceNamingMode.Classic)),
 
             new RuleSetDescriptor(
                 RuleSetId: "ZIWEI_SANHE",
@@ -224,12 +224,12 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "ZIWEI_SANHE",
                     DisplayName: "三合派（星曜派）",
-                    YearBoundaryMode: YearBoundaryMode.LunarNewYear,
-                    GengSihuaMode: GengSihuaMode.FlyingStar,
-                    FuBiSihuaMode: FuBiSihuaMode.Enabled,
-                    NightZiMode: NightZiMode.SameDay,
-                    LeapMonthMode: LeapMonthMode.Half,
-                    SchoolMode: SchoolMode.Sanhe)),
+                    YearBoundary: YearBoundaryMode.LunarNewYear,
+                    GengSihua: GengSihuaMode.Feixing,
+                    FuBiSihua: FuBiSihuaMode.Enabled,
+                    NightZi: NightZiMode.SameDay,
+                    LeapMonth: LeapMonthMode.Split15,
+                    School: SchoolMode.SanheStar)),
 
             new RuleSetDescriptor(
                 RuleSetId: "ZIWEI_QINTIAN",
@@ -240,12 +240,12 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "ZIWEI_QINTIAN",
                     DisplayName: "欽天四化派",
-                    YearBoundaryMode: YearBoundaryMode.LunarNewYear,
-                    GengSihuaMode: GengSihuaMode.FlyingStar,
-                    FuBiSihuaMode: FuBiSihuaMode.Enabled,
-                    NightZiMode: NightZiMode.SameDay,
-                    LeapMonthMode: LeapMonthMode.Half,
-                    SchoolMode: SchoolMode.Qintian)),
+                    YearBoundary: YearBoundaryMode.LunarNewYear,
+                    GengSihua: GengSihuaMode.Feixing,
+                    FuBiSihua: FuBiSihuaMode.Enabled,
+                    NightZi: NightZiMode.SameDay,
+                    LeapMonth: LeapMonthMode.Split15,
+                    School: SchoolMode.Qintian)),
 
             new RuleSetDescriptor(
                 RuleSetId: "ZIWEI_USER_DEFINED",
@@ -256,11 +256,11 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new CalculationProfile(
                     RuleSetId: "ZIWEI_USER_DEFINED",
                     DisplayName: "ユーザー定義",
-                    YearBoundaryMode: YearBoundaryMode.LunarNewYear,
-                    GengSihuaMode: GengSihuaMode.FlyingStar,
-                    FuBiSihuaMode: FuBiSihuaMode.Enabled,
-                    NightZiMode: NightZiMode.SameDay,
-                    LeapMonthMode: LeapMonthMode.Half)),
+                    YearBoundary: YearBoundaryMode.LunarNewYear,
+                    GengSihua: GengSihuaMode.Feixing,
+                    FuBiSihua: FuBiSihuaMode.Enabled,
+                    NightZi: NightZiMode.SameDay,
+                    LeapMonth: LeapMonthMode.Split15)),
         ];
 
         // Load runs only here, so a catalog shows the profile as it was saved when the catalog was

@@ -4,7 +4,6 @@
  * Branch first, so positional calls must follow each record's own order.
  */
 using System.Collections.Generic;
-using FortuneKit;
 
 namespace ZiweiPro.Core.Domain;
 

@@ -1,4 +1,3 @@
-using FortuneKit.Domain.Astrology;
 namespace ZiweiPro.Core.Domain;
 
 // ── 四化項目 ──────────────────────────────────────────────────────────────

@@ -2,7 +2,6 @@
  * Holds two people's names with their relations, theme score rows and complement, clash and
  * summary notes.
  */
-using FortuneKit.Domain.Models;
 using System.Collections.Generic;
 
 namespace ZiweiPro.Core.Domain;

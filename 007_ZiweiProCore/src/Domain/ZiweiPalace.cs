@@ -2,7 +2,6 @@
  * Records for a palace, its self-transformations and named chart patterns; a palace joins its
  * major and minor stars and formats its self-transformations into one space-separated label.
  */
-using FortuneKit.Domain.Astrology;
 namespace ZiweiPro.Core.Domain;
 
 // ── 自化 ─────────────────────────────────────────────────────────────────

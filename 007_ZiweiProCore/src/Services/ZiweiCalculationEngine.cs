@@ -260,11 +260,11 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
             var minor = new List<Star>();
             foreach (var (n, c) in starsByBranch[i])
             {
-                // Brightness is looked up only when the ZiweiPro table is selected; otherwise
-                // every star is left Unset.
-                var b = calc.BrightnessTable == BrightnessTableMode.ZiweiPro
+                // Brightness is looked up only when the IztroStandard table is selected; otherwise
+                // every star is left Unknown.
+                var b = calc.BrightnessTable == BrightnessTableMode.IztroStandard
                     ? ZiweiBrightness.Of(n, i)
-                    : StarBrightness.Unset;
+                    : StarBrightness.Unknown;
                 var s = sihuaByStar.GetValueOrDefault(n, SihuaKind.None);
                 var star = new Star(n, c, b, s);
                 // The split relies on the category string, so only stars placed with the major
@@ -383,27 +383,27 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
         var ruleset = calc.RulesetSignature + "; tables=ziwei-spec-2026-06-14";
 
         var chart = new ZiweiChart(
-            profile: profile,
-            calc: calc,
-            lunar: lunarRes.Lunar,
-            effectiveDateTime: lunarRes.EffectiveDateTime,
-            effectiveTimeNote: lunarRes.EffectiveTimeNote,
-            fiveElementClass: fiveName,
-            fiveElementClassNumber: fiveNum,
-            mingBranch: ZiweiCodes.BranchAt(mingIdx),
-            bodyBranch: ZiweiCodes.BranchAt(bodyIdx),
-            ziweiBranch: ZiweiCodes.BranchAt(ziweiIdx),
-            palaces: palaces,
-            birthTransforms: birthTransforms,
-            decadeDirection: decadeDir,
-            decades: decades,
-            annuals: Array.Empty<AnnualRow>(),
-            flying: flying,
-            patterns: geju,
-            lifeMasterStar: lifeMaster,
-            bodyMasterStar: bodyMaster,
-            warnings: warnings,
-            rulesetSignature: ruleset);
+            Input: profile,
+            Profile: calc,
+            Lunar: lunarRes.Lunar,
+            EffectiveDateTime: lunarRes.EffectiveDateTime,
+            EffectiveTimeNote: lunarRes.EffectiveTimeNote,
+            FiveElementClass: fiveName,
+            FiveElementClassNumber: fiveNum,
+            MingBranch: ZiweiCodes.BranchAt(mingIdx),
+            BodyBranch: ZiweiCodes.BranchAt(bodyIdx),
+            ZiweiBranch: ZiweiCodes.BranchAt(ziweiIdx),
+            Palaces: palaces,
+            BirthTransformations: birthTransforms,
+            DecadeDirection: decadeDir,
+            Decades: decades,
+            Annuals: Array.Empty<AnnualRow>(),
+            FlyingTransforms: flying,
+            Patterns: geju,
+            LifeMaster: lifeMaster,
+            BodyMaster: bodyMaster,
+            Warnings: warnings,
+            MasterVersion: ruleset);
 
         // 流年（既定: 基準年の前年から 12 年分）
         var y0 = baseYear ?? DateTime.Now.Year;
@@ -521,7 +521,7 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
             var idx = (monthBranchIdx + (day - 1)) % 12;
             var branch = ZiweiCodes.BranchAt(idx);
             var palace = chart.Palaces.FirstOrDefault(p => p.Branch == branch);
-            rows.Add(new DayRow(year, month, day, branch, palace?.Name ?? "", note: ""));
+            rows.Add(new DayRow(year, month, day, branch, palace?.Name ?? "", Note: ""));
         }
         return rows;
     }
@@ -668,12 +668,12 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
     }
 
     /// <summary>
-    /// The White mode always counts forward. Otherwise yang-male and yin-female count forward, and
+    /// The ForwardUnified mode always counts forward. Otherwise yang-male and yin-female count forward, and
     /// anyone not recorded as male is treated as female.
     /// </summary>
     private static int FireBellSign(Gender gender, HeavenStem yearStem, FireBellDirectionMode mode)
     {
-        if (mode == FireBellDirectionMode.White) return 1;
+        if (mode == FireBellDirectionMode.ForwardUnified) return 1;
         var yang = ZiweiCodes.IsYang(yearStem);
         var male = gender == Gender.Male;
         return (yang && male) || (!yang && !male) ? 1 : -1;

@@ -8,7 +8,7 @@ namespace ZiweiPro.Core.Services;
 
 /// <summary>今日の運勢コックピット: 基準日時点の大限・流年・流月と年齢の3面要約。</summary>
 public sealed record ZiweiCockpitSnapshot(
-    DecadeRow CurrentDecade,
+    DecadeRow? CurrentDecade,
     AnnualRow CurrentAnnual,
     MonthlyRow CurrentMonthly,
     int Age);
