@@ -423,7 +423,7 @@ public partial class App : System.Windows.Application
         // form, the platform's token path, and null for the last argument.
         services.AddSingleton<ILicenseManager>(sp => new LicenseManager(
             sp.GetRequiredService<ILicenseService>(),
-            "-----BEGIN PUBLIC KEY-----\n<LICENSE_PUBLIC_KEY>\n-----END PUBLIC KEY-----\n",
+            ZiweiAppPlatform.LicensePublicKeyPem,
             ZiweiAppPlatform.LicenseTokenPath,
             null));
         services.AddSingleton<IUserRuleSetStore>(_ => new JsonUserRuleSetStore(null));

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using FortuneKit.Licensing;
@@ -19,7 +20,7 @@ internal static class LicenseCli
         Log($"秘密鍵を書き出しました（販売者のみ保管・配布禁止）: {privatePath}");
         Log($"公開鍵を書き出しました（アプリへ埋め込む）: {publicPath}");
         Log(string.Empty);
-        Log("=== 公開鍵PEM（ZiweiLicensing.PublicKeyPem へ貼り付け）===");
+        Log("=== 公開鍵PEM（ZiweiAppPlatform.LicensePublicKeyPem へ貼り付け）===");
         Log(publicPem);
     }
 
