@@ -6,8 +6,8 @@
  * from ChineseLunisolarCalendar (1901–2100); a leap month is mapped to a month number by the
  * LeapMonth rule. The year pillar switches at lunar new year or, under Lichun, at the moment the
  * sun's apparent longitude reaches 315°, computed from a truncated VSOP87 series. Never throws for
- * ordinary input: dates outside the calendar fall back to the Gregorian month and day with a
- * warning.
+ * ordinary input: dates outside the calendar fall back to the Gregorian month and day and the
+ * 立春 year, with a warning.
  */
 using System.Globalization;
 using ZiweiPro.Core.Domain;
@@ -75,7 +75,7 @@ public static class LunarConverter
         var dt = lunarDay.ToDateTime(TimeOnly.MinValue);
         if (dt < Calendar.MinSupportedDateTime || dt > Calendar.MaxSupportedDateTime)
         {
-            lunarYear = lunarDay.Year;
+            lunarYear = YearByLichun(ToUtc(clock));
             month = Math.Clamp(lunarDay.Month, 1, 12);
             day = Math.Clamp(lunarDay.Day, 1, 30);
             warnings.Add("旧暦換算の対応範囲（1901〜2100年）外のため、新暦の月日をそのまま用いた参考値です。");
@@ -140,10 +140,11 @@ public static class LunarConverter
 
     private static double JulianDay(DateTime utc) => (utc - new DateTime(2000, 1, 1, 12, 0, 0, DateTimeKind.Utc)).TotalDays + 2451545.0;
 
-    /// <summary>ΔT = TT − UT（秒）。Espenak–Meeus の多項式を 1900〜2150 年について簡略化したもの。</summary>
+    /// <summary>ΔT = TT − UT（秒）。Espenak–Meeus の多項式（1900 年より前は長期の放物線近似）。</summary>
     private static double DeltaTSeconds(int year)
     {
         double t = year - 2000;
+        if (year < 1900) { var u0 = (year - 1820) / 100.0; return -20 + 32 * u0 * u0; }
         if (year < 1920) { t = year - 1900; return -2.79 + 1.494119 * t - 0.0598939 * t * t + 0.0061966 * t * t * t - 0.000197 * t * t * t * t; }
         if (year < 1941) { t = year - 1920; return 21.20 + 0.84493 * t - 0.0761 * t * t + 0.0020936 * t * t * t; }
         if (year < 1961) { t = year - 1950; return 29.07 + 0.407 * t - t * t / 233 + t * t * t / 2547; }

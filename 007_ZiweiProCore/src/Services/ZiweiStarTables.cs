@@ -161,7 +161,7 @@ internal static class ZiweiStarTables
     ];
 
     /// <summary>庚干の四化のうち流派で分かれる 2 星を流派ごとに返す。</summary>
-    public static (string JiStar, string KeStar) GengKeJi(GengSihuaMode mode) => mode switch
+    public static (string KeStar, string JiStar) GengKeJi(GengSihuaMode mode) => mode switch
     {
         GengSihuaMode.Feixing => ("太陰", "天同"),
         GengSihuaMode.ZhongzhouLu => ("天同", "太陰"),
