@@ -120,7 +120,7 @@ public static class LunarConverter
     }
 
     /// <summary>立春（太陽視黄経315°）の時刻（UTC）。</summary>
-    public static DateTime LichunUtc(int year)
+    internal static DateTime LichunUtc(int year)
     {
         // Newton steps on the apparent longitude, starting from 4 February; the sun moves about
         // 360° per 365.2422 days, so each step is a few seconds off after the second iteration.
