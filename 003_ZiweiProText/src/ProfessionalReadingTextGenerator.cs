@@ -435,11 +435,11 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         }
         // 化禄 is checked only on minor stars here. 化忌 below is checked on both minor and major
         // stars.
-        if (minors.Any(s => s.Transformation == SihuaKind.Lu))
+        if (minors.Any(s => s.Transformation == SihuaKind.化禄))
         {
             sb.AppendLine("夫妻宮に化禄が入り、配偶者運に追い風があります。");
         }
-        if (minors.Any(s => s.Transformation == SihuaKind.Ji) || spouse.MajorStars.Any(s => s.Transformation == SihuaKind.Ji))
+        if (minors.Any(s => s.Transformation == SihuaKind.化忌) || spouse.MajorStars.Any(s => s.Transformation == SihuaKind.化忌))
         {
             sb.AppendLine("夫妻宮に化忌が絡むため、結婚・恋愛がこの人生の重点テーマになりやすく、丁寧な向き合いが幸福度を左右します。");
         }
@@ -487,7 +487,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
             // The caution is written when a clash star sits among the minor stars or a major star
             // carries 化忌. 化忌 on a minor star does not trigger it here.
             if (health.MinorStars.Any(s => s.Category == "煞星")
-                || health.MajorStars.Any(s => s.Transformation == SihuaKind.Ji))
+                || health.MajorStars.Any(s => s.Transformation == SihuaKind.化忌))
             {
                 sb.AppendLine("疾厄宮に煞星・化忌が絡むため、無理のしすぎに注意し、定期的な検診と休養を先に予定へ入れると安心です。");
             }
@@ -584,7 +584,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
 
         // Only the first 化忌 entry gets the emphasis sentence. If there is none, the sentence is
         // skipped.
-        var ji = chart.BirthTransformations.FirstOrDefault(t => t.Kind == SihuaKind.Ji);
+        var ji = chart.BirthTransformations.FirstOrDefault(t => t.Kind == SihuaKind.化忌);
         if (ji is not null)
         {
             sb.AppendLine(
@@ -629,8 +629,8 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         // failing.
         var dir = chart.DecadeDirection switch
         {
-            LuckDirection.Ascending => "順行（地支を順に進む）",
-            LuckDirection.Descending => "逆行（地支を逆に進む）",
+            LuckDirection.Forward => "順行（地支を順に進む）",
+            LuckDirection.Backward => "逆行（地支を逆に進む）",
             _ => "（方向未確定）"
         };
         sb.AppendLine(
@@ -819,7 +819,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
                     sb.AppendLine("財帛宮は空宮で、向かいの福徳宮の星を借りて財運を読みます。価値観や楽しみの方向にお金が動きやすい傾向です。");
                 }
                 // Only the first 化禄 birth transformation is quoted as the entry point for money.
-                var lu = chart.BirthTransformations.FirstOrDefault(t => t.Kind == SihuaKind.Lu);
+                var lu = chart.BirthTransformations.FirstOrDefault(t => t.Kind == SihuaKind.化禄);
                 if (lu is not null)
                 {
                     sb.AppendLine(

@@ -145,10 +145,10 @@ public static class ReadingMaster
 
     public static string SihuaEffect(SihuaKind kind) => kind switch
     {
-        SihuaKind.Lu => "その星に財・縁・発展の追い風が吹き、入った宮の分野で実りや好機が広がりやすくなります",
-        SihuaKind.Quan => "その星に権力・主導・実行の力が加わり、入った宮の分野で主導権を握りやすくなります",
-        SihuaKind.Ke => "その星に名声・学識・体裁の輝きが加わり、入った宮の分野で評価や助けを得やすくなります",
-        SihuaKind.Ji => "その星にこだわり・執着・摩擦の負荷がかかり、入った宮の分野が人生の課題テーマになりやすくなります",
+        SihuaKind.化禄 => "その星に財・縁・発展の追い風が吹き、入った宮の分野で実りや好機が広がりやすくなります",
+        SihuaKind.化権 => "その星に権力・主導・実行の力が加わり、入った宮の分野で主導権を握りやすくなります",
+        SihuaKind.化科 => "その星に名声・学識・体裁の輝きが加わり、入った宮の分野で評価や助けを得やすくなります",
+        SihuaKind.化忌 => "その星にこだわり・執着・摩擦の負荷がかかり、入った宮の分野が人生の課題テーマになりやすくなります",
         _ => "四化の働きが加わります",
     };
 
@@ -185,18 +185,18 @@ public static class ReadingMaster
     /// </summary>
     public static string MingBranchFlavor(EarthBranch branch) => branch switch
     {
-        EarthBranch.Zi => "知性と適応力に富み、静かに芯を通すタイプ",
-        EarthBranch.Chou => "粘り強く堅実で、地道に土台を築くタイプ",
-        EarthBranch.Yin => "行動的で開拓心があり、前へ出るタイプ",
-        EarthBranch.Mao => "穏やかで人当たりがよく、和を大切にするタイプ",
-        EarthBranch.Chen => "スケールが大きく、変化を取り込んで伸びるタイプ",
-        EarthBranch.Si => "聡明で戦略的、内に情熱を秘めるタイプ",
-        EarthBranch.Wu => "明るく華やかで、表に立って人を引っぱるタイプ",
-        EarthBranch.Wei => "情に厚く面倒見がよい、温和で粘るタイプ",
-        EarthBranch.Shen => "機転が利き器用で、要領よく立ち回るタイプ",
-        EarthBranch.You => "几帳面で美意識が高く、完成度を求めるタイプ",
-        EarthBranch.Xu => "忠実で責任感が強く、守りに信頼を得るタイプ",
-        EarthBranch.Hai => "懐が深く包容力があり、ゆったり構えるタイプ",
+        EarthBranch.子 => "知性と適応力に富み、静かに芯を通すタイプ",
+        EarthBranch.丑 => "粘り強く堅実で、地道に土台を築くタイプ",
+        EarthBranch.寅 => "行動的で開拓心があり、前へ出るタイプ",
+        EarthBranch.卯 => "穏やかで人当たりがよく、和を大切にするタイプ",
+        EarthBranch.辰 => "スケールが大きく、変化を取り込んで伸びるタイプ",
+        EarthBranch.巳 => "聡明で戦略的、内に情熱を秘めるタイプ",
+        EarthBranch.午 => "明るく華やかで、表に立って人を引っぱるタイプ",
+        EarthBranch.未 => "情に厚く面倒見がよい、温和で粘るタイプ",
+        EarthBranch.申 => "機転が利き器用で、要領よく立ち回るタイプ",
+        EarthBranch.酉 => "几帳面で美意識が高く、完成度を求めるタイプ",
+        EarthBranch.戌 => "忠実で責任感が強く、守りに信頼を得るタイプ",
+        EarthBranch.亥 => "懐が深く包容力があり、ゆったり構えるタイプ",
         _ => "独自の持ち味を備えるタイプ",
     };
 
@@ -270,20 +270,20 @@ public static class ReadingMaster
     /// <summary>星の状態（七段階 → 強/中/弱 の3段階）へ変換する。</summary>
     public static string ToThreeTier(StarBrightness b) => b switch
     {
-        StarBrightness.Miao or StarBrightness.Wang or StarBrightness.De => "強",
-        StarBrightness.Li or StarBrightness.Ping => "中",
-        StarBrightness.Bu or StarBrightness.Xian => "弱",
+        StarBrightness.廟 or StarBrightness.旺 or StarBrightness.得 => "強",
+        StarBrightness.利 or StarBrightness.平 => "中",
+        StarBrightness.不 or StarBrightness.陥 => "弱",
         _ => "—",
     };
 
     /// <summary>状態ごとの読み口（読者向け一文）。</summary>
     public static string BrightnessTone(StarBrightness b) => b switch
     {
-        StarBrightness.Miao or StarBrightness.Wang or StarBrightness.De
+        StarBrightness.廟 or StarBrightness.旺 or StarBrightness.得
             => "この宮では力を得て（廟旺）、その長所がはっきりと表に出ます",
-        StarBrightness.Li or StarBrightness.Ping
+        StarBrightness.利 or StarBrightness.平
             => "この宮では平均的な力で、状況に応じて持ち味が出ます",
-        StarBrightness.Bu or StarBrightness.Xian
+        StarBrightness.不 or StarBrightness.陥
             => "この宮では力を落としており（陥）、その性質は長所より課題として現れやすいため、丁寧に向き合うことが開運につながります",
         _ => "強弱の収録がないため、性質そのものを目安にお読みください",
     };

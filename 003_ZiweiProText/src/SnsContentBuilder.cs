@@ -23,8 +23,8 @@ public static class SnsContentBuilder
         var days = engine.BuildDailyFortunes(chart, date.Year, month.Month);
         var day = days.FirstOrDefault(d => d.Day == lunar.Day) ?? days[0];
 
-        var isLuFlow = month.FlowTransformations.Any(t => t.Kind == SihuaKind.Lu && t.Branch == day.Branch);
-        var isJiFlow = month.FlowTransformations.Any(t => t.Kind == SihuaKind.Ji && t.Branch == day.Branch);
+        var isLuFlow = month.FlowTransformations.Any(t => t.Kind == SihuaKind.化禄 && t.Branch == day.Branch);
+        var isJiFlow = month.FlowTransformations.Any(t => t.Kind == SihuaKind.化忌 && t.Branch == day.Branch);
         // Lu is tested first, so a day branch hit by both Lu and Ji gets the Lu tagline.
         var tagline = isLuFlow ? "当月の化禄が巡っています" : isJiFlow ? "当月の化忌が巡っています" : "特に強い作用はありません";
 

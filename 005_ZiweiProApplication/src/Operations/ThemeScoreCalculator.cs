@@ -329,7 +329,7 @@ public static class ThemeScoreCalculator
 
         // A 化忌 hit (either layer) always outranks 上昇 — no score dilution.
         var jiMarks = layers
-            .SelectMany(l => l.Matches.Where(m => m.Kind == SihuaKind.Ji)
+            .SelectMany(l => l.Matches.Where(m => m.Kind == SihuaKind.化忌)
                 .Select(m => (l.Scope, l.Kind, m)))
             .ToList();
 
