@@ -31,8 +31,8 @@ public static class PalaceDepthLibrary
         return new[]
         {
             ("本質", $"{p.Name}は{meaning}を映す宮です。ここに入る星と四化が、この領域の質を決めます。"),
-            ("仕事場面", $"仕事の場面では、{p.Name}の星が{meaning}を通じて働き方や評価に表れます。"),
-            ("対人場面", $"対人の場面では、{p.Name}の星が{meaning}に関わる相手との距離感に表れます。"),
+            ("仕事場面", $"{p.Name}（{meaning}）の星は、仕事の場面では働き方や評価に表れます。"),
+            ("対人場面", $"{p.Name}（{meaning}）の星は、対人の場面では相手との距離感や接し方に表れます。"),
             ("整え方", $"{p.Name}を整えるには、{p.Hint}ことが助けになります。"),
         }.Select(t => new PremiumReadingEntry("宮位深読み", p.Name + "×" + t.Item1, $"宮位深読み「{p.Name}×{t.Item1}」", t.Item2));
     }).ToList();
