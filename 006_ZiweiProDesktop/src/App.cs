@@ -1825,24 +1825,24 @@ public partial class App : System.Windows.Application
         string key = screen.ToLowerInvariant();
         shell.SelectedScreen = key switch
         {
-            "diagnostics" or "first-run" => AppScreen.Diagnostics,
-            "activation" or "manual-activation" => AppScreen.Activation,
+            "diagnostics" or "first-run" => AppScreen.FirstRunDiagnostics,
+            "activation" or "manual-activation" => AppScreen.ManualActivation,
             "dashboard" => AppScreen.Dashboard,
-            "customers" or "customer" => AppScreen.Customers,
-            "intake" => AppScreen.Intake,
-            "workbench" or "meiban" or "chart" => AppScreen.Workbench,
-            "details" or "palaces" => AppScreen.Details,
-            "cycles" or "fortune" => AppScreen.Cycles,
-            "comparison" or "ruleset" => AppScreen.Comparison,
+            "customers" or "customer" => AppScreen.CustomerManagement,
+            "intake" => AppScreen.IntakeExecution,
+            "workbench" or "meiban" or "chart" => AppScreen.ChartWorkbench,
+            "details" or "palaces" => AppScreen.ChartDetails,
+            "cycles" or "fortune" => AppScreen.FortuneCycles,
+            "comparison" or "ruleset" => AppScreen.RuleSetComparison,
             "compatibility" => AppScreen.Compatibility,
-            "editor" or "reading-editor" => AppScreen.ReadingEditor,
-            "pdf" => AppScreen.Pdf,
+            "editor" or "reading-editor" => AppScreen.ReadingTextEditor,
+            "pdf" => AppScreen.PdfReport,
             "ruleset-settings" => AppScreen.RuleSetSettings,
-            "master-data" or "master" => AppScreen.MasterData,
+            "master-data" or "master" => AppScreen.MasterDataManagement,
             "practice" or "appointments" => AppScreen.Practice,
-            "assistant" or "ai-assistant" or "ai" or "chat" => AppScreen.Assistant,
+            "assistant" or "ai-assistant" or "ai" or "chat" => AppScreen.AiAssistant,
             "studio" or "report-studio" => AppScreen.ReportStudio,
-            "bunko" or "library" => AppScreen.Library,
+            "bunko" or "library" => AppScreen.LibraryViewer,
             "cockpit" or "live-cockpit" or "live" => AppScreen.LiveCockpit,
             "mail-reading-pack" or "mail-reading" or "mail" => AppScreen.MailReadingPack,
             "presentation-mode" or "present" or "presentation" => AppScreen.PresentationMode,
@@ -1853,7 +1853,7 @@ public partial class App : System.Windows.Application
             "career" or "theme-career" => AppScreen.ThemeCareer,
             "moving" or "theme-moving" => AppScreen.ThemeMoving,
             "settings" => AppScreen.Settings,
-            _ => AppScreen.Workbench
+            _ => AppScreen.ChartWorkbench
         };
     }
 

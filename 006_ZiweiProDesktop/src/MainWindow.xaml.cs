@@ -97,8 +97,8 @@ public partial class MainWindow : FluentWindow
     {
         var resolvedScreen = screen switch
         {
-            AppScreen.ChartRuleComparison => AppScreen.SettingsRuleDiagnostics,
-            AppScreen.FourTransformationSummary => AppScreen.ChartWorkbench,
+            AppScreen.MasterDataManagement => AppScreen.RuleSetSettings,
+            AppScreen.ChartDetails => AppScreen.ChartWorkbench,
             _ => screen,
         };
         if (_views.TryGetValue(resolvedScreen, out var existing))
@@ -108,18 +108,18 @@ public partial class MainWindow : FluentWindow
 
         FrameworkElement view = resolvedScreen switch
         {
-            AppScreen.FirstRun => new FirstRunView(),
-            AppScreen.Activation => new ActivationView(),
+            AppScreen.FirstRunDiagnostics => new FirstRunView(),
+            AppScreen.ManualActivation => new ActivationView(),
             AppScreen.Dashboard => new DashboardView(),
-            AppScreen.Customers => new CustomersView(),
-            AppScreen.Intake => new IntakeView(),
+            AppScreen.CustomerManagement => new CustomersView(),
+            AppScreen.IntakeExecution => new IntakeView(),
             AppScreen.ChartWorkbench => new ChartWorkbenchView(),
             AppScreen.FortuneCycles => new FortuneCyclesView(),
             AppScreen.RuleSetComparison => new RuleSetComparisonView(),
             AppScreen.Compatibility => new CompatibilityView(),
             AppScreen.ReadingTextEditor => new ReadingTextEditorView(),
             AppScreen.PdfReport => new PdfReportView(),
-            AppScreen.SettingsRuleDiagnostics => new RuleSetSettingsView(),
+            AppScreen.RuleSetSettings => new RuleSetSettingsView(),
             AppScreen.Practice => new PracticeView(),
             AppScreen.AiAssistant => new AiAssistantView(),
             AppScreen.SocialPost => new SocialPostView(),
