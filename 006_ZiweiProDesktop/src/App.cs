@@ -470,13 +470,13 @@ public partial class App : System.Windows.Application
         // sentence, used as the fallback.
         services.AddSingleton<ILocalTextPolisher>(sp => new LlamaServerTextPolisher(
             sp.GetRequiredService<LlamaServerHost>(),
-            "あなたは紫微斗数の鑑定文を整える日本語の編集者です。渡された鑑定文を、意味・事実・占いの判断を一切変えずに、より自然で読みやすい敬体の日本語へ整えてください。紫微・天府・武曲・廉貞・貪狼・七殺・破軍・化禄・化権・化科・化忌・廟旺・大限・流年などの占い専門用語は意味を解釈し直さず、そのままの表記で残すこと。新しい主張・断定・運勢の予言・誇張は決して追加しないこと。同じ内容を繰り返さないこと。セクション見出し【...】と文章の構成はそのまま保つこと。出力は整えた鑑定文の本文のみとし、説明や前置き・箇条書き化は行わないこと。",
-            new OfflineTextPolisher("本鑑定は紫微斗数上の傾向整理としてお読みください。")));
+            ZiweiAppPlatform.PolisherSystemPrompt,
+            new OfflineTextPolisher(ZiweiAppPlatform.OfflinePolisherTrailer)));
         // The chat service gets the shared host and a fixed reply to show when no local AI can run
         // on the machine.
         services.AddSingleton<ILocalAiChat>(sp => new LocalAiChatService(
             sp.GetRequiredService<LlamaServerHost>(),
-            "このPCでは軽量AIが利用できないため、AIによる回答はできません。操作方法は「お読みください」ガイド、占いの用語は「マスタ」→「用語辞典」をご覧ください。"));
+            ZiweiAppPlatform.ChatUnavailableGuidance));
         services.AddTransient<AskAiAssistantUseCase>();
         services.AddSingleton<OfflineSocialPostComposer>();
         // The generator receives both the shared host and the offline composer singleton, so an

@@ -1,3 +1,4 @@
+using System.IO;
 using FortuneKit.Data.Sqlite;
 using FortuneKit.LocalAi;
 using FortuneKit.Security;
