@@ -231,8 +231,8 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
                         var d = daily[i];
                         // A day is marked when a Lu or Ji entry in the month's flow
                         // transformations shares the day's branch; other kinds are not shown.
-                        var hasTransformation = mr.FlowTransformations.Any(t => t.Kind == SihuaKind.Lu && t.Branch == d.Branch);
-                        var avoid = mr.FlowTransformations.Any(t => t.Kind == SihuaKind.Ji && t.Branch == d.Branch);
+                        var hasTransformation = mr.FlowTransformations.Any(t => t.Kind == SihuaKind.化禄 && t.Branch == d.Branch);
+                        var avoid = mr.FlowTransformations.Any(t => t.Kind == SihuaKind.化忌 && t.Branch == d.Branch);
                         // Lu takes precedence: a day whose branch carries both Lu and Ji shows
                         // only 化禄.
                         var note = hasTransformation ? "化禄" : (avoid ? "化忌" : "");

@@ -194,9 +194,9 @@ public sealed class KoyomiCalendarPdfExporter : IKoyomiCalendarPdfExporter
                         // Transformations are matched to the day by earthly branch, not by palace
                         // name.
                         var hasFlowProsper = mr.FlowTransformations.Any(t =>
-                            t.Kind == SihuaKind.FlowProsper && t.Branch == dr.Branch);
+                            t.Kind == SihuaKind.化禄 && t.Branch == dr.Branch);
                         var hasFlowResistance = mr.FlowTransformations.Any(t =>
-                            t.Kind == SihuaKind.FlowResistance && t.Branch == dr.Branch);
+                            t.Kind == SihuaKind.化忌 && t.Branch == dr.Branch);
                         // Prosper is checked first, so a day whose branch receives both
                         // transformations shows only the 化禄 remark; a day with neither gets an
                         // empty cell.

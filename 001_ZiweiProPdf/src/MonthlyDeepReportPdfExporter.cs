@@ -61,8 +61,8 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
     {
         // Both checks run before any directory or file is touched, so an invalid request leaves
         // nothing on disk.
-        if (string.IsNullOrWhiteSpace(request.CustomerName)) throw new ArgumentException("Customer name is required.", nameof(request));
-        if (string.IsNullOrWhiteSpace(request.OutputDirectory)) throw new ArgumentException("Output directory is required.", nameof(request));
+        if (string.IsNullOrWhiteSpace(request.CustomerName)) return new MonthlyDeepReportPdfResult("", 0, 0, DateTimeOffset.Now, "お名前が未入力のため月運深掘りレポートを作成できません。");
+        if (string.IsNullOrWhiteSpace(request.OutputDirectory)) return new MonthlyDeepReportPdfResult("", 0, 0, DateTimeOffset.Now, "保存先フォルダが未指定のため月運深掘りレポートを作成できません。");
         // CreateDirectory also succeeds when the folder already exists, so repeated exports into
         // the same folder work.
         Directory.CreateDirectory(request.OutputDirectory);
@@ -71,7 +71,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
 
         var profile = request.Profile ?? ZiweiBranding.DefaultProfile;
         var designTheme = ZiweiPremiumDesignThemes.Resolve(request.DesignThemeId);
-        var ctx = new PdfReportContext(profile, request.IsTrial, FontName, designTheme, TrialWatermarkLabel: "体験版　SAMPLE", TrialPrefix: "【体験版・SAMPLE】 ");
+        var ctx = new PdfReportContext(profile, request.IsTrial, FontName, designTheme, TrialWatermarkMain: "体験版　SAMPLE", TrialWatermarkFooter: "【体験版・SAMPLE】 ");
 
         var chart = request.PersonChart;
         // Counts the birth year as age 1, e.g. born 1990 with Year 2025 gives 2025 − 1990 + 1 =
@@ -132,7 +132,7 @@ public sealed class MonthlyDeepReportPdfExporter : IMonthlyDeepReportPdfExporter
         // Pairs each position of the three-way/four-square pattern around the month's branch with
         // the chart palace sitting on that branch.
         var tri = ZiweiCodes.ThreeFangSiZheng(month.Branch)
-            .Select(t => (t.Position, t.Branch, Palace: chart.PalaceAt(t.Branch)))
+            .Select(t => (Position: t.Label, t.Branch, Palace: chart.PalaceAt(t.Branch)))
             .ToList();
         return new MonthDetail(overlaid, score, tri);
     }

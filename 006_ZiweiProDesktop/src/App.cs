@@ -684,7 +684,7 @@ public partial class App : System.Windows.Application
         ReportExportKind kind = (kindText ?? "").Trim().ToLowerInvariant() switch
         {
             "summary" or "digest" or "要約" or "要約版" => ReportExportKind.Summary,
-            "annual" or "年運" => ReportExportKind.Annual,
+            "annual" or "年運" => ReportExportKind.AnnualFortune,
             "相性" or "compatibility" => ReportExportKind.Compatibility,
             "一生" or "lifetime" or "lifelong" or "一生鑑定書" => ReportExportKind.Lifetime,
             _ => ReportExportKind.Standard
@@ -769,7 +769,7 @@ public partial class App : System.Windows.Application
         string resultFileName = kind switch
         {
             ReportExportKind.Summary => "sample-summary-pdf-result.json",
-            ReportExportKind.Annual => "sample-annual-pdf-result.json",
+            ReportExportKind.AnnualFortune => "sample-annual-pdf-result.json",
             ReportExportKind.Compatibility => "sample-compatibility-pdf-result.json",
             ReportExportKind.Lifetime => "sample-lifetime-pdf-result.json",
             _ => "sample-standard-pdf-result.json"

@@ -101,11 +101,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         (kind ?? "").ToLowerInvariant() switch
         {
             "summary" => FortuneKit.Application.Operations.ReportExportKind.Summary,
-            "annual" or "naming" or "detail" => FortuneKit.Application.Operations.ReportExportKind.Detail,
+            "annual" or "naming" or "detail" => FortuneKit.Application.Operations.ReportExportKind.AnnualFortune,
             "compatibility" => FortuneKit.Application.Operations.ReportExportKind.Compatibility,
             // 一生／事業 はいずれも「一生鑑定書」として出力する。
             "lifetime" or "lifelong" or "一生" or "一生鑑定書" or "company" or "business" =>
-                FortuneKit.Application.Operations.ReportExportKind.DetailedA,
+                FortuneKit.Application.Operations.ReportExportKind.Lifetime,
             _ => FortuneKit.Application.Operations.ReportExportKind.Standard
         };
 
@@ -116,8 +116,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// </summary>
     private FortuneKit.Application.Operations.ReportExportRequest? BuildPreviewRequest(string? kind)
     {
-        // The kind match ignores case. For example, "Annual" gives Detail, "business" gives
-        // DetailedA, and null or any unknown text gives Standard.
+        // The kind match ignores case. For example, "Annual" gives AnnualFortune, "business" gives
+        // Lifetime, and null or any unknown text gives Standard.
         var exportKind = MapPreviewKind(kind);
         if (exportKind == FortuneKit.Application.Operations.ReportExportKind.Compatibility)
         {
@@ -196,9 +196,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         AppState.SetLastPdfFolder(chosenFolder);
         try
         {
-            // DetailedA appends lifetime, lifetime deep-dive, four-transformation guide and domain
+            // Lifetime appends lifetime, lifetime deep-dive, four-transformation guide and domain
             // sections. Standard appends palace-depth, guide and domain sections. Summary and
-            // Detail use the base lines only. Only chart exports carry the lunar printing-time
+            // AnnualFortune use the base lines only. Only chart exports carry the lunar printing-time
             // text.
             var request = compatContent is { } c
                 ? new FortuneKit.Application.Operations.ReportExportRequest(
@@ -210,7 +210,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     IntakeThemeText,
                     SelectedRuleSetName,
                     ReadingEditorText ?? PreviewText ?? "",
-                    exportKind == FortuneKit.Application.Operations.ReportExportKind.DetailedA
+                    exportKind == FortuneKit.Application.Operations.ReportExportKind.Lifetime
                         ? BuildReportLines(LastChart).Concat(BuildLifetimeReportLines(LastChart, _engine)).Concat(BuildLifetimeDeepDiveLines(LastChart)).Concat(BuildSihuaCompleteGuideLines(LastChart)).Concat(BuildDomainReadingLines(LastChart)).ToList()
                         : exportKind == FortuneKit.Application.Operations.ReportExportKind.Standard
                             ? BuildReportLines(LastChart).Concat(BuildPalaceDepthDeepDiveLines(LastChart)).Concat(BuildSihuaCompleteGuideLines(LastChart)).Concat(BuildDomainReadingLines(LastChart)).ToList()
