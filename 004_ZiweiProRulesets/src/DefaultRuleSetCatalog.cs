@@ -115,9 +115,11 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
     /// user-defined entry last.
     /// </summary>
     private readonly List<RuleSetDescriptor> _ruleSets;
+    private readonly IUserRuleSetStore? _userStore;
 
     public DefaultRuleSetCatalog(IUserRuleSetStore? userStore = null)
     {
+        _userStore = userStore;
         // Every fixed preset sets Editable to false and keeps the same ID in the descriptor and in
         // its profile. The presets differ from the standard one on a single axis each: year
         // boundary, the Geng-stem transformation table, palace naming or school mode. Axes not
@@ -262,28 +264,40 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                     NightZi: NightZiMode.SameDay,
                     LeapMonth: LeapMonthMode.Split15)),
         ];
+    }
 
-        // Load runs only here, so a catalog shows the profile as it was saved when the catalog was
-        // constructed. With no store, or a null result, the user-defined entry keeps the
-        // standard-like defaults written above.
-        var saved = userStore?.Load();
+    /// <summary>
+    /// Each lookup re-reads the store, so a profile saved while the app runs is used by the next
+    /// reading. With no store, or a null result, the user-defined entry keeps the standard-like
+    /// defaults written above.
+    /// </summary>
+    private void ApplySavedUserProfile()
+    {
+        var saved = _userStore?.Load();
         if (saved is not null)
         {
             // The list literal above always contains this ID, so the index is never -1.
             var index = _ruleSets.FindIndex(r => r.RuleSetId == "ZIWEI_USER_DEFINED");
             // Only Profile is replaced; the descriptor's category, description and Editable flag
-            // stay as declared.
-            _ruleSets[index] = _ruleSets[index] with { Profile = saved };
+            // stay as declared. An unchanged profile leaves the list as it is, so a caller
+            // enumerating GetAll while computing charts is not disturbed.
+            if (_ruleSets[index].Profile != saved)
+                _ruleSets[index] = _ruleSets[index] with { Profile = saved };
         }
     }
 
     /// <summary>
     /// Returns the list itself rather than a copy.
     /// </summary>
-    public IReadOnlyList<RuleSetDescriptor> GetAll() => _ruleSets;
+    public IReadOnlyList<RuleSetDescriptor> GetAll()
+    {
+        ApplySavedUserProfile();
+        return _ruleSets;
+    }
 
     public RuleSetDescriptor GetRequired(string ruleSetId)
     {
+        ApplySavedUserProfile();
         // String == compares ordinally and case-sensitively, so "ziwei_standard" does not match
         // ZIWEI_STANDARD and falls through to the exception.
         var found = _ruleSets.FirstOrDefault(x => x.RuleSetId == ruleSetId);

@@ -35,12 +35,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         // The start screen differs by edition. It serves both as the target for the home screens
         // and as the second choice when the target has no menu entry.
-        var startFallback = IsTrial ? AppScreen.LifePalace : AppScreen.RuleSetSettings;
+        var startFallback = IsTrial ? AppScreen.IntakeExecution : AppScreen.RuleSetSettings;
         // Screens without their own menu entry map to a parent entry. For example, ChartDetails
-        // highlights ChartWorkbench, and Home highlights LifePalace in the trial edition.
+        // highlights ChartWorkbench.
         var target = SelectedScreen switch
         {
-            AppScreen.Home or AppScreen.SettingsHome => startFallback,
             AppScreen.ChartDetails => AppScreen.ChartWorkbench,
             AppScreen.MasterDataManagement => AppScreen.RuleSetSettings,
             _ => SelectedScreen
@@ -158,6 +157,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         }
 
         Customers.Remove(selected);
+        // The group list holds the same customers, so the deleted one leaves it too.
+        var member = GroupMembers.FirstOrDefault(m => m.Customer.CustomerId == selected.CustomerId);
+        if (member is not null) GroupMembers.Remove(member);
         // After the removal the first remaining customer is selected. An empty list leaves null,
         // and CanDeleteSelectedCustomer then reads false.
         SelectedCustomer = Customers.FirstOrDefault();
@@ -232,7 +234,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 try
                 {
                     await _createReadingSession.ExecuteAsync(new FortuneKit.Application.Customers.CreateReadingSessionRequest(
-                        SelectedCustomer.CustomerId, SelectedRuleSetId, IntakeThemeText, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty));
+                        SelectedCustomer.CustomerId, SelectedRuleSetId, request.Theme, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty));
                 }
                 catch { /* 記録に失敗しても鑑定結果は表示する */ }
             }
@@ -328,7 +330,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             try
             {
                 var chart = _executeReading.ComputeChart(baseRequest with { RuleSetId = descriptor.RuleSetId });
-                // A Yang decade direction is shown as forward and Yin as reverse. Any other value
+                // A forward decade direction is shown as 順行 and backward as 逆行. Any other value
                 // shows a dash.
                 RuleSetComparisonRows.Add(new RuleSetComparisonRow(
                     descriptor.DisplayName,
@@ -336,7 +338,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     ZiweiCodes.Kanji(chart.ZiweiBranch),
                     chart.FiveElementClass,
                     string.Join("・", chart.BirthTransformations.Select(t => $"{t.StarName}{t.Kind}")),
-                    chart.DecadeDirection == Core.Domain.LuckDirection.Yang ? "順行" : chart.DecadeDirection == Core.Domain.LuckDirection.Yin ? "逆行" : "—",
+                    chart.DecadeDirection == Core.Domain.LuckDirection.Forward ? "順行" : chart.DecadeDirection == Core.Domain.LuckDirection.Backward ? "逆行" : "—",
                     DiffMemo(descriptor.Profile)));
             }
             catch { /* 比較の1行が失敗しても他の行は描く */ }
@@ -350,12 +352,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private static string DiffMemo(Core.Domain.CalculationProfile p)
     {
         var notes = new List<string>();
-        if (p.School == Core.Domain.SchoolMode.Sanhe) notes.Add("三合派・雑曜併記");
-        if (p.School == Core.Domain.SchoolMode.KinTen) notes.Add("欽天四化派");
-        if (p.YearBoundary == Core.Domain.YearBoundaryMode.Risshun) notes.Add("立春境界");
-        if (p.GengSihua != Core.Domain.GengSihuaMode.NoOverride) notes.Add("庚干四化が非飛星派");
-        if (p.TrueSolarTime == Core.Domain.TrueSolarTimeMode.Apply) notes.Add("真太陽時補正");
-        if (p.PalaceNaming == Core.Domain.PalaceNamingMode.Classical) notes.Add("古典宮名");
+        if (p.School == Core.Domain.SchoolMode.SanheStar) notes.Add("三合派・雑曜併記");
+        if (p.School == Core.Domain.SchoolMode.Qintian) notes.Add("欽天四化派");
+        if (p.YearBoundary == Core.Domain.YearBoundaryMode.Lichun) notes.Add("立春境界");
+        if (p.GengSihua != Core.Domain.GengSihuaMode.Feixing) notes.Add("庚干四化が非飛星派");
+        if (p.TrueSolarTime == Core.Domain.TrueSolarTimeMode.On) notes.Add("真太陽時補正");
+        if (p.PalaceNaming == Core.Domain.PalaceNamingMode.Classic) notes.Add("古典宮名");
         return notes.Count == 0 ? "標準条件（飛星派）" : string.Join("・", notes);
     }
 

@@ -9,7 +9,6 @@
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
-using FortuneKit.Presentation.Dialogs;
 using FortuneKit.Presentation.ViewModels;
 using ZiweiPro.Application.Readings;
 using ZiweiPro.Core.Domain;
@@ -66,8 +65,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             var pages = await Task.Run(() => _previewer.RenderPagesAsync(request));
             PreviewPages.Clear();
             foreach (var page in pages) PreviewPages.Add(page);
-            // Falls back to "既定" when the selected theme id is not among the options.
-            var themeName = DesignThemeOptions.FirstOrDefault(t => t.Id == SelectedDesignThemeId)?.DisplayName ?? "既定";
+            // Falls back to "既定" when the selected theme id is not among the options, which
+            // include the edition's premium themes.
+            var themeName = PdfDesignThemeOptions.FirstOrDefault(t => t.Id == SelectedDesignThemeId)?.DisplayName ?? "既定";
             PreviewStatus = $"全{pages.Count}ページ ／ デザイン: {themeName}（出力と同じ実ページ）";
         }
         catch (Exception ex)
@@ -101,31 +101,31 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         (kind ?? "").ToLowerInvariant() switch
         {
             "summary" => FortuneKit.Application.Operations.ReportExportKind.Summary,
-            "annual" or "naming" or "detail" => FortuneKit.Application.Operations.ReportExportKind.Detail,
+            "annual" or "naming" or "detail" => FortuneKit.Application.Operations.ReportExportKind.AnnualFortune,
             "compatibility" => FortuneKit.Application.Operations.ReportExportKind.Compatibility,
             // 一生／事業 はいずれも「一生鑑定書」として出力する。
             "lifetime" or "lifelong" or "一生" or "一生鑑定書" or "company" or "business" =>
-                FortuneKit.Application.Operations.ReportExportKind.DetailedA,
+                FortuneKit.Application.Operations.ReportExportKind.Lifetime,
             _ => FortuneKit.Application.Operations.ReportExportKind.Standard
         };
 
     /// <summary>
     /// Builds the preview request with the temp folder as its output folder. The compatibility kind
-    /// takes its name, text, lines and warnings from BuildCompatibilityExportContent, and every
+    /// takes its name, text, lines and SVGs from BuildCompatibilityExportContent, and every
     /// other kind uses the chart.
     /// </summary>
     private FortuneKit.Application.Operations.ReportExportRequest? BuildPreviewRequest(string? kind)
     {
-        // The kind match ignores case. For example, "Annual" gives Detail, "business" gives
-        // DetailedA, and null or any unknown text gives Standard.
+        // The kind match ignores case. For example, "Annual" gives AnnualFortune, "business" gives
+        // Lifetime, and null or any unknown text gives Standard.
         var exportKind = MapPreviewKind(kind);
         if (exportKind == FortuneKit.Application.Operations.ReportExportKind.Compatibility)
         {
             var content = BuildCompatibilityExportContent();
             if (content is null) return null;
             return new FortuneKit.Application.Operations.ReportExportRequest(
-                    content.Value.DisplayName, "相性鑑定", SelectedRuleSetName, content.Value.ReadingText, content.Value.Lines,
-                    Path.GetTempPath(), exportKind, CurrentProfile(), content.Value.Warnings, IsTrial,
+                    content.Value.FileName, "相性鑑定", SelectedRuleSetName, content.Value.ReadingText, content.Value.ReportLines,
+                    Path.GetTempPath(), exportKind, CurrentProfile(), content.Value.Svgs, IsTrial,
                     designTheme: SelectedDesignThemeId);
         }
         // Both a chart and non-blank preview text are required, matching the guard in
@@ -156,7 +156,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         var exportKind = MapPreviewKind(kind);
 
-        (string DisplayName, string ReadingText, IReadOnlyList<FortuneKit.Application.Operations.ReadingLineDto> Lines, IReadOnlyList<string> Warnings)? compatContent = null;
+        (string FileName, string ReadingText, IReadOnlyList<FortuneKit.Application.Operations.ReadingLineDto> ReportLines, IReadOnlyList<string>? Svgs)? compatContent = null;
         if (exportKind == FortuneKit.Application.Operations.ReportExportKind.Compatibility)
         {
             compatContent = BuildCompatibilityExportContent();
@@ -196,21 +196,21 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         AppState.SetLastPdfFolder(chosenFolder);
         try
         {
-            // DetailedA appends lifetime, lifetime deep-dive, four-transformation guide and domain
+            // Lifetime appends lifetime, lifetime deep-dive, four-transformation guide and domain
             // sections. Standard appends palace-depth, guide and domain sections. Summary and
-            // Detail use the base lines only. Only chart exports carry the lunar printing-time
+            // AnnualFortune use the base lines only. Only chart exports carry the lunar printing-time
             // text.
             var request = compatContent is { } c
                 ? new FortuneKit.Application.Operations.ReportExportRequest(
-                    c.DisplayName, "相性鑑定", SelectedRuleSetName, c.ReadingText, c.Lines, chosenFolder,
-                    exportKind, CurrentProfile(), c.Warnings, IsTrial,
+                    c.FileName, "相性鑑定", SelectedRuleSetName, c.ReadingText, c.ReportLines, chosenFolder,
+                    exportKind, CurrentProfile(), c.Svgs, IsTrial,
                     designTheme: SelectedDesignThemeId)
                 : new FortuneKit.Application.Operations.ReportExportRequest(
                     LastChart!.Input.DisplayName,
                     IntakeThemeText,
                     SelectedRuleSetName,
                     ReadingEditorText ?? PreviewText ?? "",
-                    exportKind == FortuneKit.Application.Operations.ReportExportKind.DetailedA
+                    exportKind == FortuneKit.Application.Operations.ReportExportKind.Lifetime
                         ? BuildReportLines(LastChart).Concat(BuildLifetimeReportLines(LastChart, _engine)).Concat(BuildLifetimeDeepDiveLines(LastChart)).Concat(BuildSihuaCompleteGuideLines(LastChart)).Concat(BuildDomainReadingLines(LastChart)).ToList()
                         : exportKind == FortuneKit.Application.Operations.ReportExportKind.Standard
                             ? BuildReportLines(LastChart).Concat(BuildPalaceDepthDeepDiveLines(LastChart)).Concat(BuildSihuaCompleteGuideLines(LastChart)).Concat(BuildDomainReadingLines(LastChart)).ToList()
@@ -481,9 +481,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         for (int d = 1; d <= days; d++)
         {
             DateOnly date = new DateOnly(y, mo, d);
-            // The day's branch index is its day count modulo 12, so it advances by one each day
-            // and repeats every twelve days.
-            int idx = date.DayNumber % 12;
+            // The day's branch follows the sexagenary day count: DayNumber 0 (0001/01/01) is a 卯
+            // day, so adding 3 makes 子 zero; it advances by one each day and repeats every twelve.
+            int idx = (date.DayNumber + 3) % 12;
             string mark; string reason;
             // Checks are ordered as same branch, then clash, then triad. Days matching none are
             // left out of the list.

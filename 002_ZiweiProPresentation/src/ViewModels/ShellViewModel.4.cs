@@ -118,10 +118,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var baseProfile = saved
             ?? _ruleSetCatalog.GetAll().FirstOrDefault()?.Profile
             ?? new CalculationProfile(
-                "ZIWEI_STANDARD", "標準", YearBoundaryMode.LunarNewYear, GengSihuaMode.Conventional,
-                FuBiSihuaMode.BidirectionalConventional, NightZiMode.IncludedInNextDay, LeapMonthMode.SplitByFifteenDays,
-                TrueSolarTimeMode.LatitudeOnly, FireBellDirectionMode.Tradition, BrightnessTableMode.Cantian,
-                PalaceNamingMode.Conventional, SchoolMode.Traditional);
+                "ZIWEI_STANDARD", "標準", YearBoundaryMode.LunarNewYear, GengSihuaMode.Feixing,
+                FuBiSihuaMode.Enabled, NightZiMode.SameDay, LeapMonthMode.Split15,
+                TrueSolarTimeMode.Off, FireBellDirectionMode.ForwardUnified, BrightnessTableMode.IztroStandard,
+                PalaceNamingMode.Modern, SchoolMode.Feixing);
         // Each axis value becomes a display label here, and SaveUserRuleSet parses the same labels
         // back, so LabelOf and Parse must round-trip for every axis. SchoolMode has no label and
         // is not loaded.
@@ -153,8 +153,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             RuleSetAxisLabels.Parse(RuleSetAxisLabels.FireBellDirection, UserFireBell),
             RuleSetAxisLabels.Parse(RuleSetAxisLabels.BrightnessTable, UserBrightness),
             RuleSetAxisLabels.Parse(RuleSetAxisLabels.PalaceNaming, UserPalaceNaming),
-            SchoolMode.Traditional);
-        // The school axis is always saved as Traditional, whatever the loaded profile held.
+            SchoolMode.Feixing);
+        // The school axis is always saved as Feixing, whatever the loaded profile held.
         _userRuleSetStore.Save(profile);
         UserRuleSetStatus = $"ユーザー定義流派を保存しました（{DateTime.Now:HH:mm}）。鑑定で『ユーザー定義』を選ぶと反映されます。";
         StatusMessage = "ユーザー定義流派を保存しました。";

@@ -24,88 +24,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty]
     public partial ChartPresenter? Presenter { get; set; }
     [ObservableProperty]
-    public partial NavItem? SelectedNavItem { get; set; }
-    [ObservableProperty]
-    public partial string NewAppointmentName { get; set; }
-    [ObservableProperty]
-    public partial string NewAppointmentDate { get; set; }
-    [ObservableProperty]
-    public partial string NewAppointmentFee { get; set; }
-    [ObservableProperty]
-    public partial string NewAppointmentTheme { get; set; }
-    [ObservableProperty]
-    public partial string RevenueSummaryText { get; set; }
-
-    [ObservableProperty]
-    public partial string GroupSummary { get; set; }
-
-    [ObservableProperty]
-    public partial string ReadingHistoryStatus { get; set; }
-
-    [ObservableProperty]
-    public partial string BatchCsvPath { get; set; }
-
-    [ObservableProperty]
-    public partial string BatchStatus { get; set; }
-
-    [ObservableProperty]
-    public partial string AlertSummary { get; set; }
-
-    [ObservableProperty]
     public partial string? MailDraftText { get; set; }
 
     [ObservableProperty]
     public partial string? JsonExportStatus { get; set; }
 
-    [ObservableProperty]
-    public partial string AuspiciousMonthText { get; set; }
-
-    [ObservableProperty]
-    public partial string AuspiciousStatus { get; set; }
-
-    [ObservableProperty]
-    public partial string UserYearBoundary { get; set; }
-
-    [ObservableProperty]
-    public partial string UserGengSihua { get; set; }
-
-    [ObservableProperty]
-    public partial string UserFuBiSihua { get; set; }
-
-    [ObservableProperty]
-    public partial string UserNightZi { get; set; }
-
-    [ObservableProperty]
-    public partial string UserLeapMonth { get; set; }
-
-    [ObservableProperty]
-    public partial string UserTrueSolarTime { get; set; }
-
-    [ObservableProperty]
-    public partial string UserFireBell { get; set; }
-
-    [ObservableProperty]
-    public partial string UserBrightness { get; set; }
-
-    [ObservableProperty]
-    public partial string UserPalaceNaming { get; set; }
-
-    [ObservableProperty]
-    public partial string UserRuleSetStatus { get; set; }
-
-    /// <summary>
-    /// Changing the year also raises a change for FortuneFlowTitle, so a title that depends on the
-    /// year refreshes with it.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(FortuneFlowTitle))]
-    public partial int FortuneYear { get; set; }
-
-    [ObservableProperty]
-    public partial int FortuneMonth { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsPreviewBusy { get; set; }
 
     [ObservableProperty]
     public partial string? PreviewStatus { get; set; }

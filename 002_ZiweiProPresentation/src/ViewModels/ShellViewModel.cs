@@ -14,7 +14,6 @@ using FortuneKit.Application.Customers;
 using FortuneKit.Application.Operations;
 using FortuneKit.Application.Practice;
 using ZiweiPro.Core.Domain;
-using ZiweiPro.Core.Enums;
 using ZiweiPro.Core.Services;
 using ZiweiPro.Text;
 using FortuneKit.Licensing;
@@ -84,6 +83,155 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private ZiweiChart? _lastCompatibilityChartB;
 
     /// <summary>
+    /// Every parameter is a service App registers. The body runs in dependency order: services,
+    /// lists, child view models and the edition menu first, then the stored data, and the licence
+    /// last, because applying it rebuilds the menu and may compute the trial's start-up chart.
+    /// </summary>
+    public ShellViewModel(
+        ExecuteReadingUseCase executeReading,
+        GetRuleSetsUseCase getRuleSets,
+        IZiweiCalculationEngine engine,
+        IRuleSetCatalog ruleSetCatalog,
+        IUserRuleSetStore userRuleSetStore,
+        FortuneKit.Application.Operations.ExportPdfReportUseCase exportPdf,
+        FortuneKit.Application.Operations.IReadingReportPreviewer previewer,
+        FortuneKit.Application.Customers.DeleteCustomerUseCase deleteCustomer,
+        FortuneKit.Presentation.Services.IConfirmationDialog confirmationDialog,
+        PolishReadingTextUseCase polishText,
+        InitializeCustomerStoreUseCase initializeCustomerStore,
+        SearchCustomersUseCase searchCustomers,
+        CreateCustomerUseCase createCustomer,
+        CreateReadingSessionUseCase createReadingSession,
+        ListReadingSessionsUseCase listReadingSessions,
+        InitializePracticeStoreUseCase initializePractice,
+        CreateAppointmentUseCase createAppointment,
+        ListAppointmentsUseCase listAppointments,
+        GetRevenueSummaryUseCase getRevenue,
+        GetMonthlyRevenueUseCase getMonthlyRevenue,
+        ICockpitNoteStore cockpitNoteStore,
+        IReportLayoutStore reportLayoutStore,
+        IMailTemplateStore mailTemplateStore,
+        IMailReadingPdfExporter mailReadingPdfExporter,
+        FortuneKit.Diagnostics.RunFirstDiagnosticsUseCase runDiagnostics,
+        FortuneKit.Application.Startup.GetLicenseStatusUseCase getLicenseStatus,
+        FortuneKit.Diagnostics.GetStartupRouteUseCase getStartupRoute,
+        FortuneKit.Application.Startup.CreateManualActivationRequestUseCase createActivationRequest,
+        FortuneKit.Application.Startup.ActivateLicenseUseCase activateLicense,
+        IPractitionerProfileStore profileStore,
+        IAppStateStore appState,
+        FortuneKit.Presentation.Services.ISaveLocationPicker saveLocationPicker,
+        FortuneKit.Security.CreateBackupUseCase createBackup,
+        FortuneKit.Security.RestoreBackupUseCase restoreBackup,
+        FortuneKit.LocalAi.AskAiAssistantUseCase askAssistant,
+        FortuneKit.LocalAi.GenerateSocialPostUseCase generateSocialPost)
+        : base(runDiagnostics, getLicenseStatus, getStartupRoute, createActivationRequest, activateLicense,
+            profileStore, appState, saveLocationPicker, createBackup, restoreBackup, askAssistant, generateSocialPost)
+    {
+        _executeReading = executeReading;
+        _getRuleSets = getRuleSets;
+        _engine = engine;
+        _ruleSetCatalog = ruleSetCatalog;
+        _userRuleSetStore = userRuleSetStore;
+        _exportPdf = exportPdf;
+        _previewer = previewer;
+        _deleteCustomer = deleteCustomer;
+        _confirmationDialog = confirmationDialog;
+        _polishText = polishText;
+        _initializeCustomerStore = initializeCustomerStore;
+        _searchCustomers = searchCustomers;
+        _createCustomer = createCustomer;
+        _createReadingSession = createReadingSession;
+        _listReadingSessions = listReadingSessions;
+        _initializePractice = initializePractice;
+        _createAppointment = createAppointment;
+        _listAppointments = listAppointments;
+        _getRevenue = getRevenue;
+        _getMonthlyRevenue = getMonthlyRevenue;
+
+        NavItems = new();
+        Customers = new();
+        RuleSets = new();
+        RuleSetComparisonRows = new();
+        Appointments = new();
+        GroupMembers = new();
+        GroupPairs = new();
+        MonthlyRevenue = new();
+        BirthdayAlerts = new();
+        ReadingHistory = new();
+        BatchResults = new();
+        AuspiciousDays = new();
+
+        GenderOptions = ["男", "女", "不明"];
+        ReadingThemeOptions = ["総合鑑定", "結婚鑑定", "仕事鑑定", "年運鑑定", "家族鑑定"];
+        MasterRows = MasterCatalog.BuildMasterRows();
+        GlossaryRows = MasterCatalog.Glossary;
+        UserYearBoundaryOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.YearBoundary);
+        UserGengSihuaOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.GengSihua);
+        UserFuBiSihuaOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.FuBiSihua);
+        UserNightZiOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.NightZi);
+        UserLeapMonthOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.LeapMonth);
+        UserTrueSolarTimeOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.TrueSolarTime);
+        UserFireBellOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.FireBellDirection);
+        UserBrightnessOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.BrightnessTable);
+        UserPalaceNamingOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.PalaceNaming);
+        SocialPostHashtagSeeds = ["紫微斗数", "占い", "命盤", "鑑定"];
+
+        Library = new LibraryViewerViewModel();
+        Presentation = new PresentationModeViewModel();
+        Cockpit = new LiveCockpitViewModel(engine, cockpitNoteStore, confirmationDialog);
+        ReportStudio = new ReportStudioViewModel(reportLayoutStore);
+        MailReadingPack = new MailReadingPackViewModel(executeReading, mailTemplateStore, mailReadingPdfExporter);
+        ThemeLifeMap = new ThemeLifeMapViewModel(engine, SelectThemeYear);
+        ThemeWealth = new ThemeDetailViewModel(ThemeKind.Wealth, engine);
+        ThemeHealth = new ThemeDetailViewModel(ThemeKind.Health, engine);
+        ThemeRelationship = new ThemeDetailViewModel(ThemeKind.Relationship, engine);
+        ThemeCareer = new ThemeDetailViewModel(ThemeKind.Career, engine);
+        ThemeMoving = new ThemeDetailViewModel(ThemeKind.Moving, engine);
+
+        // The edition's full menu. Detail screens reached from a parent entry (ChartDetails,
+        // MasterDataManagement) and the start-up screens have no entry of their own.
+        EditionNavItems = new NavItem[]
+        {
+            new(AppScreen.Dashboard, "ダッシュボード", ""),
+            new(AppScreen.CustomerManagement, "顧客管理", ""),
+            new(AppScreen.IntakeExecution, "鑑定実行", ""),
+            new(AppScreen.ChartWorkbench, "命盤（十二宮）", ""),
+            new(AppScreen.FortuneCycles, "大限・流年", ""),
+            new(AppScreen.RuleSetComparison, "流派比較鑑定", ""),
+            new(AppScreen.Compatibility, "相性鑑定", ""),
+            new(AppScreen.ReadingTextEditor, "鑑定文", ""),
+            new(AppScreen.PdfReport, "PDF鑑定書", ""),
+            new(AppScreen.ReportStudio, "鑑定書スタジオ", ""),
+            new(AppScreen.LibraryViewer, "解説文庫", ""),
+            new(AppScreen.LiveCockpit, "ライブ鑑定", ""),
+            new(AppScreen.MailReadingPack, "メール鑑定パック", ""),
+            new(AppScreen.PresentationMode, "プレゼンモード", ""),
+            new(AppScreen.ThemeLifeMap, "テーマ別ライフマップ", ""),
+            new(AppScreen.ThemeWealth, "金運", ""),
+            new(AppScreen.ThemeHealth, "健康・体調", ""),
+            new(AppScreen.ThemeRelationship, "恋愛・結婚", ""),
+            new(AppScreen.ThemeCareer, "仕事・転職", ""),
+            new(AppScreen.ThemeMoving, "住まい・移動", ""),
+            new(AppScreen.RuleSetSettings, "流派ルール設定", ""),
+            new(AppScreen.Practice, "予約・売上・択日", ""),
+            new(AppScreen.AiAssistant, "AIアシスタント", ""),
+            new(AppScreen.SocialPost, "SNS投稿下書き", ""),
+            new(AppScreen.Settings, "設定", ""),
+        }.Where(n => AppScreenPolicy.IsAllowed(n.Screen)).ToList();
+
+        FortuneYear = DateTime.Now.Year;
+        FortuneMonth = DateTime.Now.Month;
+
+        LoadUserRuleSet();
+        LoadCustomers();
+        LoadPractice();
+        RefreshCustomerAlerts();
+
+        InitializeShell();
+        SyncNavSelection();
+    }
+
+    /// <summary>
     /// The app starts on the diagnostics screen, which is the same screen that
     /// NavigateToDiagnostics selects.
     /// </summary>
@@ -109,12 +257,6 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _birthLongitudeText = "";
 
     // 画面ごとの結果表示用テキスト
-    [ObservableProperty] private string _previewText = "";
-    [ObservableProperty] private string _readingEditorText = "";
-    /// <summary>
-    /// This stays a stub until a chart is assigned and the LastChart setter calls RefreshPresenter.
-    /// </summary>
-    [ObservableProperty] private ChartPresenter _presenter = ChartPresenter.CreateStub();
     [ObservableProperty] private ZiweiPro.Presentation.Navigation.NavItem? _selectedNavItem;
 
     // 予約・売上
@@ -132,8 +274,6 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] private string _batchCsvPath = "";
     [ObservableProperty] private string _batchStatus = "";
     [ObservableProperty] private string _alertSummary = "";
-    [ObservableProperty] private string _mailDraftText = "";
-    [ObservableProperty] private string _jsonExportStatus = "";
     [ObservableProperty] private string _auspiciousMonthText = "";
     [ObservableProperty] private string _auspiciousStatus = "";
 
@@ -171,7 +311,6 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     // プレビュー表示
     [ObservableProperty] private bool _isPreviewBusy;
-    [ObservableProperty] private string _previewStatus = "";
     private string? _previewKind;
 
     // 各タブの ViewModel（鑑定書スタジオ・ライブ鑑定・メール鑑定・プレゼン・テーマ別）
