@@ -1339,23 +1339,23 @@ public partial class App : System.Windows.Application
         DateOnly date = DateOnly.TryParse(dateText, System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.None, out var parsedDate)
             ? parsedDate : DateOnly.FromDateTime(DateTime.Now);
-        // Only "2" and "3" pick other templates; missing or any other text gives Template1.
+        // Only "2" and "3" pick other templates; missing or any other text gives template 1 (TodayFlow).
         SnsCardTemplateKind template = (templateText ?? "1").Trim() switch
         {
-            "2" => SnsCardTemplateKind.Template2,
-            "3" => SnsCardTemplateKind.Template3,
-            _ => SnsCardTemplateKind.Template1
+            "2" => SnsCardTemplateKind.MonthlyTheme,
+            "3" => SnsCardTemplateKind.StarIntro,
+            _ => SnsCardTemplateKind.TodayFlow
         };
-        // Portrait, tate or 縦長 give Portrait; everything else, including missing text, gives
+        // Portrait, tate or 縦長 give Story (portrait); everything else, including missing text, gives
         // Square.
         SnsCardSizeKind size = (sizeText ?? "square").Trim().ToLowerInvariant() is "portrait" or "tate" or "縦長"
-            ? SnsCardSizeKind.Portrait
+            ? SnsCardSizeKind.Story
             : SnsCardSizeKind.Square;
         // Navy and kinari aliases are recognised; anything else gives White.
         SnsCardColorThemeKind color = (colorText ?? "white").Trim().ToLowerInvariant() switch
         {
-            "navy" or "紺" or "紺地" => SnsCardColorThemeKind.Navy,
-            "kinari" or "生成り" => SnsCardColorThemeKind.Kinari,
+            "navy" or "紺" or "紺地" => SnsCardColorThemeKind.PurpleGold,
+            "kinari" or "生成り" => SnsCardColorThemeKind.WarmBeige,
             _ => SnsCardColorThemeKind.White
         };
         var chart = EnsureChartComputed(provider.GetRequiredService<ShellViewModel>());
