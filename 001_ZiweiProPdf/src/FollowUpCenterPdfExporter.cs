@@ -1,0 +1,136 @@
+/*
+ * Writes the follow-up centre as a PDF: a dashboard page (period, customers scanned, letters,
+ * events by kind, the full event list and the customers skipped for lack of a birth date), then
+ * one letter page per customer with the filled greeting, the period label, that customer's events
+ * and the closing, and the shared disclaimer at the foot of each letter.
+ */
+using FortuneKit.Pdf;
+using QuestPDF.Fluent;
+using QuestPDF.Helpers;
+using QuestPDF.Infrastructure;
+using ZiweiPro.Application.Operations;
+using ZiweiPro.Core.Services;
+
+namespace ZiweiPro.Pdf;
+
+/// <summary>「フォローセンター」（ダッシュボード＋お便り）のPDF生成実装。</summary>
+public sealed class FollowUpCenterPdfExporter : IFollowUpCenterPdfExporter
+{
+    private const string FontName = "ZiweiMincho";
+    private static readonly string[] BundledFontFiles =
+    [
+        "ShipporiMincho-Medium.ttf",
+        "ShipporiMincho-SemiBold.ttf",
+        "ShipporiMincho-Bold.ttf",
+    ];
+
+    public FollowUpCenterPdfResult Export(FollowUpCenterPdfRequest request)
+    {
+        Directory.CreateDirectory(request.OutputDirectory);
+        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
+        var ctx = new PdfReportContext(
+            request.Profile ?? ZiweiBranding.DefaultProfile,
+            request.IsTrial,
+            FontName,
+            ZiweiPremiumDesignThemes.Resolve(request.DesignThemeId),
+            "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var allEvents = request.Letters.SelectMany(l => l.Events).OrderBy(e => e.Date).ThenBy(e => e.CustomerName, StringComparer.Ordinal).ToList();
+
+        var document = Document.Create(container =>
+        {
+            AddDashboardPage(container, ctx, request, allEvents);
+            foreach (var letter in request.Letters)
+            {
+                AddLetterPage(container, ctx, request, letter);
+            }
+        });
+
+        var fileName = PdfReportComponents.MakeSafeFileName($"フォローセンター_{DateTime.Now:yyyyMMdd_HHmmss}_{request.FromDate:yyyyMMdd}-{request.ToDate:yyyyMMdd}.pdf");
+        var filePath = Path.Combine(request.OutputDirectory, fileName);
+        document.GeneratePdf(filePath);
+        var pageCount = PdfPageCounter.Count(filePath);
+        return new FollowUpCenterPdfResult(filePath, new FileInfo(filePath).Length, pageCount, request.Letters.Count, DateTimeOffset.Now,
+            $"フォローセンターを作成しました。お便り {request.Letters.Count} 通・イベント {allEvents.Count} 件。");
+    }
+
+    private static void AddDashboardPage(IDocumentContainer container, PdfReportContext ctx, FollowUpCenterPdfRequest request, IReadOnlyList<ZiweiFollowUpEvent> events)
+    {
+        var p = ctx.Palette;
+        container.Page(page =>
+        {
+            PdfReportComponents.ConfigurePage(page, ctx);
+            page.Content().Column(column =>
+            {
+                PdfReportComponents.AddHeading(column, ctx, "フォローセンター", $"{request.FromDate:yyyy年M月d日} 〜 {request.ToDate:yyyy年M月d日}（{request.Months}か月）");
+                column.Item().PaddingTop(14).Table(table =>
+                {
+                    table.ColumnsDefinition(columns =>
+                    {
+                        columns.ConstantColumn(120);
+                        columns.RelativeColumn();
+                    });
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "対象顧客", $"{request.CustomerCount}名（生年月日なし {request.SkippedCustomerNames.Count}名）");
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "お便り", $"{request.Letters.Count}通");
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "イベント",
+                        string.Join("／", ZiweiFollowUpKinds.All.Select(k => $"{k} {events.Count(e => e.Kind == k)}件")));
+                });
+                column.Item().PaddingTop(14).Table(table =>
+                {
+                    table.ColumnsDefinition(columns =>
+                    {
+                        columns.ConstantColumn(80);
+                        columns.ConstantColumn(90);
+                        columns.ConstantColumn(44);
+                        columns.RelativeColumn();
+                    });
+                    table.Header(header =>
+                    {
+                        foreach (var h in new[] { "日付", "お名前", "種別", "内容" })
+                        {
+                            header.Cell().Background(p.Navy).Padding(3).Text(h).FontColor(Colors.White).FontSize(8.6f).SemiBold();
+                        }
+                    });
+                    foreach (var e in events)
+                    {
+                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text($"{e.Date:yyyy/M/d}").FontSize(8.6f);
+                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text(e.CustomerName).FontSize(8.6f);
+                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text(e.Kind).FontSize(8.6f).FontColor(p.Enji);
+                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text($"{e.Title}　{e.Detail}").FontSize(8.6f);
+                    }
+                });
+                if (request.SkippedCustomerNames.Count > 0)
+                {
+                    column.Item().PaddingTop(14).Text("生年月日が未登録のため対象外").FontSize(10).SemiBold().FontColor(p.Navy);
+                    column.Item().PaddingTop(4).Text(string.Join("、", request.SkippedCustomerNames.Select(n => n + " 様"))).FontSize(9.6f).LineHeight(1.5f);
+                }
+            });
+            PdfReportComponents.AddFooter(page, ctx);
+        });
+    }
+
+    private static void AddLetterPage(IDocumentContainer container, PdfReportContext ctx, FollowUpCenterPdfRequest request, FollowUpLetterInput letter)
+    {
+        var p = ctx.Palette;
+        container.Page(page =>
+        {
+            PdfReportComponents.ConfigurePage(page, ctx);
+            page.Content().Column(column =>
+            {
+                PdfReportComponents.AddHeading(column, ctx, "フォローセンターからのお便り", $"{letter.CustomerName} 様");
+                column.Item().PaddingTop(14).Text(letter.Greeting).FontSize(10.5f).LineHeight(1.7f);
+                column.Item().PaddingTop(12).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(10)
+                    .Text("現在の巡り　" + letter.PeriodLabel).FontSize(9.8f).FontColor(p.Navy);
+                column.Item().PaddingTop(12).Text("これからの節目").FontSize(11).SemiBold().FontColor(p.Navy);
+                foreach (var e in letter.Events)
+                {
+                    column.Item().PaddingTop(5).Text($"・{e.Date:yyyy年M月d日}［{e.Kind}］{e.Title}　{e.Detail}").FontSize(10f).LineHeight(1.55f);
+                }
+                column.Item().PaddingTop(14).Text(letter.Closing).FontSize(10.5f).LineHeight(1.7f);
+                column.Item().PaddingTop(18).Text("免責事項").FontSize(10).FontColor(p.Enji).SemiBold();
+                column.Item().PaddingTop(4).Text(string.IsNullOrWhiteSpace(request.Disclaimer) ? ctx.Profile.Disclaimer : request.Disclaimer)
+                    .FontSize(9f).LineHeight(1.5f);
+            });
+            PdfReportComponents.AddFooter(page, ctx);
+        });
+    }
+}

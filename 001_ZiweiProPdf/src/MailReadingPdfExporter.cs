@@ -1,0 +1,91 @@
+/*
+ * Writes the mail-reading pack as a PDF: a cover with the customer, category and target length,
+ * then the letter itself (greeting, the drafted body section by section, closing) and the
+ * disclaimer. Headings of the draft (lines in 【…】) are set apart from their paragraphs.
+ */
+using FortuneKit.Pdf;
+using QuestPDF.Fluent;
+using QuestPDF.Infrastructure;
+using ZiweiPro.Application.Operations;
+
+namespace ZiweiPro.Pdf;
+
+/// <summary>「メール鑑定パック」のPDF生成実装。</summary>
+public sealed class MailReadingPdfExporter : IMailReadingPdfExporter
+{
+    private const string FontName = "ZiweiMincho";
+    private static readonly string[] BundledFontFiles =
+    [
+        "ShipporiMincho-Medium.ttf",
+        "ShipporiMincho-SemiBold.ttf",
+        "ShipporiMincho-Bold.ttf",
+    ];
+
+    public MailReadingPdfResult Export(MailReadingPdfRequest request)
+    {
+        Directory.CreateDirectory(request.OutputDirectory);
+        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
+        var ctx = new PdfReportContext(
+            request.Profile ?? ZiweiBranding.DefaultProfile,
+            request.IsTrial,
+            FontName,
+            ZiweiPremiumDesignThemes.Resolve(request.DesignThemeId),
+            "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var p = ctx.Palette;
+
+        var document = Document.Create(container =>
+        {
+            container.Page(page =>
+            {
+                PdfReportComponents.ConfigurePage(page, ctx);
+                page.Content().Column(column =>
+                {
+                    PdfReportComponents.AddHeading(column, ctx, "メール鑑定", $"{request.CategoryLabel}　{ctx.Profile.Brand}");
+                    column.Item().PaddingTop(16).Table(table =>
+                    {
+                        table.ColumnsDefinition(columns =>
+                        {
+                            columns.ConstantColumn(120);
+                            columns.RelativeColumn();
+                        });
+                        PdfReportComponents.AddKeyValueRow(table, ctx, "お名前", $"{request.CustomerName} 様");
+                        PdfReportComponents.AddKeyValueRow(table, ctx, "ご相談テーマ", request.CategoryLabel);
+                        PdfReportComponents.AddKeyValueRow(table, ctx, "本文の目安", $"約{request.TargetChars}字");
+                        PdfReportComponents.AddKeyValueRow(table, ctx, "作成日", DateTime.Now.ToString("yyyy年M月d日"));
+                    });
+                    if (!string.IsNullOrWhiteSpace(request.Greeting))
+                    {
+                        column.Item().PaddingTop(18).Text(request.Greeting).FontSize(10.5f).LineHeight(1.7f);
+                    }
+                    // Each 【…】 line becomes a small heading; the lines between stay one paragraph.
+                    foreach (var line in request.BodyText.Replace("\r\n", "\n").Split('\n'))
+                    {
+                        if (line.StartsWith('【'))
+                        {
+                            column.Item().PaddingTop(14).Text(line.Trim()).FontSize(11.5f).SemiBold().FontColor(p.Navy);
+                        }
+                        else if (line.Trim().Length > 0)
+                        {
+                            column.Item().PaddingTop(4).Text(line.Trim()).FontSize(10.5f).LineHeight(1.7f);
+                        }
+                    }
+                    if (!string.IsNullOrWhiteSpace(request.Closing))
+                    {
+                        column.Item().PaddingTop(18).Text(request.Closing).FontSize(10.5f).LineHeight(1.7f);
+                    }
+                    column.Item().PaddingTop(18).Text("免責事項").FontSize(11).FontColor(p.Enji).SemiBold();
+                    column.Item().PaddingTop(4).Text(string.IsNullOrWhiteSpace(request.Disclaimer) ? ctx.Profile.Disclaimer : request.Disclaimer)
+                        .FontSize(9.5f).LineHeight(1.6f);
+                });
+                PdfReportComponents.AddFooter(page, ctx);
+            });
+        });
+
+        var fileName = PdfReportComponents.MakeSafeFileName($"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_メール鑑定_{request.CategoryLabel}.pdf");
+        var filePath = Path.Combine(request.OutputDirectory, fileName);
+        document.GeneratePdf(filePath);
+        var pageCount = PdfPageCounter.Count(filePath);
+        return new MailReadingPdfResult(filePath, new FileInfo(filePath).Length, pageCount, DateTimeOffset.Now,
+            $"メール鑑定パック（{request.CategoryLabel}）を作成しました。");
+    }
+}
