@@ -53,7 +53,7 @@ public sealed class IcsExporter : IIcsExporter
             Line($"DTSTAMP:{stamp}");
             Line($"DTSTART:{a.ScheduledAt.UtcDateTime:yyyyMMdd'T'HHmmss'Z'}");
             Line("SUMMARY:" + Escape($"{a.CustomerName} 様　{a.Theme}".Trim()));
-            if (!string.IsNullOrWhiteSpace(a.Memo)) Line("DESCRIPTION:" + Escape(a.Memo));
+            if (!string.IsNullOrWhiteSpace(a.Notes)) Line("DESCRIPTION:" + Escape(a.Notes));
             Line("END:VEVENT");
         }
         Line("END:VCALENDAR");
