@@ -19,58 +19,58 @@ public static class RuleSetAxisLabels
     public static readonly (string Label, YearBoundaryMode Value)[] YearBoundary =
     [
         ("旧正月で年干支を切替（標準・多数派）", YearBoundaryMode.LunarNewYear),
-        ("立春で切替（四柱推命と暦整合）", YearBoundaryMode.AstronomicalSpring),
+        ("立春で切替（四柱推命と暦整合）", YearBoundaryMode.Lichun),
     ];
 
     public static readonly (string Label, GengSihuaMode Value)[] GengSihua =
     [
-        ("飛星派（化科=太陰・化忌=天同／標準）", GengSihuaMode.FeixingBie),
-        ("中州派 陸斌兆伝（化科=天同・化忌=太陰）", GengSihuaMode.ZhongzhouBie),
-        ("王亭之系（化科=天府・化忌=天同）", GengSihuaMode.WatoeiZhihKei),
-        ("北派系（化科=天同・化忌=天相）", GengSihuaMode.HoigaPai),
+        ("飛星派（化科=太陰・化忌=天同／標準）", GengSihuaMode.Feixing),
+        ("中州派 陸斌兆伝（化科=天同・化忌=太陰）", GengSihuaMode.ZhongzhouLu),
+        ("王亭之系（化科=天府・化忌=天同）", GengSihuaMode.WangTingzhi),
+        ("北派系（化科=天同・化忌=天相）", GengSihuaMode.North),
     ];
 
     public static readonly (string Label, FuBiSihuaMode Value)[] FuBiSihua =
     [
         ("左輔・右弼の化科を立てる（標準）", FuBiSihuaMode.Enabled),
-        ("輔弼は不化科（中州派）", FuBiSihuaMode.ZhongzhouBie),
+        ("輔弼は不化科（中州派）", FuBiSihuaMode.Disabled),
     ];
 
     public static readonly (string Label, NightZiMode Value)[] NightZi =
     [
-        ("夜子時は当日扱い（標準）", NightZiMode.LateMidnightAsSameDay),
-        ("夜子時は翌日扱い", NightZiMode.LateMidnightAsNextDay),
+        ("夜子時は当日扱い（標準）", NightZiMode.SameDay),
+        ("夜子時は翌日扱い", NightZiMode.NextDay),
     ];
 
     public static readonly (string Label, LeapMonthMode Value)[] LeapMonth =
     [
         ("閏月は15日で前後に分ける（標準）", LeapMonthMode.Split15),
-        ("閏月を当月として扱う", LeapMonthMode.UseLeapMonth),
-        ("閏月を翌月として扱う", LeapMonthMode.UseNextMonth),
+        ("閏月を当月として扱う", LeapMonthMode.AsCurrent),
+        ("閏月を翌月として扱う", LeapMonthMode.AsNext),
     ];
 
     public static readonly (string Label, TrueSolarTimeMode Value)[] TrueSolarTime =
     [
         ("真太陽時補正なし（標準時で時辰判定）", TrueSolarTimeMode.Off),
-        ("出生地経度で真太陽時へ補正", TrueSolarTimeMode.Apply),
+        ("出生地経度で真太陽時へ補正", TrueSolarTimeMode.On),
     ];
 
     public static readonly (string Label, FireBellDirectionMode Value)[] FireBellDirection =
     [
-        ("火星・鈴星は順行で統一（標準）", FireBellDirectionMode.AllForward),
-        ("陽男陰女=順行／陰男陽女=逆行", FireBellDirectionMode.ByGender),
+        ("火星・鈴星は順行で統一（標準）", FireBellDirectionMode.ForwardUnified),
+        ("陽男陰女=順行／陰男陽女=逆行", FireBellDirectionMode.YinYangGender),
     ];
 
     public static readonly (string Label, ModelBrightnessTableMode Value)[] BrightnessTable =
     [
-        ("廟旺利陥を表示（iztro準拠・標準）", ModelBrightnessTableMode.ShowBrightness),
-        ("強弱を表示しない", ModelBrightnessTableMode.Hidden),
+        ("廟旺利陥を表示（iztro準拠・標準）", ModelBrightnessTableMode.IztroStandard),
+        ("強弱を表示しない", ModelBrightnessTableMode.None),
     ];
 
     public static readonly (string Label, PalaceNamingMode Value)[] PalaceNaming =
     [
-        ("交友宮・官禄宮（現代台湾系・標準）", PalaceNamingMode.ModernTaiwan),
-        ("奴僕宮・事業宮（古典寄り）", PalaceNamingMode.ClassicalJapanese),
+        ("交友宮・官禄宮（現代台湾系・標準）", PalaceNamingMode.Modern),
+        ("奴僕宮・事業宮（古典寄り）", PalaceNamingMode.Classic),
     ];
 
     /// <summary>
@@ -89,7 +89,7 @@ public static class RuleSetAxisLabels
     {
         var hit = axis.FirstOrDefault(a => a.Label == label);
         // A null Label can only come from the default tuple, so unknown text falls back to the
-        // first value; for example, an unrecognised NightZi label yields LateMidnightAsSameDay.
+        // first value; for example, an unrecognised NightZi label yields SameDay.
         return hit.Label is null ? axis[0].Value : hit.Value;
     }
 }

@@ -25,10 +25,10 @@ public sealed class ChartPresenter
     /// <summary>寅宮を左下とする 4×4 の格子（外周 12 宮）上の各宮の位置（行・列）。</summary>
     private static readonly Dictionary<EarthBranch, (int Row, int Col)> BranchCell = new()
     {
-        [EarthBranch.Si]   = (0, 0), [EarthBranch.Wu]   = (0, 1), [EarthBranch.Wei]  = (0, 2), [EarthBranch.Shen] = (0, 3),
-        [EarthBranch.Chen] = (1, 0), [EarthBranch.You]  = (1, 3),
-        [EarthBranch.Mao]  = (2, 0), [EarthBranch.Xu]   = (2, 3),
-        [EarthBranch.Yin]  = (3, 0), [EarthBranch.Chou] = (3, 1), [EarthBranch.Zi]   = (3, 2), [EarthBranch.Hai]  = (3, 3),
+        [EarthBranch.巳]   = (0, 0), [EarthBranch.午]   = (0, 1), [EarthBranch.未]  = (0, 2), [EarthBranch.申] = (0, 3),
+        [EarthBranch.辰] = (1, 0), [EarthBranch.酉]  = (1, 3),
+        [EarthBranch.卯]  = (2, 0), [EarthBranch.戌]   = (2, 3),
+        [EarthBranch.寅]  = (3, 0), [EarthBranch.丑] = (3, 1), [EarthBranch.子]   = (3, 2), [EarthBranch.亥]  = (3, 3),
     };
 
     /// <summary>
@@ -56,7 +56,7 @@ public sealed class ChartPresenter
         DecadeDirectionLabel = chart.DecadeDirection switch
         {
             LuckDirection.Forward => "大限：順行",
-            LuckDirection.Reverse => "大限：逆行",
+            LuckDirection.Backward => "大限：逆行",
             _ => "大限：—",
         };
         // If there are no warnings, this is an empty string.
@@ -122,20 +122,20 @@ public sealed class ChartPresenter
                 var decade = chart.Decades.FirstOrDefault(d => d.Branch == p.Branch);
                 var isCurrentDecade = decade is not null && currentAge >= decade.StartAge && currentAge <= decade.EndAge;
                 return new PalaceCell(
-                    Row: row, Column: col,
-                    Name: p.Name, AltName: p.AltName,
-                    BranchKanji: ZiweiCodes.Kanji(p.Branch), StemBranch: p.StemBranch,
-                    MajorStarLine: string.Join(" ", p.MajorStars.Select(StarLabel)),
-                    MinorStarLine: string.Join(" ", p.MinorStars.Select(s => s.Name)),
-                    TransformLine: string.Join(" ", p.AllStars.Where(s => s.Transformation != SihuaKind.None)
+                    GridRow: row, GridCol: col,
+                    PalaceName: p.Name, AltName: p.AltName,
+                    Branch: ZiweiCodes.Kanji(p.Branch), StemBranch: p.StemBranch,
+                    MajorStars: string.Join(" ", p.MajorStars.Select(StarLabel)),
+                    MinorStars: string.Join(" ", p.MinorStars.Select(s => s.Name)),
+                    Sihua: string.Join(" ", p.AllStars.Where(s => s.Transformation != SihuaKind.None)
                         .Select(s => s.Name + TransformShort(s.Transformation))),
-                    BrightnessLine: string.Join(" ", p.MajorStars.Where(s => s.Brightness != StarBrightness.None)
+                    Brightness: string.Join(" ", p.MajorStars.Where(s => s.Brightness != StarBrightness.Unknown)
                         .Select(s => s.Name + BrightnessLabel(s.Brightness))),
                     $"{p.DecadeStartAge}-{p.DecadeEndAge}",
-                    IsMingPalace: p.Branch == chart.MingBranch,
-                    IsBodyPalace: p.Branch == chart.BodyBranch,
-                    IsCurrentDecadePalace: isCurrentDecade,
-                    SelfTransformLabel: p.SelfTransformLabel);
+                    IsMing: p.Branch == chart.MingBranch,
+                    IsBody: p.Branch == chart.BodyBranch,
+                    IsCurrentDecade: isCurrentDecade,
+                    SelfTransform: p.SelfTransformLabel);
             }).ToArray();
 
         GejuRows = chart.Patterns.Select(g => new GejuRow(g.Name, g.Detail)).ToArray();
@@ -226,7 +226,7 @@ public sealed class ChartPresenter
         // one Ji landing there lowers the score to 42, and one Lu raises it to 66.
         foreach (var sihua in a.FlowTransformations.Where(t => t.Branch == a.Branch))
         {
-            if (sihua.Kind == SihuaKind.Ji) score -= 12;
+            if (sihua.Kind == SihuaKind.化忌) score -= 12;
             else score += 12;
         }
         return Math.Clamp(score, 10, 100);
@@ -248,9 +248,9 @@ public sealed class ChartPresenter
     /// <summary>星曜の廟旺得利（強弱）表示。</summary>
     public static string BrightnessLabel(StarBrightness b) => b switch
     {
-        StarBrightness.Miao or StarBrightness.Wang or StarBrightness.De => "強",
-        StarBrightness.Li or StarBrightness.Ping => "中",
-        StarBrightness.Xian or StarBrightness.Bu => "弱",
+        StarBrightness.廟 or StarBrightness.旺 or StarBrightness.得 => "強",
+        StarBrightness.利 or StarBrightness.平 => "中",
+        StarBrightness.陥 or StarBrightness.不 => "弱",
         _ => "—",
     };
 
@@ -259,10 +259,10 @@ public sealed class ChartPresenter
     /// </summary>
     private static string TransformShort(SihuaKind kind) => kind switch
     {
-        SihuaKind.Lu => "[禄]",
-        SihuaKind.Quan => "[権]",
-        SihuaKind.Ke => "[科]",
-        SihuaKind.Ji => "[忌]",
+        SihuaKind.化禄 => "[禄]",
+        SihuaKind.化権 => "[権]",
+        SihuaKind.化科 => "[科]",
+        SihuaKind.化忌 => "[忌]",
         _ => "",
     };
 

@@ -1,15 +1,8 @@
 /*
- * Holds two enums: the presentation themes and the life map year ranges.
+ * Holds the life map year ranges (the presentation themes are declared beside
+ * PresentationModeViewModel).
  */
 namespace ZiweiPro.Presentation.ViewModels;
-
-public enum PresentationTheme
-{
-    CoreChartBoard,
-    ThisYearFortune,
-    DecadeFlow,
-    SihuaNow,
-}
 
 public enum ThemeLifeMapRangeMode
 {
