@@ -112,6 +112,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         IReportLayoutStore reportLayoutStore,
         IMailTemplateStore mailTemplateStore,
         IMailReadingPdfExporter mailReadingPdfExporter,
+        ILifeMapPdfExporter lifeMapPdfExporter,
+        IThemeDetailPdfExporter themeDetailPdfExporter,
         FortuneKit.Diagnostics.RunFirstDiagnosticsUseCase runDiagnostics,
         FortuneKit.Application.Startup.GetLicenseStatusUseCase getLicenseStatus,
         FortuneKit.Diagnostics.GetStartupRouteUseCase getStartupRoute,
@@ -181,12 +183,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         Cockpit = new LiveCockpitViewModel(engine, cockpitNoteStore, confirmationDialog);
         ReportStudio = new ReportStudioViewModel(reportLayoutStore);
         MailReadingPack = new MailReadingPackViewModel(executeReading, mailTemplateStore, mailReadingPdfExporter);
-        ThemeLifeMap = new ThemeLifeMapViewModel(engine, SelectThemeYear);
-        ThemeWealth = new ThemeDetailViewModel(ThemeKind.Wealth, engine);
-        ThemeHealth = new ThemeDetailViewModel(ThemeKind.Health, engine);
-        ThemeRelationship = new ThemeDetailViewModel(ThemeKind.Relationship, engine);
-        ThemeCareer = new ThemeDetailViewModel(ThemeKind.Career, engine);
-        ThemeMoving = new ThemeDetailViewModel(ThemeKind.Moving, engine);
+        ThemeLifeMap = new ThemeLifeMapViewModel(engine, lifeMapPdfExporter, SelectThemeYear);
+        ThemeWealth = new ThemeDetailViewModel(ThemeKind.Wealth, engine, themeDetailPdfExporter);
+        ThemeHealth = new ThemeDetailViewModel(ThemeKind.Health, engine, themeDetailPdfExporter);
+        ThemeRelationship = new ThemeDetailViewModel(ThemeKind.Relationship, engine, themeDetailPdfExporter);
+        ThemeCareer = new ThemeDetailViewModel(ThemeKind.Career, engine, themeDetailPdfExporter);
+        ThemeMoving = new ThemeDetailViewModel(ThemeKind.Moving, engine, themeDetailPdfExporter);
 
         // The edition's full menu. Detail screens reached from a parent entry (ChartDetails,
         // MasterDataManagement) and the start-up screens have no entry of their own.
