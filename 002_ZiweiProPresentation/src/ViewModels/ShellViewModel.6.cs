@@ -1,7 +1,7 @@
 /*
- * Extends the shared fortune shell view model with bindable state for the chart preview,
- * appointments, revenue, batch CSV runs, mail drafts, auspicious days and user rule overrides, all
- * as source-generated observable properties. Change hooks tie navigation to the activation lock
+ * Extends the shared fortune shell view model with bindable state for the chart preview, the
+ * reading editor, the presenter, mail drafts and the JSON export status, all as source-generated
+ * observable properties (the other inputs are declared in ShellViewModel.cs). Change hooks tie navigation to the activation lock
  * and the screen policy. They also re-run the chart whenever the selected customer, rule set,
  * intake name or birth date changes, so the chart follows the current inputs.
  */
@@ -24,88 +24,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty]
     public partial ChartPresenter? Presenter { get; set; }
     [ObservableProperty]
-    public partial NavItem? SelectedNavItem { get; set; }
-    [ObservableProperty]
-    public partial string NewAppointmentName { get; set; }
-    [ObservableProperty]
-    public partial string NewAppointmentDate { get; set; }
-    [ObservableProperty]
-    public partial string NewAppointmentFee { get; set; }
-    [ObservableProperty]
-    public partial string NewAppointmentTheme { get; set; }
-    [ObservableProperty]
-    public partial string RevenueSummaryText { get; set; }
-
-    [ObservableProperty]
-    public partial string GroupSummary { get; set; }
-
-    [ObservableProperty]
-    public partial string ReadingHistoryStatus { get; set; }
-
-    [ObservableProperty]
-    public partial string BatchCsvPath { get; set; }
-
-    [ObservableProperty]
-    public partial string BatchStatus { get; set; }
-
-    [ObservableProperty]
-    public partial string AlertSummary { get; set; }
-
-    [ObservableProperty]
     public partial string? MailDraftText { get; set; }
 
     [ObservableProperty]
     public partial string? JsonExportStatus { get; set; }
 
-    [ObservableProperty]
-    public partial string AuspiciousMonthText { get; set; }
-
-    [ObservableProperty]
-    public partial string AuspiciousStatus { get; set; }
-
-    [ObservableProperty]
-    public partial string UserYearBoundary { get; set; }
-
-    [ObservableProperty]
-    public partial string UserGengSihua { get; set; }
-
-    [ObservableProperty]
-    public partial string UserFuBiSihua { get; set; }
-
-    [ObservableProperty]
-    public partial string UserNightZi { get; set; }
-
-    [ObservableProperty]
-    public partial string UserLeapMonth { get; set; }
-
-    [ObservableProperty]
-    public partial string UserTrueSolarTime { get; set; }
-
-    [ObservableProperty]
-    public partial string UserFireBell { get; set; }
-
-    [ObservableProperty]
-    public partial string UserBrightness { get; set; }
-
-    [ObservableProperty]
-    public partial string UserPalaceNaming { get; set; }
-
-    [ObservableProperty]
-    public partial string UserRuleSetStatus { get; set; }
-
-    /// <summary>
-    /// Changing the year also raises a change for FortuneFlowTitle, so a title that depends on the
-    /// year refreshes with it.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(FortuneFlowTitle))]
-    public partial int FortuneYear { get; set; }
-
-    [ObservableProperty]
-    public partial int FortuneMonth { get; set; }
-
-    [ObservableProperty]
-    public partial bool IsPreviewBusy { get; set; }
 
     [ObservableProperty]
     public partial string? PreviewStatus { get; set; }
