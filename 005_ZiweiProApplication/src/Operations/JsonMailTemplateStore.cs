@@ -11,7 +11,7 @@ namespace ZiweiPro.Application.Operations;
 public sealed record MailTemplates(string Greeting, string Closing, string Disclaimer)
 {
     public static readonly MailTemplates Default = new(
-        "{customerName}様\n\nこの度は「{category}」のご依頼をいただき、誠にありがとうございます。\nお生まれの命盤をもとに、鑑定結果をお届けいたします。",
+        "{customerName}様\n\nいつも誠にありがとうございます。\nお生まれの命盤をもとにお読みした「{category}」の内容をお届けいたします。",
         "最後までお読みいただき、ありがとうございました。\nご不明な点やご相談がございましたら、どうぞお気軽にご返信ください。\n{customerName}様のこれからが実り多きものとなりますよう、心よりお祈り申し上げます。",
         "本鑑定は紫微斗数に基づく傾向の読み解きであり、未来を断定するものではありません。医療・法律・投資などのご判断は、専門家にご相談ください。");
 }

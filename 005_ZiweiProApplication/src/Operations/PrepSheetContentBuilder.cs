@@ -90,7 +90,7 @@ public static class PrepSheetContentBuilder
         string noteText = lastNote is null
             ? "記録なし"
             : $"{lastNote.SavedAt.ToLocalTime():yyyy/MM/dd}　{lastNote.Theme}：{lastNote.Text}";
-        return new PrepSheetInput(appointment.ScheduledAt, appointment.CustomerName, appointment.Theme, appointment.Memo,
+        return new PrepSheetInput(appointment.ScheduledAt, appointment.CustomerName, appointment.Theme, appointment.Notes,
             customer, isAmbiguous, linkStatus, age, chartSummary, periodLabel, events, sessionText, noteText);
     }
 }
