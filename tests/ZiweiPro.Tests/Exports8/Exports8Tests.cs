@@ -123,9 +123,11 @@ public sealed class Exports8Tests : IDisposable
         notes.Append(id, new CockpitNoteEntry(DateTimeOffset.Now, "仕事", 60, "春の異動を気にされていた", "n1"));
         var date = new DateOnly(2026, 4, 10);
         var create = new CreateAppointmentUseCase(practice);
-        await create.ExecuteAsync(new CreateAppointmentRequest("準備 花子 ", new(2026, 4, 10, 10, 0, 0, TimeZoneInfo.Local.GetUtcOffset(new DateTime(2026, 4, 10))), 8000, "総合鑑定", "予約", ""));
-        await create.ExecuteAsync(new CreateAppointmentRequest("飛込 一郎", new(2026, 4, 10, 15, 0, 0, TimeZoneInfo.Local.GetUtcOffset(new DateTime(2026, 4, 10))), 5000, "相性", "予約", "初回"));
-        await create.ExecuteAsync(new CreateAppointmentRequest("準備 花子", new(2026, 4, 11, 10, 0, 0, TimeSpan.Zero), 8000, "別日", "予約", ""));
+        // Local times, as App compares each appointment's local date with the target date.
+        DateTimeOffset At(int day, int hour) => new(new DateTime(2026, 4, day, hour, 0, 0));
+        await create.ExecuteAsync(new CreateAppointmentRequest("準備 花子 ", At(10, 10), 8000, "総合鑑定", "予約", ""));
+        await create.ExecuteAsync(new CreateAppointmentRequest("飛込 一郎", At(10, 15), 5000, "相性", "予約", "初回"));
+        await create.ExecuteAsync(new CreateAppointmentRequest("準備 花子", At(11, 10), 8000, "別日", "予約", ""));
 
         var appointments = (await new ListAppointmentsUseCase(practice).ExecuteAsync(2000))
             .Where(a => DateOnly.FromDateTime(a.ScheduledAt.LocalDateTime) == date).ToList();
