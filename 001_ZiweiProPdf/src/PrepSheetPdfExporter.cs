@@ -112,7 +112,7 @@ public sealed class PrepSheetPdfExporter : IPrepSheetPdfExporter
                         columns.RelativeColumn();
                     });
                     PdfReportComponents.AddKeyValueRow(table, ctx, "顧客台帳", sheet.LinkStatus);
-                    if (sheet.Customer is not null)
+                    if (sheet.Customer is not null && sheet.ChartSummary.Length > 0)
                     {
                         PdfReportComponents.AddKeyValueRow(table, ctx, "生年月日",
                             $"{sheet.Customer.BirthDate:yyyy年M月d日} {sheet.Customer.BirthTime:HH:mm}（数え{sheet.Age}歳）");

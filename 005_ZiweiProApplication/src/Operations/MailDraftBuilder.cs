@@ -41,7 +41,7 @@ public static class MailDraftBuilder
         ("marriage", ["結婚", "marriage", "婚"]),
         ("love", ["恋愛", "love", "恋", "romance", "相性"]),
         ("work", ["仕事", "work", "business", "職"]),
-        ("health", ["健康", "health", "体"]),
+        ("health", ["健康", "health", "体調"]),
         ("money", ["金運", "money", "wealth", "財", "お金"]),
         ("general", ["総合", "general", "overall"]),
     ];

@@ -1,6 +1,6 @@
 /*
  * Prepares the content of one preparation sheet for an appointment of the day. A linked customer
- * gets a chart computed with the given profile (the follow-up detector's default when none is
+ * with a birth date gets a chart computed with the given profile (the follow-up detector's default when none is
  * given): the chart's skeleton, the decade, year and month of the appointment date, the age and
  * the follow-up events of the coming month. Every sheet carries the last session and the last
  * cockpit note when there are any. An appointment whose name matches no customer, or several,
@@ -61,7 +61,8 @@ public static class PrepSheetContentBuilder
         CalculationProfile? calcProfile,
         bool isAmbiguous)
     {
-        string linkStatus = customer is not null ? "顧客台帳と照合済み"
+        string linkStatus = customer is not null
+            ? (customer.BirthDate == default ? "顧客台帳と照合済み（生年月日が未登録のため命盤は未作成）" : "顧客台帳と照合済み")
             : isAmbiguous ? "同名の顧客が複数登録されています（命盤は未作成）"
             : "顧客台帳に未登録です（命盤は未作成）";
         int? age = null;
