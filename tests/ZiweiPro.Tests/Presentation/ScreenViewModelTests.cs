@@ -14,13 +14,14 @@ namespace ZiweiPro.Tests.Presentation;
 
 /// <summary>The premium screens' view models as the shell creates and feeds them, over real stores and exporters.</summary>
 [Collection(nameof(PremiumSwitch))]
-public class ScreenViewModelTests
+public class ScreenViewModelTests : IDisposable
 {
-    private static ReadingOutput Reading()
-    {
-        PremiumReadingLibrary.Enabled = true;
-        return ReadingUseCaseTests.UseCase().Execute(ReadingUseCaseTests.Request);
-    }
+    // The premium build turns the library on at start-up (App sets it from AppEdition.IsPremium).
+    public ScreenViewModelTests() => PremiumReadingLibrary.Enabled = true;
+
+    public void Dispose() => PremiumReadingLibrary.Enabled = false;
+
+    private static ReadingOutput Reading() => ReadingUseCaseTests.UseCase().Execute(ReadingUseCaseTests.Request);
 
     private static string TempFile(string name) => Path.Combine(PdfExporterTests.TempDir(), name);
 

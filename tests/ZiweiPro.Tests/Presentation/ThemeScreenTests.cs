@@ -5,12 +5,10 @@ using ZiweiPro.Pdf;
 using ZiweiPro.Presentation.ViewModels;
 using ZiweiPro.Tests.Application;
 using ZiweiPro.Tests.Pdf;
-using ZiweiPro.Tests.Text;
 
 namespace ZiweiPro.Tests.Presentation;
 
 /// <summary>The theme life map and the five theme screens as the shell creates and feeds them.</summary>
-[Collection(nameof(PremiumSwitch))]
 public class ThemeScreenTests
 {
     internal static readonly ZiweiCalculationEngine Engine = new();
