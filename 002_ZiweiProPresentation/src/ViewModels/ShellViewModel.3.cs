@@ -236,6 +236,28 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     }
 
     /// <summary>
+    /// The PDF button of the life map, the five theme screens and the mail reading pack: the screen's
+    /// view model is the parameter and writes into the PDF folder with the current profile, trial
+    /// state and design theme; each screen shows its own PDF status.
+    /// </summary>
+    [RelayCommand]
+    private void ExportScreenPdf(object? screen)
+    {
+        switch (screen)
+        {
+            case ThemeLifeMapViewModel lifeMap:
+                lifeMap.ExportPdf(PdfSaveFolderDisplay, CurrentProfile(), IsTrial, SelectedDesignThemeId);
+                break;
+            case ThemeDetailViewModel detail:
+                detail.ExportPdf(PdfSaveFolderDisplay, CurrentProfile(), IsTrial, SelectedDesignThemeId);
+                break;
+            case MailReadingPackViewModel mail:
+                mail.ExportPdf(PdfSaveFolderDisplay, CurrentProfile(), IsTrial, SelectedDesignThemeId);
+                break;
+        }
+    }
+
+    /// <summary>
     /// Sends the reading text through _polishText, puts the result in the editor and shows the
     /// result's mode as the status.
     /// </summary>

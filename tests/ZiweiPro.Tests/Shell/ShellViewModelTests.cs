@@ -113,6 +113,19 @@ public sealed class ShellViewModelTests
     }
 
     [Fact]
+    public void ScreenPdf_OfTheLifeMapAndAThemeScreen_GoesToThePdfFolder()
+    {
+        using var host = new ShellHost();
+        var shell = host.WithSample();
+        shell.PdfSaveFolder = host.Folder;
+
+        shell.ExportScreenPdfCommand.Execute(shell.ThemeLifeMap);
+        shell.ExportScreenPdfCommand.Execute(shell.ThemeWealth);
+        Assert.Equal(host.Folder, Path.GetDirectoryName(shell.ThemeLifeMap.PdfStatus.Split('\n')[^1]));
+        Assert.Equal(2, Directory.GetFiles(host.Folder, "*.pdf").Length);
+    }
+
+    [Fact]
     public async Task ReadingOutputs_Polish_MailDraft_AndChartJson()
     {
         using var host = new ShellHost();
