@@ -11,13 +11,10 @@ using System.Text;
 namespace FortuneKit.Licensing;
 
 /// <summary>ライセンスの状態。Detail は画面・CLIにそのまま表示する説明。</summary>
-public sealed record LicenseStatus(bool IsActivated, string Detail, string? LicenseKey = null);
+public sealed record LicenseStatus(bool IsActivated, string Detail);
 
 public interface ILicenseManager
 {
-    /// <summary>このPCのマシンハッシュ（申請コードに含める値）。</summary>
-    string MachineHash { get; }
-
     LicenseStatus Activate(string compactToken);
 
     LicenseStatus GetStatus();
@@ -28,6 +25,7 @@ public sealed class LicenseManager : ILicenseManager
     private readonly ILicenseService _service;
     private readonly string _publicKeyPem;
     private readonly string _tokenPath;
+    private readonly string _machineHash;
 
     /// <param name="machineKeySeed">マシンハッシュの元。null はこのPC（MachineName|UserName）。</param>
     public LicenseManager(ILicenseService service, string publicKeyPem, string tokenPath, string? machineKeySeed)
@@ -35,10 +33,8 @@ public sealed class LicenseManager : ILicenseManager
         _service = service;
         _publicKeyPem = publicKeyPem;
         _tokenPath = tokenPath;
-        MachineHash = ComputeMachineHash(machineKeySeed ?? Environment.MachineName + "|" + Environment.UserName);
+        _machineHash = ComputeMachineHash(machineKeySeed ?? Environment.MachineName + "|" + Environment.UserName);
     }
-
-    public string MachineHash { get; }
 
     public static string ComputeMachineHash(string machineKeySeed)
         => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(machineKeySeed)));
@@ -68,10 +64,10 @@ public sealed class LicenseManager : ILicenseManager
         {
             return new LicenseStatus(false, verified.Detail);
         }
-        if (token.MachineHashes.Count > 0 && !token.MachineHashes.Contains(MachineHash, StringComparer.OrdinalIgnoreCase))
+        if (token.MachineHashes.Count > 0 && !token.MachineHashes.Contains(_machineHash, StringComparer.OrdinalIgnoreCase))
         {
-            return new LicenseStatus(false, "この認証キーは別のPC向けに発行されています。", token.LicenseKey);
+            return new LicenseStatus(false, "この認証キーは別のPC向けに発行されています。");
         }
-        return new LicenseStatus(true, $"製品版として認証済みです（ライセンスキー: {token.LicenseKey}）。", token.LicenseKey);
+        return new LicenseStatus(true, $"製品版として認証済みです（ライセンスキー: {token.LicenseKey}）。");
     }
 }

@@ -12,14 +12,10 @@ using System.Text.Json;
 namespace FortuneKit.Licensing;
 
 /// <summary>認証キー（署名済みトークン）。Compact が顧客へ渡す文字列。</summary>
-public sealed record LicenseToken(
-    string LicenseKey, IReadOnlyList<string> MachineHashes, string Reason, DateTimeOffset IssuedAt, string Compact);
+public sealed record LicenseToken(string LicenseKey, IReadOnlyList<string> MachineHashes, string Compact);
 
 /// <summary>検証結果。Token が null のとき Detail が理由を示す。</summary>
-public sealed record LicenseVerificationResult(LicenseToken? Token, string Detail)
-{
-    public bool IsValid => Token is not null;
-}
+public sealed record LicenseVerificationResult(LicenseToken? Token, string Detail);
 
 public interface ILicenseService
 {
@@ -43,7 +39,7 @@ public sealed class LicenseService : ILicenseService
         var payloadBytes = JsonSerializer.SerializeToUtf8Bytes(payload, Json);
         var signature = signingKey.SignData(payloadBytes, HashAlgorithmName.SHA256);
         var compact = Base64Url.EncodeToString(payloadBytes) + "." + Base64Url.EncodeToString(signature);
-        return new LicenseToken(payload.LicenseKey, payload.MachineHashes, payload.Reason, payload.IssuedAt, compact);
+        return new LicenseToken(payload.LicenseKey, payload.MachineHashes, compact);
     }
 
     public LicenseVerificationResult Verify(string compact, string publicKeyPem)
@@ -88,7 +84,7 @@ public sealed class LicenseService : ILicenseService
         {
             return Fail(MalformedDetail);
         }
-        var token = new LicenseToken(payload.LicenseKey, payload.MachineHashes, payload.Reason ?? string.Empty, payload.IssuedAt, parts[0] + "." + parts[1]);
+        var token = new LicenseToken(payload.LicenseKey, payload.MachineHashes, parts[0] + "." + parts[1]);
         return new LicenseVerificationResult(token, "署名を確認しました。");
     }
 
