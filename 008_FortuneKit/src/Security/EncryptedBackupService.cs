@@ -13,9 +13,9 @@ using System.Text;
 
 namespace FortuneKit.Security;
 
-public sealed record BackupResult(string BackupPath, long SizeBytes, int FileCount, DateTimeOffset CreatedAt);
+public sealed record BackupResult(string BackupPath, int FileCount);
 
-public sealed record RestoreResult(string CandidateFolder, bool DatabaseRestored, int SettingsFileCount);
+public sealed record RestoreResult(bool DatabaseRestored, int SettingsFileCount);
 
 public interface IApplicationBackupService
 {
@@ -62,7 +62,7 @@ public sealed class EncryptedBackupService(string databasePath, BackupFormatOpti
             foreach (var part in new[] { Encoding.ASCII.GetBytes(format.MagicHeader), salt, nonce, tag, cipher })
                 await output.WriteAsync(part, cancellationToken);
         }
-        return new BackupResult(fullPath, new FileInfo(fullPath).Length, files.Count, DateTimeOffset.Now);
+        return new BackupResult(fullPath, files.Count);
     }
 
     public async Task<RestoreResult> RestoreBackupAsync(string backupPath, string password, CancellationToken cancellationToken = default)
@@ -117,7 +117,7 @@ public sealed class EncryptedBackupService(string databasePath, BackupFormatOpti
                 settingsCount++;
             }
         }
-        return new RestoreResult(candidate, databaseRestored, settingsCount);
+        return new RestoreResult(databaseRestored, settingsCount);
     }
 
     private static byte[] DeriveKey(string password, byte[] salt) =>

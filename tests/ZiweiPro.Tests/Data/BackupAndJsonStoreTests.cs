@@ -33,7 +33,7 @@ public sealed class BackupAndJsonStoreTests : IDisposable
 
         var result = await new RestoreBackupUseCase(service).ExecuteAsync(backupPath, "pass");
         Assert.True(result.DatabaseRestored);
-        Assert.StartsWith("ZiweiProBackup-", Path.GetFileName(result.CandidateFolder));
+        Assert.Single(Directory.GetDirectories(Path.GetDirectoryName(_data.DatabasePath)!, "ZiweiProBackup-*"));
         var back = await new SearchCustomersUseCase(_data.Customers()).ExecuteAsync(new CustomerSearchQuery("", 10, 0));
         Assert.Equal(created.CustomerId, Assert.Single(back).CustomerId);
     }
