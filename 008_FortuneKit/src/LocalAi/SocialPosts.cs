@@ -13,7 +13,7 @@ namespace FortuneKit.LocalAi;
 
 public sealed record SocialPostRequest(string TopicSummary, IReadOnlyList<string> HashtagSeeds, IReadOnlyList<string>? ForbiddenTerms);
 
-public sealed record SocialPostDraft(string Text, bool UsedLocalModel, string Mode);
+public sealed record SocialPostDraft(string Text, string Mode);
 
 public interface ISocialPostGenerator
 {
@@ -31,7 +31,7 @@ public sealed class OfflineSocialPostComposer
             .Select(f => "・" + f.Replace(": ", "："));
         var text = "【今日の鑑定メモ】\n" + string.Join("\n", facts) +
                    "\n\n同じ星回りでも、読み解きは一人ひとり異なります。ご相談はお気軽にどうぞ。";
-        return new SocialPostDraft(WithHashtags(text, request), false, "定型文で下書きを作成しました（オフライン）");
+        return new SocialPostDraft(WithHashtags(text, request), "定型文で下書きを作成しました（オフライン）");
     }
 
     internal static string WithHashtags(string text, SocialPostRequest request)
@@ -79,7 +79,7 @@ public sealed class LlamaServerSocialPostGenerator : ISocialPostGenerator
         var reply = await _host.CompleteAsync(SystemPrompt, topic, 400, 0.7, ct).ConfigureAwait(false);
         if (reply is null) return _offline.Compose(request);
         var text = OfflineSocialPostComposer.Scrub(reply, request.ForbiddenTerms);
-        return new SocialPostDraft(OfflineSocialPostComposer.WithHashtags(text, request), true, "軽量AI（このPC内）で下書きを作成しました");
+        return new SocialPostDraft(OfflineSocialPostComposer.WithHashtags(text, request), "軽量AI（このPC内）で下書きを作成しました");
     }
 }
 

@@ -89,7 +89,7 @@ public sealed class LocalAiTests : IDisposable
         var generate = new GenerateSocialPostUseCase(new LlamaServerSocialPostGenerator(Host(model), new OfflineSocialPostComposer()));
         var draft = await generate.ExecuteAsync("占術: 紫微斗数／鑑定テーマ: サンプル 太郎さんの総合鑑定／命宮: 午（紫微）",
             ["紫微斗数", " ＃占い", "サンプル占い", "占い"], ["サンプル 太郎"]);
-        Assert.Equal(model, draft.UsedLocalModel);
+        Assert.Equal(model, draft.Mode.StartsWith("軽量AI"));
         Assert.DoesNotContain("太郎", draft.Text);
         Assert.DoesNotContain("サンプル", draft.Text);
         Assert.Contains("命宮", draft.Text);
