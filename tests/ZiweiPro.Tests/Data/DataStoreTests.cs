@@ -106,30 +106,27 @@ public sealed class DataStoreTests : IDisposable
         Assert.Empty(await list.ExecuteAsync(created.CustomerId, 50));
     }
 
-    private sealed class FixedClock(DateTimeOffset now) : TimeProvider
-    {
-        public override DateTimeOffset GetUtcNow() => now;
-        public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
-    }
-
     [Fact]
     public async Task Revenue_MonthTotalUpcomingAndTwelveMonths()
     {
         var practice = Practice();
         await new InitializePracticeStoreUseCase(practice).ExecuteAsync();
         var create = new CreateAppointmentUseCase(practice);
-        foreach (var (at, fee) in new[] { ("2026-03-02T10:00Z", 5000), ("2026-03-20T10:00Z", 8000), ("2026-01-10T10:00Z", 3000),
-                     ("2025-03-31T23:00Z", 1000), ("2026-05-01T10:00Z", 2000) })
-            await create.ExecuteAsync(new CreateAppointmentRequest("客", DateTimeOffset.Parse(at), fee, "総合鑑定", "予約", ""));
-        var clock = new FixedClock(DateTimeOffset.Parse("2026-03-15T12:00Z"));
+        // The use cases read the local clock: the appointments lie around this local month.
+        var now = DateTimeOffset.Now;
+        DateTimeOffset Month(int offset) { var d = new DateTime(now.Year, now.Month, 1).AddMonths(offset); return new(d, TimeZoneInfo.Local.GetUtcOffset(d)); }
+        string Label(int offset) => Month(offset).ToString("yyyy/MM", System.Globalization.CultureInfo.InvariantCulture);
+        foreach (var (at, fee) in new[] { (Month(0), 5000), (Month(1).AddTicks(-1), 8000), (Month(-2).AddDays(9), 3000),
+                     (Month(-11).AddHours(-1), 1000), (Month(2), 2000) })
+            await create.ExecuteAsync(new CreateAppointmentRequest("客", at, fee, "総合鑑定", "予約", ""));
 
-        Assert.Equal(new RevenueSummaryDto(2, 13000, 5, 19000, 2), await new GetRevenueSummaryUseCase(practice, clock).ExecuteAsync());
-        var months = await new GetMonthlyRevenueUseCase(practice, clock).ExecuteAsync(12);
+        Assert.Equal(new RevenueSummaryDto(2, 13000, 5, 19000, 2), await new GetRevenueSummaryUseCase(practice).ExecuteAsync());
+        var months = await new GetMonthlyRevenueUseCase(practice).ExecuteAsync(12);
         Assert.Equal(12, months.Count);
-        Assert.Equal(new MonthlyRevenueDto("2025/04", 0, 0), months[0]);
-        Assert.Equal(new MonthlyRevenueDto("2026/01", 1, 3000), months[9]);
-        Assert.Equal(new MonthlyRevenueDto("2026/03", 2, 13000), months[11]);
-        Assert.Equal(DateTimeOffset.Parse("2026-05-01T10:00Z"), (await new ListAppointmentsUseCase(practice).ExecuteAsync(1))[0].ScheduledAt);
+        Assert.Equal(new MonthlyRevenueDto(Label(-11), 0, 0), months[0]);
+        Assert.Equal(new MonthlyRevenueDto(Label(-2), 1, 3000), months[9]);
+        Assert.Equal(new MonthlyRevenueDto(Label(0), 2, 13000), months[11]);
+        Assert.Equal(Month(2), (await new ListAppointmentsUseCase(practice).ExecuteAsync(1))[0].ScheduledAt);
     }
 
     [Fact]
