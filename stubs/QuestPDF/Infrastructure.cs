@@ -16,7 +16,7 @@ namespace QuestPDF.Infrastructure
     /// <summary>Partial text style; unset members come from the enclosing DefaultTextStyle.</summary>
     public sealed record TextStyle
     {
-        public static TextStyle Default { get; } = new();
+        internal static TextStyle Default { get; } = new();
         internal string? Family { get; init; }
         internal float? Size { get; init; }
         internal string? Color { get; init; }
@@ -50,7 +50,6 @@ namespace QuestPDF.Helpers
     public static class Colors
     {
         public const string White = "#FFFFFF";
-        public const string Black = "#000000";
     }
 
     /// <summary>A page size in points.</summary>

@@ -297,7 +297,7 @@ namespace QuestPDF.Elements
         public TextStyle Own { get; set; } = TextStyle.Default;
         private (float Width, TextStyle Style, List<string> Lines)? _cache;
 
-        internal static SKFont Font(TextStyle r)
+        private static SKFont Font(TextStyle r)
         {
             var (typeface, embolden) = FontManager.Resolve(r.Family, r.Weight ?? 400);
             return new SKFont(typeface, r.Size ?? 12) { Embolden = embolden, Subpixel = true };
@@ -354,7 +354,7 @@ namespace QuestPDF.Elements
         {
             var r = Own.Over(s);
             using var font = Font(r);
-            using var paint = new SKPaint { Color = ParseColor(r.Color ?? "#000000"), IsAntialias = true };
+            using var paint = new SKPaint { Color = ParseColor(r.Color), IsAntialias = true };
             var lh = LineHeight(r);
             var m = font.Metrics;
             var baseline = (lh - (m.Descent - m.Ascent)) / 2 - m.Ascent;

@@ -17,15 +17,12 @@ namespace Wpf.Ui.Appearance
 {
     public enum ApplicationTheme
     {
-        Unknown,
-        Dark,
-        Light,
-        HighContrast
+        Light
     }
 
     public static class ApplicationAccentColorManager
     {
-        public static void Apply(Color systemAccent, ApplicationTheme applicationTheme = ApplicationTheme.Light, bool systemGlassColor = false, bool updateAccents = true)
+        public static void Apply(Color systemAccent, ApplicationTheme applicationTheme, bool systemGlassColor, bool updateAccents)
         {
             if (System.Windows.Application.Current is { } app)
             {
