@@ -17,7 +17,7 @@ public enum PremiumBatchKind
 
 public static class PremiumBatchKinds
 {
-    public static readonly IReadOnlyList<PremiumBatchKind> All = [PremiumBatchKind.Techo, PremiumBatchKind.Diff, PremiumBatchKind.Monthly];
+    private static readonly IReadOnlyList<PremiumBatchKind> All = [PremiumBatchKind.Techo, PremiumBatchKind.Diff, PremiumBatchKind.Monthly];
 
     /// <summary>
     /// Reads a comma list such as "techo,diff,monthly" (case and spaces ignored, 手帳/差分/月運 also

@@ -32,7 +32,7 @@ public sealed record LunarConversionResult(
 public static class LunarConverter
 {
     /// <summary>標準時の子午線（日本標準時＝東経135度）。</summary>
-    public const double StandardMeridianDegrees = 135.0;
+    private const double StandardMeridianDegrees = 135.0;
     private static readonly TimeSpan UtcOffset = TimeSpan.FromHours(9);
     private static readonly ChineseLunisolarCalendar Calendar = new();
 
@@ -120,7 +120,7 @@ public static class LunarConverter
     }
 
     /// <summary>立春（太陽視黄経315°）の時刻（UTC）。</summary>
-    internal static DateTime LichunUtc(int year)
+    private static DateTime LichunUtc(int year)
     {
         // Newton steps on the apparent longitude, starting from 4 February; the sun moves about
         // 360° per 365.2422 days, so each step is a few seconds off after the second iteration.
@@ -193,7 +193,7 @@ public static class LunarConverter
     }
 
     /// <summary>太陽の視黄経（度、0〜360）。jde は力学時のユリウス日。</summary>
-    internal static double ApparentSolarLongitude(double jde)
+    private static double ApparentSolarLongitude(double jde)
     {
         var tau = (jde - 2451545.0) / 365250.0;
         var l = (Series(L0, tau) + tau * (Series(L1, tau) + tau * (Series(L2, tau)
@@ -211,7 +211,7 @@ public static class LunarConverter
     }
 
     /// <summary>均時差（分）: 真太陽時 − 平均太陽時。</summary>
-    internal static double EquationOfTimeMinutes(DateTime utc)
+    private static double EquationOfTimeMinutes(DateTime utc)
     {
         var t = (JulianDay(utc) - 2451545.0) / 36525.0;
         var l0 = Rad(280.46646 + 36000.76983 * t);

@@ -17,5 +17,5 @@ public sealed record PdfReportContext(
     public PdfPalette Palette => DesignTheme.Palette;
 
     /// <summary>Premium inner-page decoration (striped tables); this build is Premium.</summary>
-    public bool PremiumInnerPages { get; init; } = true;
+    public bool PremiumInnerPages => true;
 }
