@@ -19,8 +19,6 @@ public sealed record LicenseVerificationResult(LicenseToken? Token, string Detai
 
 public interface ILicenseService
 {
-    LicenseToken IssueToken(string licenseKey, IEnumerable<string> machineHashes, ECDsa signingKey, string reason);
-
     LicenseVerificationResult Verify(string compact, string publicKeyPem);
 }
 

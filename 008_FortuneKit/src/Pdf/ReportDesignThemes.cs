@@ -16,17 +16,17 @@ public sealed record ReportDesignTheme(string Id, string Label, PdfPalette Palet
 
 public static class ReportDesignThemes
 {
-    public static ReportDesignTheme Classic { get; } = new(
+    private static ReportDesignTheme Classic { get; } = new(
         "classic", "紺×金（標準）",
         new PdfPalette("#1F2F55", "#8E2F2F", "#B08D3C", "#E4D8B8", "#F8F4EA", "#1E1E24", "#4B5060"),
         "", "#F4EFE2", false);
 
-    public static ReportDesignTheme Enji { get; } = new(
+    private static ReportDesignTheme Enji { get; } = new(
         "enji", "臙脂×生成り",
         new PdfPalette("#6E2233", "#9C3A2E", "#A8864A", "#E8D5CC", "#FBF5F0", "#2A1A1C", "#5E4A4C"),
         "", "#F7ECE7", false);
 
-    public static ReportDesignTheme Sumi { get; } = new(
+    private static ReportDesignTheme Sumi { get; } = new(
         "sumi", "墨×銀鼠",
         new PdfPalette("#2B2B2E", "#5C5C66", "#8A8A93", "#DADADF", "#F6F6F4", "#1A1A1C", "#55555C"),
         "", "#F1F1EF", false);
