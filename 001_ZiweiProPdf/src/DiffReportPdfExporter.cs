@@ -17,27 +17,14 @@ namespace ZiweiPro.Pdf;
 
 public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
 {
-    private const string FontName = "ZiweiMincho";
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
+    private const string ClosingNote =
+        "大限は10年、流年は1年、流月はひと月ごとの運気の区切りです。切り替わりの時期は流れが変わりやすい目安であり、出来事を断定するものではありません。";
 
     public DiffReportPdfResult Export(DiffReportPdfRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.CustomerName)) throw new ArgumentException("Customer name is required.", nameof(request));
         if (string.IsNullOrWhiteSpace(request.OutputDirectory)) throw new ArgumentException("Output directory is required.", nameof(request));
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-
-        var ctx = new PdfReportContext(
-            request.Profile ?? ZiweiBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            ZiweiPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var ctx = ReportPdfParts.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
 
         // The coming window is the six months the caller scanned from the current date.
         var upcomingEnd = request.CurrentDate.AddMonths(6);
@@ -53,15 +40,13 @@ public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
             AddChangesPage(container, ctx, "これから半年の変化",
                 $"{request.CurrentDate:yyyy年M月d日} 〜 {upcomingEnd:yyyy年M月d日}", request.CurrentChanges,
                 "この半年に大限・流年・流月の切り替わりはありません。");
-            AddClosingPage(container, ctx);
+            ReportPdfParts.AddClosingPage(container, ctx, ClosingNote);
         });
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_リピーター差分レポート.pdf");
-        var filePath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(filePath);
-        var pageCount = PdfPageCounter.Count(filePath);
+        var (filePath, size, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory,
+            $"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_リピーター差分レポート.pdf");
         var previousText = request.HasPrevious ? $"前回から {request.PreviousChanges.Count} 件" : "前回の記録なし";
-        return new DiffReportPdfResult(filePath, new FileInfo(filePath).Length, pageCount, DateTimeOffset.Now,
+        return new DiffReportPdfResult(filePath, size, pageCount, DateTimeOffset.Now,
             $"リピーター差分レポートを作成しました（{previousText}・これから半年 {request.CurrentChanges.Count} 件の変化）。");
     }
 
@@ -144,24 +129,6 @@ public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
                         table.Cell().Background(fill).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(e.Detail).FontSize(8f).FontColor(p.SubInk);
                     }
                 });
-            });
-            PdfReportComponents.AddFooter(page, ctx);
-        });
-    }
-
-    private static void AddClosingPage(IDocumentContainer container, PdfReportContext ctx)
-    {
-        var p = ctx.Palette;
-        container.Page(page =>
-        {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
-            {
-                PdfReportComponents.AddHeading(column, ctx, "ご利用にあたって", null);
-                column.Item().PaddingTop(12).Text("大限は10年、流年は1年、流月はひと月ごとの運気の区切りです。切り替わりの時期は流れが変わりやすい目安であり、出来事を断定するものではありません。")
-                    .FontSize(10.5f).LineHeight(1.65f);
-                column.Item().PaddingTop(18).Text("免責事項").FontSize(11).FontColor(p.Enji).SemiBold();
-                column.Item().PaddingTop(4).Text(ctx.Profile.Disclaimer + "\n・本書の内容を許可なく複製・転載することはご遠慮ください。").FontSize(9.5f).LineHeight(1.6f);
             });
             PdfReportComponents.AddFooter(page, ctx);
         });

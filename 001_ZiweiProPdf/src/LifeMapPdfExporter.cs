@@ -6,7 +6,6 @@
  * parts shared with ThemeDetailPdfExporter. Input that cannot make a report returns an empty
  * OutputPath with the reason in Message, which the caller prints.
  */
-using FortuneKit.Application.Operations;
 using FortuneKit.Pdf;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
@@ -27,7 +26,7 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
     {
         var error = ThemeLifeMapPdfPages.Check(request.CustomerName, request.Years, request.OutputDirectory);
         if (error is not null) return new LifeMapPdfResult("", 0, 0, DateTimeOffset.Now, error);
-        var ctx = ThemeLifeMapPdfPages.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
+        var ctx = ReportPdfParts.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
         var chart = request.PersonChart;
         var annuals = ThemeLifeMapPdfPages.BuildAnnuals(_engine, chart, request.Years);
         var scores = ThemeScoreCalculator.Compute(chart, annuals);
@@ -42,9 +41,9 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
             {
                 ThemeLifeMapPdfPages.AddThemePage(container, ctx, chart, theme, annuals, scores.Where(s => s.Theme == theme).ToList(), period);
             }
-            ThemeLifeMapPdfPages.AddClosingPage(container, ctx);
+            ReportPdfParts.AddClosingPage(container, ctx, ThemeLifeMapPdfPages.ClosingNote);
         });
-        var (path, size, pages) = ThemeLifeMapPdfPages.Write(document, request.OutputDirectory,
+        var (path, size, pages) = ReportPdfParts.Write(document, request.OutputDirectory,
             $"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_テーマ別ライフマップ_{annuals[0].Year}-{annuals[^1].Year}年.pdf");
         return new LifeMapPdfResult(path, size, pages, DateTimeOffset.Now, $"テーマ別ライフマップ（{period}）を作成しました。");
     }
@@ -105,13 +104,7 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
 /// </summary>
 internal static class ThemeLifeMapPdfPages
 {
-    private const string FontName = "ZiweiMincho";
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
+    internal const string ClosingNote = ThemeScoreCalculator.DisclaimerText + "「調整」の年も、無理をせず整える時期としてお役立てください。";
 
     internal const string LegendText = "普通：目立った四化の重なりなし／上昇：大限か流年のどちらかで四化が重なる／強い：大限と流年の両方で四化が重なる／調整：化忌が入り、整えたい時期";
 
@@ -121,13 +114,6 @@ internal static class ThemeLifeMapPdfPages
         if (years.Count == 0) return "対象年が指定されていません。";
         if (string.IsNullOrWhiteSpace(outputDirectory)) return "出力先フォルダが指定されていません。";
         return null;
-    }
-
-    internal static PdfReportContext CreateContext(PractitionerProfile? profile, bool isTrial, string? designThemeId)
-    {
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-        return new PdfReportContext(profile ?? ZiweiBranding.DefaultProfile, isTrial, FontName,
-            ZiweiPremiumDesignThemes.Resolve(designThemeId), "体験版　SAMPLE", "【体験版・SAMPLE】 ");
     }
 
     /// <summary>One range from the earliest to the latest requested year, keeping only requested years, in year order.</summary>
@@ -256,31 +242,5 @@ internal static class ThemeLifeMapPdfPages
             });
             PdfReportComponents.AddFooter(page, ctx);
         });
-    }
-
-    internal static void AddClosingPage(IDocumentContainer container, PdfReportContext ctx)
-    {
-        var p = ctx.Palette;
-        container.Page(page =>
-        {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
-            {
-                PdfReportComponents.AddHeading(column, ctx, "ご利用にあたって", null);
-                column.Item().PaddingTop(12).Text(ThemeScoreCalculator.DisclaimerText + "「調整」の年も、無理をせず整える時期としてお役立てください。")
-                    .FontSize(10.5f).LineHeight(1.65f);
-                column.Item().PaddingTop(18).Text("免責事項").FontSize(11).FontColor(p.Enji).SemiBold();
-                column.Item().PaddingTop(4).Text(ctx.Profile.Disclaimer + "\n・本書の内容を許可なく複製・転載することはご遠慮ください。").FontSize(9.5f).LineHeight(1.6f);
-            });
-            PdfReportComponents.AddFooter(page, ctx);
-        });
-    }
-
-    internal static (string Path, long Size, int Pages) Write(Document document, string outputDirectory, string fileName)
-    {
-        Directory.CreateDirectory(outputDirectory);
-        var path = Path.Combine(outputDirectory, PdfReportComponents.MakeSafeFileName(fileName));
-        document.GeneratePdf(path);
-        return (path, new FileInfo(path).Length, PdfPageCounter.Count(path));
     }
 }

@@ -15,40 +15,25 @@ namespace ZiweiPro.Pdf;
 
 public sealed class RuleSetComparisonPdfExporter : IRuleSetComparisonPdfExporter
 {
-    private const string FontName = "ZiweiMincho";
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
+    private const string ClosingNote =
+        "流派の違いは優劣ではなく、命盤の読み方の違いです。鑑定では、ふだん用いている流派を軸に、他の流派で配置が変わる点を補足としてご覧ください。";
 
     public RuleSetComparisonPdfResult Export(RuleSetComparisonPdfRequest request)
     {
         if (string.IsNullOrWhiteSpace(request.CustomerName)) throw new ArgumentException("Customer name is required.", nameof(request));
         if (string.IsNullOrWhiteSpace(request.OutputDirectory)) throw new ArgumentException("Output directory is required.", nameof(request));
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-
-        var ctx = new PdfReportContext(
-            request.Profile ?? ZiweiBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            ZiweiPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var ctx = ReportPdfParts.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
 
         var document = Document.Create(container =>
         {
             AddOverviewPage(container, ctx, request);
             AddDetailPages(container, ctx, request.Entries);
-            AddClosingPage(container, ctx);
+            ReportPdfParts.AddClosingPage(container, ctx, ClosingNote);
         });
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_流派比較レポート.pdf");
-        var filePath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(filePath);
-        var pageCount = PdfPageCounter.Count(filePath);
-        return new RuleSetComparisonPdfResult(filePath, new FileInfo(filePath).Length, pageCount, DateTimeOffset.Now,
+        var (filePath, size, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory,
+            $"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_流派比較レポート.pdf");
+        return new RuleSetComparisonPdfResult(filePath, size, pageCount, DateTimeOffset.Now,
             $"流派比較レポート（{request.Entries.Count}流派）を作成しました。");
     }
 
@@ -136,24 +121,6 @@ public sealed class RuleSetComparisonPdfExporter : IRuleSetComparisonPdfExporter
                         });
                     });
                 }
-            });
-            PdfReportComponents.AddFooter(page, ctx);
-        });
-    }
-
-    private static void AddClosingPage(IDocumentContainer container, PdfReportContext ctx)
-    {
-        var p = ctx.Palette;
-        container.Page(page =>
-        {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
-            {
-                PdfReportComponents.AddHeading(column, ctx, "ご利用にあたって", null);
-                column.Item().PaddingTop(12).Text("流派の違いは優劣ではなく、命盤の読み方の違いです。鑑定では、ふだん用いている流派を軸に、他の流派で配置が変わる点を補足としてご覧ください。")
-                    .FontSize(10.5f).LineHeight(1.65f);
-                column.Item().PaddingTop(18).Text("免責事項").FontSize(11).FontColor(p.Enji).SemiBold();
-                column.Item().PaddingTop(4).Text(ctx.Profile.Disclaimer + "\n・本書の内容を許可なく複製・転載することはご遠慮ください。").FontSize(9.5f).LineHeight(1.6f);
             });
             PdfReportComponents.AddFooter(page, ctx);
         });

@@ -21,7 +21,7 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
     {
         var error = ThemeLifeMapPdfPages.Check(request.CustomerName, request.Years, request.OutputDirectory);
         if (error is not null) return new ThemeDetailPdfResult("", 0, 0, DateTimeOffset.Now, error);
-        var ctx = ThemeLifeMapPdfPages.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
+        var ctx = ReportPdfParts.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
         var chart = request.PersonChart;
         var annuals = ThemeLifeMapPdfPages.BuildAnnuals(_engine, chart, request.Years);
         var scores = ThemeScoreCalculator.Compute(chart, annuals, [request.Theme]);
@@ -32,9 +32,9 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         {
             ThemeLifeMapPdfPages.AddCoverPage(container, ctx, request.CustomerName, "テーマ別ライフマップ　" + label, "テーマ個別版", period, label);
             ThemeLifeMapPdfPages.AddThemePage(container, ctx, chart, request.Theme, annuals, scores, period);
-            ThemeLifeMapPdfPages.AddClosingPage(container, ctx);
+            ReportPdfParts.AddClosingPage(container, ctx, ThemeLifeMapPdfPages.ClosingNote);
         });
-        var (path, size, pages) = ThemeLifeMapPdfPages.Write(document, request.OutputDirectory,
+        var (path, size, pages) = ReportPdfParts.Write(document, request.OutputDirectory,
             $"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_テーマ別ライフマップ_{label}_{annuals[0].Year}-{annuals[^1].Year}年.pdf");
         return new ThemeDetailPdfResult(path, size, pages, DateTimeOffset.Now, $"テーマ別ライフマップ（{label}・{period}）を作成しました。");
     }
