@@ -1,3 +1,7 @@
+/*
+ * One line of the live-reading cockpit's note history: the saved note with the text the list
+ * shows for it.
+ */
 namespace ZiweiPro.Presentation.ViewModels;
 
 /// <summary>鑑定メモ履歴の 1 行。DisplayText は「日時（テーマ・経過）＋改行＋本文」の表示用文字列。</summary>

@@ -1,3 +1,6 @@
+/*
+ * One term of the glossary (help) screen and its explanation.
+ */
 namespace ZiweiPro.Presentation.ViewModels;
 
 /// <summary>用語解説の 1 項目（用語と説明）。</summary>

@@ -1,3 +1,6 @@
+/*
+ * One row of the master-data screen, as MasterCatalog builds it.
+ */
 namespace ZiweiPro.Presentation.ViewModels;
 
 /// <summary>マスタ一覧の 1 行（区分・名称・キーワード・備考）。</summary>

@@ -1,3 +1,7 @@
+/*
+ * The operations the screens rest on: month overlap ranking, the presentation script, reading sections,
+ * and the JSON report-layout and cockpit-note stores.
+ */
 using ZiweiPro.Application.Operations;
 using ZiweiPro.Application.Readings;
 using ZiweiPro.Core.Domain;

@@ -1,3 +1,7 @@
+/*
+ * ExecuteReadingUseCase: the chart and the sectioned reading, the rule set it computes with and the
+ * comparison over every rule set.
+ */
 using FortuneKit.Domain;
 using ZiweiPro.Application.Readings;
 using ZiweiPro.Core.Services;

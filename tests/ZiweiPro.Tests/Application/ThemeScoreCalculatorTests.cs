@@ -1,3 +1,7 @@
+/*
+ * ThemeScoreCalculator: one level per theme and year, how the decade and annual layers raise it, 化忌,
+ * and the partners' overlap.
+ */
 using ZiweiPro.Application.Operations;
 using ZiweiPro.Core.Domain;
 using ZiweiPro.Core.Services;

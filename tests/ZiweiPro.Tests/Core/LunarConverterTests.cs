@@ -1,3 +1,6 @@
+/*
+ * The lunar conversion rules of a chart: leap month, night 子 hour, year boundary and true solar time.
+ */
 using FortuneKit.Domain;
 using ZiweiPro.Core.Domain;
 using ZiweiPro.Core.Services;

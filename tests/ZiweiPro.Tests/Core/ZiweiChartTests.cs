@@ -1,3 +1,6 @@
+/*
+ * The calculation engine against a chart derived by hand, and the annual, monthly and daily flows.
+ */
 using FortuneKit.Domain;
 using ZiweiPro.Core.Domain;
 using ZiweiPro.Core.Services;

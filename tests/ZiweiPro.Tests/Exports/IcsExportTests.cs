@@ -1,3 +1,6 @@
+/*
+ * The appointments calendar (.ics) of --export-ics.
+ */
 using System.Text;
 using FortuneKit.Application.Practice;
 using ZiweiPro.Application.Operations;

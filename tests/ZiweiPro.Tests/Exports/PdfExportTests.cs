@@ -1,3 +1,6 @@
+/*
+ * The diff, rule-set comparison, life-map, theme and batch PDF jobs as App runs them.
+ */
 using FortuneKit.Domain;
 using FortuneKit.Pdf;
 using ZiweiPro.Application.Operations;

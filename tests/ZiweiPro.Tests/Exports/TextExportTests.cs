@@ -1,3 +1,6 @@
+/*
+ * The reading as text or RTF (--export-text) and the premium batch planning (--export-batch).
+ */
 using System.Text;
 using System.Text.RegularExpressions;
 using FortuneKit.Application.Operations;

@@ -1,3 +1,6 @@
+/*
+ * The page-flow rules of the QuestPDF replacement in stubs/ that the reports rest on.
+ */
 using FortuneKit.Pdf;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
@@ -5,7 +8,6 @@ using SkiaSharp;
 
 namespace ZiweiPro.Tests.Pdf;
 
-/// <summary>The page-flow rules the reports rest on, through the QuestPDF replacement in stubs/.</summary>
 public class LayoutRulesTests
 {
     static LayoutRulesTests() => PdfFonts.EnsureRegistered("ZiweiMincho", Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), ["ShipporiMincho-Medium.ttf"]);

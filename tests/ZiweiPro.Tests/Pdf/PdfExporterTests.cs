@@ -1,3 +1,7 @@
+/*
+ * The reading report and the premium PDF exporters as App's --export-*-pdf jobs call them; every PDF
+ * is read back with pdftotext.
+ */
 using System.Diagnostics;
 using System.Text;
 using FortuneKit.Application.Operations;
@@ -11,7 +15,6 @@ using ZiweiPro.Tests.Application;
 
 namespace ZiweiPro.Tests.Pdf;
 
-/// <summary>The exporters as App's --export-*-pdf jobs call them; every PDF is read back with pdftotext.</summary>
 public class PdfExporterTests
 {
     internal const string Svg = "<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 400 300' font-family='serif'>"

@@ -1,3 +1,7 @@
+/*
+ * The premium screens' view models (mail pack, report studio, cockpit, presentation mode, library,
+ * presenter) as the shell creates and feeds them, over real stores and exporters.
+ */
 using FortuneKit.Application.Operations;
 using ZiweiPro.Application.Operations;
 using ZiweiPro.Application.Readings;
@@ -12,7 +16,6 @@ using ZiweiPro.Text.Library;
 
 namespace ZiweiPro.Tests.Presentation;
 
-/// <summary>The premium screens' view models as the shell creates and feeds them, over real stores and exporters.</summary>
 [Collection(nameof(PremiumSwitch))]
 public class ScreenViewModelTests : IDisposable
 {

@@ -1,3 +1,6 @@
+/*
+ * The theme life map and the five theme screens as the shell creates and feeds them.
+ */
 using ZiweiPro.Application.Operations;
 using ZiweiPro.Core.Domain;
 using ZiweiPro.Core.Services;
@@ -8,7 +11,6 @@ using ZiweiPro.Tests.Pdf;
 
 namespace ZiweiPro.Tests.Presentation;
 
-/// <summary>The theme life map and the five theme screens as the shell creates and feeds them.</summary>
 public class ThemeScreenTests
 {
     internal static readonly ZiweiCalculationEngine Engine = new();

@@ -1,3 +1,6 @@
+/*
+ * The rule-set catalog, the user-defined rule set and what the presets change in a chart.
+ */
 using FortuneKit.Domain;
 using ZiweiPro.Core.Domain;
 using ZiweiPro.Core.Services;

@@ -1,3 +1,6 @@
+/*
+ * The premium reading library: its passages in the reading text and an entry for every key callers pass.
+ */
 using ZiweiPro.Core.Domain;
 using ZiweiPro.Tests.Application;
 using ZiweiPro.Text;

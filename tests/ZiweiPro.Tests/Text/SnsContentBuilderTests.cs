@@ -1,3 +1,6 @@
+/*
+ * The SNS card contents built from the engine's lunar month and day rows.
+ */
 using ZiweiPro.Core.Domain;
 using ZiweiPro.Core.Services;
 using ZiweiPro.Tests.Application;
