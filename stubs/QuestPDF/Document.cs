@@ -4,9 +4,6 @@
  * every physical page repeats the section's background layer and footer. The same drawing goes to a
  * Skia PDF document and, for GenerateImages, to one PNG per physical page at the requested DPI.
  */
-using System;
-using System.Collections.Generic;
-using System.IO;
 using QuestPDF.Elements;
 using QuestPDF.Infrastructure;
 using SkiaSharp;

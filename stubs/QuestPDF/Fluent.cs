@@ -3,8 +3,6 @@
  * only the members that the PDF exporters and FortuneKit.Pdf call. Each call builds our own
  * element tree (Layout.cs) at once, so handlers run when they are called, in call order.
  */
-using System;
-using System.Collections.Generic;
 using QuestPDF.Elements;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;

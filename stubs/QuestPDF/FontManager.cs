@@ -3,10 +3,6 @@
  * Fonts are registered under a custom family name; a family may hold several weights (read from
  * the font file) and text picks the nearest one, emboldening when a heavier weight is missing.
  */
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using SkiaSharp;
 
 namespace QuestPDF.Drawing

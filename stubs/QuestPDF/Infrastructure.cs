@@ -3,7 +3,6 @@
  * QuestPDF.Helpers types that the PDF exporters and FortuneKit.Pdf use. IContainer is a slot in
  * our own element tree (Layout.cs); TextStyle is a partial style merged over the inherited one.
  */
-using System;
 
 namespace QuestPDF.Infrastructure
 {

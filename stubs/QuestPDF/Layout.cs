@@ -6,9 +6,6 @@
  * (the header repeats), text between lines (Japanese breaks at any character), ShowEntire moves
  * its block whole; a page that has nothing on it yet always takes at least one line or row.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using QuestPDF.Drawing;
 using QuestPDF.Infrastructure;
 using SkiaSharp;
