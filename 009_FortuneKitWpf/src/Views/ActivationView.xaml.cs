@@ -1,0 +1,15 @@
+/*
+ * 手動認証（オフライン認証）の画面。 The bindings in ActivationView.xaml name members of
+ * FortuneShellViewModelBase, which the window sets as the DataContext.
+ */
+using System.Windows.Controls;
+
+namespace FortuneKit.Wpf.Views;
+
+public partial class ActivationView : UserControl
+{
+    public ActivationView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,15 @@
+/*
+ * AIアシスタント（使い方・用語の案内）の画面。 The bindings in AiAssistantView.xaml name members of
+ * FortuneShellViewModelBase, which the window sets as the DataContext.
+ */
+using System.Windows.Controls;
+
+namespace FortuneKit.Wpf.Views;
+
+public partial class AiAssistantView : UserControl
+{
+    public AiAssistantView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,15 @@
+/*
+ * SNS投稿下書きの画面。 The bindings in SocialPostView.xaml name members of
+ * FortuneShellViewModelBase, which the window sets as the DataContext.
+ */
+using System.Windows.Controls;
+
+namespace FortuneKit.Wpf.Views;
+
+public partial class SocialPostView : UserControl
+{
+    public SocialPostView()
+    {
+        InitializeComponent();
+    }
+}
