@@ -16,7 +16,7 @@ public partial class ChartWorkbenchView : UserControl
 
     public void SelectTabFor(AppScreen screen, int requestedIndex)
     {
-        ChartTabs.SelectedIndex = screen == AppScreen.FourTransformationSummary
+        ChartTabs.SelectedIndex = screen == AppScreen.ChartDetails
             ? 1
             : ResolveIndex(requestedIndex);
     }
