@@ -470,13 +470,13 @@ public partial class App : System.Windows.Application
         // sentence, used as the fallback.
         services.AddSingleton<ILocalTextPolisher>(sp => new LlamaServerTextPolisher(
             sp.GetRequiredService<LlamaServerHost>(),
-            "あなたは紫微斗数の鑑定文を整える日本語の編集者です。渡された鑑定文を、意味・事実・占いの判断を一切変えずに、より自然で読みやすい敬体の日本語へ整えてください。紫微・天府・武曲・廉貞・貪狼・七殺・破軍・化禄・化権・化科・化忌・廟旺・大限・流年などの占い専門用語は意味を解釈し直さず、そのままの表記で残すこと。新しい主張・断定・運勢の予言・誇張は決して追加しないこと。同じ内容を繰り返さないこと。セクション見出し【...】と文章の構成はそのまま保つこと。出力は整えた鑑定文の本文のみとし、説明や前置き・箇条書き化は行わないこと。",
-            new OfflineTextPolisher("本鑑定は紫微斗数上の傾向整理としてお読みください。")));
+            ZiweiAppPlatform.PolisherSystemPrompt,
+            new OfflineTextPolisher(ZiweiAppPlatform.OfflinePolisherTrailer)));
         // The chat service gets the shared host and a fixed reply to show when no local AI can run
         // on the machine.
         services.AddSingleton<ILocalAiChat>(sp => new LocalAiChatService(
             sp.GetRequiredService<LlamaServerHost>(),
-            "このPCでは軽量AIが利用できないため、AIによる回答はできません。操作方法は「お読みください」ガイド、占いの用語は「マスタ」→「用語辞典」をご覧ください。"));
+            ZiweiAppPlatform.ChatUnavailableGuidance));
         services.AddTransient<AskAiAssistantUseCase>();
         services.AddSingleton<OfflineSocialPostComposer>();
         // The generator receives both the shared host and the offline composer singleton, so an
@@ -1825,24 +1825,24 @@ public partial class App : System.Windows.Application
         string key = screen.ToLowerInvariant();
         shell.SelectedScreen = key switch
         {
-            "diagnostics" or "first-run" => AppScreen.Diagnostics,
-            "activation" or "manual-activation" => AppScreen.Activation,
+            "diagnostics" or "first-run" => AppScreen.FirstRunDiagnostics,
+            "activation" or "manual-activation" => AppScreen.ManualActivation,
             "dashboard" => AppScreen.Dashboard,
-            "customers" or "customer" => AppScreen.Customers,
-            "intake" => AppScreen.Intake,
-            "workbench" or "meiban" or "chart" => AppScreen.Workbench,
-            "details" or "palaces" => AppScreen.Details,
-            "cycles" or "fortune" => AppScreen.Cycles,
-            "comparison" or "ruleset" => AppScreen.Comparison,
+            "customers" or "customer" => AppScreen.CustomerManagement,
+            "intake" => AppScreen.IntakeExecution,
+            "workbench" or "meiban" or "chart" => AppScreen.ChartWorkbench,
+            "details" or "palaces" => AppScreen.ChartDetails,
+            "cycles" or "fortune" => AppScreen.FortuneCycles,
+            "comparison" or "ruleset" => AppScreen.RuleSetComparison,
             "compatibility" => AppScreen.Compatibility,
-            "editor" or "reading-editor" => AppScreen.ReadingEditor,
-            "pdf" => AppScreen.Pdf,
+            "editor" or "reading-editor" => AppScreen.ReadingTextEditor,
+            "pdf" => AppScreen.PdfReport,
             "ruleset-settings" => AppScreen.RuleSetSettings,
-            "master-data" or "master" => AppScreen.MasterData,
+            "master-data" or "master" => AppScreen.MasterDataManagement,
             "practice" or "appointments" => AppScreen.Practice,
-            "assistant" or "ai-assistant" or "ai" or "chat" => AppScreen.Assistant,
+            "assistant" or "ai-assistant" or "ai" or "chat" => AppScreen.AiAssistant,
             "studio" or "report-studio" => AppScreen.ReportStudio,
-            "bunko" or "library" => AppScreen.Library,
+            "bunko" or "library" => AppScreen.LibraryViewer,
             "cockpit" or "live-cockpit" or "live" => AppScreen.LiveCockpit,
             "mail-reading-pack" or "mail-reading" or "mail" => AppScreen.MailReadingPack,
             "presentation-mode" or "present" or "presentation" => AppScreen.PresentationMode,
@@ -1853,7 +1853,7 @@ public partial class App : System.Windows.Application
             "career" or "theme-career" => AppScreen.ThemeCareer,
             "moving" or "theme-moving" => AppScreen.ThemeMoving,
             "settings" => AppScreen.Settings,
-            _ => AppScreen.Workbench
+            _ => AppScreen.ChartWorkbench
         };
     }
 
