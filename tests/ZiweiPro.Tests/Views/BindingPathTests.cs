@@ -15,10 +15,10 @@ public class BindingPathTests
     private const string Desktop = "006_ZiweiProDesktop/src/";
     private const string Kit = "009_FortuneKitWpf/src/Views/";
 
-    // View file -> the DataContext the window gives it.
+    // View file -> the DataContext the window gives it; every other view gets the ShellViewModel.
     private static readonly Dictionary<string, Type> ViewContexts = new()
     {
-        [Desktop + "MainWindow.xaml"] = typeof(ShellViewModel),
+        [Desktop + "Views/ThemeDetailView.xaml"] = typeof(ThemeDetailViewModel),
         [Kit + "ActivationView.xaml"] = typeof(FortuneShellViewModelBase),
         [Kit + "AiAssistantView.xaml"] = typeof(FortuneShellViewModelBase),
         [Kit + "SocialPostView.xaml"] = typeof(FortuneShellViewModelBase),
@@ -49,6 +49,8 @@ public class BindingPathTests
 
     private static void Walk(XElement element, Type? context, List<string> errors)
     {
+        // Templates kept as resources are applied to items whose type the file doesn't say.
+        if (element.Name.LocalName.EndsWith(".Resources")) return;
         var dataContext = element.Attribute("DataContext");
         if (dataContext is not null && BindingPaths(dataContext.Value).SingleOrDefault() is { } dcPath)
             context = Resolve(context, dcPath, errors);
