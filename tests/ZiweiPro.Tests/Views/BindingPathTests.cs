@@ -44,7 +44,7 @@ public class BindingPathTests
     {
         var errors = new List<string>();
         Walk(XDocument.Load(Path.Combine(RepoRoot(), file)).Root!, ContextOf(file), errors);
-        Assert.Empty(errors);
+        Assert.True(errors.Count == 0, string.Join("\n", errors));
     }
 
     private static void Walk(XElement element, Type? context, List<string> errors)
