@@ -1,6 +1,7 @@
 /*
- * The practitioner's branding printed on reports and cards: brand name, practitioner name, contact
- * line, accent colour (hex and its name) and the disclaimer shown under every reading.
+ * The practitioner's branding printed on every report and card: the brand (shop) name, the
+ * practitioner's name and contact, the accent colour (#RRGGBB), a one-character mark and the
+ * disclaimer closing each report. Each product passes its own default (ZiweiBranding.DefaultProfile).
  */
 namespace FortuneKit.Application.Operations;
 
@@ -9,5 +10,5 @@ public sealed record PractitionerProfile(
     string PractitionerName,
     string Contact,
     string AccentColorHex,
-    string AccentColorName,
+    string Mark,
     string Disclaimer);
