@@ -47,20 +47,26 @@ public class BindingPathTests
         Assert.True(errors.Count == 0, string.Join("\n", errors));
     }
 
-    private static void Walk(XElement element, Type? context, List<string> errors)
+    private static void Walk(XElement element, Type? context, List<string> errors, Type? root = null)
     {
         // Templates kept as resources are applied to items whose type the file doesn't say.
-        if (element.Name.LocalName.EndsWith(".Resources")) return;
+        if (element.Name.LocalName.EndsWith(".Resources")) context = null;
         var dataContext = element.Attribute("DataContext");
-        if (dataContext is not null && BindingPaths(dataContext.Value).SingleOrDefault() is { } dcPath)
-            context = Resolve(context, dcPath, errors);
+        if (dataContext is not null && BindingPaths(dataContext.Value).SingleOrDefault() is { Ancestor: null } dc)
+            context = Resolve(context, dc.Path, errors);
+        root ??= context;
         Type? itemType = null;
         var hasItems = false;
         foreach (var attribute in element.Attributes().Where(a => a != dataContext))
         {
-            foreach (var path in BindingPaths(attribute.Value))
+            foreach (var (path, ancestor) in BindingPaths(attribute.Value))
             {
-                var type = Resolve(context, path, errors);
+                // {RelativeSource AncestorType=Window/UserControl}: DataContext.X names X on the
+                // window's ShellViewModel or on the view's own DataContext.
+                var type = ancestor is null ? Resolve(context, path, errors)
+                    : path.StartsWith("DataContext.")
+                        ? Resolve(ancestor == "Window" ? typeof(ShellViewModel) : root, path["DataContext.".Length..], errors)
+                        : null;
                 if (attribute.Name.LocalName == "ItemsSource") itemType = ItemTypeOf(type);
             }
             hasItems |= attribute.Name.LocalName == "ItemsSource";
@@ -69,20 +75,23 @@ public class BindingPathTests
             if (element.Attribute(name) is { } member && itemType is not null)
                 Resolve(itemType, member.Value, errors);
         foreach (var child in element.Elements())
-            Walk(child, hasItems ? itemType : context, errors);
+            Walk(child, hasItems ? itemType : context, errors, root);
     }
 
-    // The paths of the {Binding} expressions in an attribute; bindings to named elements or other
+    // The paths of the {Binding} expressions in an attribute, with the ancestor type of a
+    // RelativeSource binding to the window or the view; bindings to named elements or other
     // sources are left out, as is the bare {Binding}.
-    private static IEnumerable<string> BindingPaths(string value)
+    private static IEnumerable<(string Path, string? Ancestor)> BindingPaths(string value)
     {
         foreach (Match m in Regex.Matches(value, @"\{Binding\b((?:[^{}]|\{[^{}]*\})*)\}"))
         {
+            var ancestor = Regex.Match(m.Value, @"AncestorType=(Window|UserControl)\b").Groups[1].Value;
             var parts = Regex.Replace(m.Groups[1].Value, @"\{[^{}]*\}", "").Split(',').Select(p => p.Trim()).ToList();
-            if (parts.Any(p => Regex.IsMatch(p, @"^(ElementName|RelativeSource|Source)\s*="))) continue;
+            if (parts.Any(p => Regex.IsMatch(p, @"^(ElementName|Source)\s*=")
+                || (p.StartsWith("RelativeSource") && ancestor.Length == 0))) continue;
             var path = parts.FirstOrDefault(p => p.Length > 0 && !p.Contains('='))
                 ?? parts.FirstOrDefault(p => p.StartsWith("Path="))?[5..];
-            if (!string.IsNullOrWhiteSpace(path)) yield return path.Trim();
+            if (!string.IsNullOrWhiteSpace(path)) yield return (path.Trim(), ancestor.Length > 0 ? ancestor : null);
         }
     }
 
