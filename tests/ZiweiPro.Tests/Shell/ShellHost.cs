@@ -1,6 +1,7 @@
 /*
  * Builds the ShellViewModel the way App.ConfigureServices registers it, with every file under one
- * temp folder: the non-WPF services as App registers them, and the two WPF dialogs replaced by
+ * temp folder: every non-WPF service App registers, in App's order (the SNS card exporter and
+ * MainWindow are WPF and left out), and the two WPF dialogs replaced by
  * answers the test sets (confirm yes, pick the temp folder). No licence token exists there, so the
  * shell starts as the trial.
  */
@@ -17,6 +18,7 @@ using FortuneKit.LocalAi;
 using FortuneKit.Presentation.Services;
 using FortuneKit.Security;
 using Microsoft.Extensions.DependencyInjection;
+using ZiweiPro.Application.Learning;
 using ZiweiPro.Application.Operations;
 using ZiweiPro.Application.Readings;
 using ZiweiPro.Application.RuleSets;
@@ -52,6 +54,18 @@ public sealed class ShellHost : IDisposable, IConfirmationDialog, ISaveLocationP
         services.AddSingleton<IReadingReportExporter, ZiweiPdfReportExporter>();
         services.AddSingleton<IReadingReportPreviewer>(sp => (IReadingReportPreviewer)sp.GetRequiredService<IReadingReportExporter>());
         services.AddSingleton<ICockpitNoteStore>(_ => new JsonCockpitNoteStore(At("cockpit-notes.json")));
+        services.AddSingleton<IKoyomiCalendarPdfExporter, KoyomiCalendarPdfExporter>();
+        services.AddSingleton<ITakujitsuReportPdfExporter, TakujitsuReportPdfExporter>();
+        services.AddSingleton<IKaiunTechoPdfExporter, KaiunTechoPdfExporter>();
+        services.AddSingleton<IDiffReportPdfExporter, DiffReportPdfExporter>();
+        services.AddSingleton<IRuleSetComparisonPdfExporter, RuleSetComparisonPdfExporter>();
+        services.AddSingleton<IFamilyMatrixPdfExporter, FamilyMatrixPdfExporter>();
+        services.AddSingleton<ILecturerKitPdfExporter, LecturerKitPdfExporter>();
+        services.AddSingleton<IFollowUpCenterPdfExporter, FollowUpCenterPdfExporter>();
+        services.AddSingleton<IPrepSheetPdfExporter, PrepSheetPdfExporter>();
+        services.AddSingleton<IMonthlyDeepReportPdfExporter, MonthlyDeepReportPdfExporter>();
+        services.AddSingleton<ITextReportExporter, TextReportExporter>();
+        services.AddSingleton<IIcsExporter, IcsExporter>();
         services.AddSingleton<IMailTemplateStore>(_ => new JsonMailTemplateStore(At("mail-templates.json")));
         services.AddSingleton<IMailReadingPdfExporter, MailReadingPdfExporter>();
         services.AddSingleton<ILifeMapPdfExporter, LifeMapPdfExporter>();
@@ -87,6 +101,7 @@ public sealed class ShellHost : IDisposable, IConfirmationDialog, ISaveLocationP
         services.AddTransient<InitializeCustomerStoreUseCase>();
         services.AddTransient<SearchCustomersUseCase>();
         services.AddTransient<CreateCustomerUseCase>();
+        services.AddTransient<UpdateCustomerUseCase>();
         services.AddTransient<CreateReadingSessionUseCase>();
         services.AddTransient<ListReadingSessionsUseCase>();
         services.AddTransient<ExecuteReadingUseCase>();
@@ -100,12 +115,18 @@ public sealed class ShellHost : IDisposable, IConfirmationDialog, ISaveLocationP
         services.AddTransient<GetRevenueSummaryUseCase>();
         services.AddTransient<GetMonthlyRevenueUseCase>();
         services.AddSingleton<ShellViewModel>();
+        ServiceTypes = services.Select(d => d.ServiceType).ToList();
         _provider = services.BuildServiceProvider();
     }
 
     public string Folder { get; }
 
     public ShellViewModel Shell => _provider.GetRequiredService<ShellViewModel>();
+
+    /// <summary>Every service registered above, in App's order.</summary>
+    public IReadOnlyList<Type> ServiceTypes { get; }
+
+    public object Resolve(Type serviceType) => _provider.GetRequiredService(serviceType);
 
     public string At(string name) => Path.Combine(Folder, name);
 
