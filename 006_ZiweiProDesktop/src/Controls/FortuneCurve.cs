@@ -68,7 +68,7 @@ public sealed class FortuneCurve : Control
         // VisualChildrenCount and GetVisualChild to be rendered at all.
         AddVisualChild(_canvas);
         AddLogicalChild(_canvas);
-        DataContextChanged += (_, _) => Redraw();
+        PresenterRedraw.Attach(this, Redraw);
         SizeChanged += (_, _) => Redraw();
         MinHeight = 220;
     }

@@ -1,10 +1,8 @@
 /*
  * Builds the palace chart as a 4×4 grid of equal cells and rebuilds it whenever the DataContext is
- * replaced. Redraw clears the grid and reads the ShellViewModel's Presenter. It adds one bordered
+ * replaced or its Presenter changes. Redraw clears the grid and reads the ShellViewModel's Presenter. It adds one bordered
  * cell per PalaceCell at that cell's own GridRow and GridCol, then a summary block over the inner
  * 2×2 area. The grid is the control's only child, so the control measures and arranges it itself.
- * Only DataContextChanged triggers Redraw, so changes inside the same view model or presenter are
- * not picked up until a new DataContext is assigned.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -36,7 +34,7 @@ public sealed class ZiweiBoard : Control
         // overrides below.
         AddVisualChild(_grid);
         AddLogicalChild(_grid);
-        DataContextChanged += (_, _) => Redraw();
+        PresenterRedraw.Attach(this, Redraw);
         // MinHeight also serves as the fallback height when the measure constraint is unbounded.
         MinHeight = 560;
     }

@@ -1,6 +1,6 @@
 /*
  * Draws the flying-star map on a fixed 700×760 canvas, rebuilding it from Presenter.FlyingStarMap
- * whenever the DataContext is replaced. Painting order is ring, then arrows, then nodes with their
+ * whenever the DataContext is replaced or its Presenter changes. Painting order is ring, then arrows, then nodes with their
  * labels, so node circles cover arrow ends. NodeCenter gives every position on the ring. EdgePoint
  * pulls arrow endpoints inward from the node centres, and AddArrowHead aligns each head with the
  * curve's final direction. The text helpers measure each TextBlock before placing it so it can be
@@ -38,7 +38,7 @@ public sealed class ZiweiFlyingStarMapBoard : Control
     {
         AddVisualChild(_canvas);
         AddLogicalChild(_canvas);
-        DataContextChanged += (_, _) => Redraw();
+        PresenterRedraw.Attach(this, Redraw);
         // Measure and arrange also return exactly W×H, so the control never stretches or shrinks.
         Width = W;
         Height = H;
