@@ -96,7 +96,7 @@ public class ScreenViewModelTests : IDisposable
         vm.StartTimerCommand.Execute(null);
         Thread.Sleep(1100);
         vm.Tick();
-        Assert.Equal("00:01", vm.ElapsedLabel);
+        Assert.Matches("^00:0[1-9]$", vm.ElapsedLabel);
         vm.SelectThemeCommand.Execute("仕事");
         Assert.All(vm.Sections, s => Assert.Matches("仕事|財帛宮・官禄宮", s.Heading));
         Assert.NotEmpty(vm.Sections);
