@@ -22,7 +22,6 @@ public sealed record PrepSheetInput(
     string Theme,
     string Memo,
     PrepSheetContentBuilder.CustomerLookup? Customer,
-    bool IsAmbiguous,
     string LinkStatus,
     int? Age,
     string ChartSummary,
@@ -92,6 +91,6 @@ public static class PrepSheetContentBuilder
             ? "記録なし"
             : $"{lastNote.SavedAt.ToLocalTime():yyyy/MM/dd}　{lastNote.Theme}：{lastNote.Text}";
         return new PrepSheetInput(appointment.ScheduledAt, appointment.CustomerName, appointment.Theme, appointment.Notes,
-            customer, isAmbiguous, linkStatus, age, chartSummary, periodLabel, events, sessionText, noteText);
+            customer, linkStatus, age, chartSummary, periodLabel, events, sessionText, noteText);
     }
 }
