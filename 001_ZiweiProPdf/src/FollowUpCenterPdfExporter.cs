@@ -16,24 +16,9 @@ namespace ZiweiPro.Pdf;
 /// <summary>「フォローセンター」（ダッシュボード＋お便り）のPDF生成実装。</summary>
 public sealed class FollowUpCenterPdfExporter : IFollowUpCenterPdfExporter
 {
-    private const string FontName = "ZiweiMincho";
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
-
     public FollowUpCenterPdfResult Export(FollowUpCenterPdfRequest request)
     {
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-        var ctx = new PdfReportContext(
-            request.Profile ?? ZiweiBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            ZiweiPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var ctx = ReportPdfParts.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
         var allEvents = request.Letters.SelectMany(l => l.Events).OrderBy(e => e.Date).ThenBy(e => e.CustomerName, StringComparer.Ordinal).ToList();
 
         var document = Document.Create(container =>
@@ -45,11 +30,8 @@ public sealed class FollowUpCenterPdfExporter : IFollowUpCenterPdfExporter
             }
         });
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"フォローセンター_{DateTime.Now:yyyyMMdd_HHmmss}_{request.FromDate:yyyyMMdd}-{request.ToDate:yyyyMMdd}.pdf");
-        var filePath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(filePath);
-        var pageCount = PdfPageCounter.Count(filePath);
-        return new FollowUpCenterPdfResult(filePath, new FileInfo(filePath).Length, pageCount, request.Letters.Count, DateTimeOffset.Now,
+        var (filePath, size, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"フォローセンター_{DateTime.Now:yyyyMMdd_HHmmss}_{request.FromDate:yyyyMMdd}-{request.ToDate:yyyyMMdd}.pdf");
+        return new FollowUpCenterPdfResult(filePath, size, pageCount, request.Letters.Count, DateTimeOffset.Now,
             $"フォローセンターを作成しました。お便り {request.Letters.Count} 通・イベント {allEvents.Count} 件。");
     }
 

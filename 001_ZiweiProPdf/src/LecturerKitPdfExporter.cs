@@ -15,24 +15,9 @@ namespace ZiweiPro.Pdf;
 /// <summary>「講師キット」のPDF生成実装。</summary>
 public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
 {
-    private const string FontName = "ZiweiMincho";
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
-
     public LecturerKitPdfResult Export(LecturerKitPdfRequest request)
     {
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-        var ctx = new PdfReportContext(
-            request.Profile ?? ZiweiBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            ZiweiPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var ctx = ReportPdfParts.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
         var levelLabel = request.Level == LecturerKitLevel.Intermediate ? "中級" : "初級";
 
         var document = Document.Create(container =>
@@ -93,11 +78,8 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
             });
         });
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"講師キット_{DateTime.Now:yyyyMMdd_HHmmss}_{levelLabel}.pdf");
-        var filePath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(filePath);
-        var pageCount = PdfPageCounter.Count(filePath);
-        return new LecturerKitPdfResult(filePath, new FileInfo(filePath).Length, pageCount, DateTimeOffset.Now,
+        var (filePath, size, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"講師キット_{DateTime.Now:yyyyMMdd_HHmmss}_{levelLabel}.pdf");
+        return new LecturerKitPdfResult(filePath, size, pageCount, DateTimeOffset.Now,
             $"講師キット（{levelLabel}）を作成しました。手順 {request.Steps.Count}・小テスト {request.Quiz.Count}問。");
     }
 

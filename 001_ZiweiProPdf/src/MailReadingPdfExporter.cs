@@ -13,24 +13,9 @@ namespace ZiweiPro.Pdf;
 /// <summary>「メール鑑定パック」のPDF生成実装。</summary>
 public sealed class MailReadingPdfExporter : IMailReadingPdfExporter
 {
-    private const string FontName = "ZiweiMincho";
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
-
     public MailReadingPdfResult Export(MailReadingPdfRequest request)
     {
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-        var ctx = new PdfReportContext(
-            request.Profile ?? ZiweiBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            ZiweiPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var ctx = ReportPdfParts.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
         var p = ctx.Palette;
 
         var document = Document.Create(container =>
@@ -81,11 +66,8 @@ public sealed class MailReadingPdfExporter : IMailReadingPdfExporter
             });
         });
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_メール鑑定_{request.CategoryLabel}.pdf");
-        var filePath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(filePath);
-        var pageCount = PdfPageCounter.Count(filePath);
-        return new MailReadingPdfResult(filePath, new FileInfo(filePath).Length, pageCount, DateTimeOffset.Now,
+        var (filePath, size, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_メール鑑定_{request.CategoryLabel}.pdf");
+        return new MailReadingPdfResult(filePath, size, pageCount, DateTimeOffset.Now,
             $"メール鑑定パック（{request.CategoryLabel}）を作成しました。");
     }
 }

@@ -15,24 +15,9 @@ namespace ZiweiPro.Pdf;
 /// <summary>「鑑定準備シート」のPDF生成実装。</summary>
 public sealed class PrepSheetPdfExporter : IPrepSheetPdfExporter
 {
-    private const string FontName = "ZiweiMincho";
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
-
     public PrepSheetPdfResult Export(PrepSheetPdfRequest request)
     {
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-        var ctx = new PdfReportContext(
-            request.Profile ?? ZiweiBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            ZiweiPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var ctx = ReportPdfParts.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
         var sheets = request.Sheets.OrderBy(s => s.ScheduledAt).ToList();
 
         var document = Document.Create(container =>
@@ -44,11 +29,8 @@ public sealed class PrepSheetPdfExporter : IPrepSheetPdfExporter
             }
         });
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"鑑定準備シート_{DateTime.Now:yyyyMMdd_HHmmss}_{request.TargetDate:yyyyMMdd}.pdf");
-        var filePath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(filePath);
-        var pageCount = PdfPageCounter.Count(filePath);
-        return new PrepSheetPdfResult(filePath, new FileInfo(filePath).Length, pageCount, DateTimeOffset.Now,
+        var (filePath, size, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"鑑定準備シート_{DateTime.Now:yyyyMMdd_HHmmss}_{request.TargetDate:yyyyMMdd}.pdf");
+        return new PrepSheetPdfResult(filePath, size, pageCount, DateTimeOffset.Now,
             $"{request.TargetDate:yyyy年M月d日}の鑑定準備シートを作成しました（予約 {sheets.Count} 件）。");
     }
 
