@@ -7,7 +7,6 @@
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Operations;
 using ZiweiPro.Application.Operations;
 using ZiweiPro.Core.Domain;
@@ -47,9 +46,6 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
 
     [ObservableProperty]
     public partial ThemeLifeMapRangeOption SelectedRangeOption { get; set; }
-
-    [ObservableProperty]
-    public partial bool HasChart { get; set; }
 
     [ObservableProperty]
     public partial string CustomerName { get; set; } = "";
@@ -95,9 +91,6 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         SelectedBar = Bars.FirstOrDefault(b => b.Year == year);
     }
 
-    [RelayCommand]
-    private void SelectBar(ThemeDetailBarPoint bar) => ApplySelectedYear(bar.Year);
-
     partial void OnSelectedRangeOptionChanged(ThemeLifeMapRangeOption value) => Refresh();
 
     /// <summary>Writes this theme over the current span; null when there is no chart.</summary>
@@ -120,7 +113,6 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         Bars.Clear();
         Highlights.Clear();
         SelectedBar = null;
-        HasChart = _chart is not null;
         if (_chart is null || !AppEdition.IsPremium)
         {
             CustomerName = "";

@@ -7,12 +7,12 @@ using ZiweiPro.Application.Operations;
 namespace ZiweiPro.Presentation.ViewModels;
 
 /// <summary>ライフマップの 1 マス（テーマ × 年）。Level は 0=普通/1=上昇/2=強い/3=調整。</summary>
-public sealed record ThemeLifeMapCell(ThemeKind Theme, int Year, int Age, int Level, string LevelLabel, string ReasonText)
+public sealed record ThemeLifeMapCell(ThemeKind Theme, int Year, int Level, string LevelLabel, string ReasonText)
 {
-    public static ThemeLifeMapCell From(ThemeYearScore score, int age) =>
-        new(score.Theme, score.Year, age, score.Level, LabelOf(score.Level), score.ReasonText);
+    public static ThemeLifeMapCell From(ThemeYearScore score) =>
+        new(score.Theme, score.Year, score.Level, LabelOf(score.Level), score.ReasonText);
 
-    public static string LabelOf(int level) => level switch
+    private static string LabelOf(int level) => level switch
     {
         ThemeScoreCalculator.LevelRising => "上昇",
         ThemeScoreCalculator.LevelStrong => "強い",
@@ -22,4 +22,4 @@ public sealed record ThemeLifeMapCell(ThemeKind Theme, int Year, int Age, int Le
 }
 
 /// <summary>ライフマップの 1 行（テーマ名と年ごとのマス）。</summary>
-public sealed record ThemeLifeMapRow(ThemeKind Theme, string Label, IReadOnlyList<ThemeLifeMapCell> Cells);
+public sealed record ThemeLifeMapRow(string Label, IReadOnlyList<ThemeLifeMapCell> Cells);

@@ -22,14 +22,14 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
 {
     private readonly IZiweiCalculationEngine _engine;
     private readonly ILifeMapPdfExporter _pdfExporter;
-    private readonly Action<ThemeKind, int>? _openThemeYear;
+    private readonly Action<ThemeKind, int> _openThemeYear;
     private ZiweiChart? _chart;
     private (ZiweiCompatibilityResult Result, ZiweiChart ChartA, ZiweiChart ChartB)? _compatibility;
 
     public ThemeLifeMapViewModel(
         IZiweiCalculationEngine engine,
         ILifeMapPdfExporter pdfExporter,
-        Action<ThemeKind, int>? openThemeYear = null)
+        Action<ThemeKind, int> openThemeYear)
     {
         _engine = engine;
         _pdfExporter = pdfExporter;
@@ -41,9 +41,6 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
 
     [ObservableProperty]
     public partial ThemeLifeMapRangeOption SelectedRangeOption { get; set; }
-
-    [ObservableProperty]
-    public partial bool HasChart { get; set; }
 
     [ObservableProperty]
     public partial string CustomerName { get; set; } = "";
@@ -109,7 +106,7 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
     private void OpenCell(ThemeLifeMapCell cell)
     {
         ApplySelectedYear(cell.Year);
-        _openThemeYear?.Invoke(cell.Theme, cell.Year);
+        _openThemeYear(cell.Theme, cell.Year);
     }
 
     /// <summary>Writes the map of the current span; null when there is no chart.</summary>
@@ -129,7 +126,6 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
     private void Refresh()
     {
         Rows.Clear();
-        HasChart = _chart is not null;
         if (_chart is null || !AppEdition.IsPremium)
         {
             CustomerName = "";
@@ -144,7 +140,6 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
         var annuals = BuildAnnuals(_chart);
         Years = annuals.Select(a => a.Year).ToList();
         PeriodText = $"{Years[0]}〜{Years[^1]}年（{Years.Count}年間）";
-        var ages = annuals.ToDictionary(a => a.Year, a => a.Age);
         var scores = ThemeScoreCalculator.Compute(_chart, annuals);
         var anyQuiet = false;
         foreach (var theme in ThemeScoreCalculator.AllThemes)
@@ -153,9 +148,8 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
             var quiet = ThemeScoreCalculator.IsAllNormal(themeScores);
             anyQuiet |= quiet;
             Rows.Add(new ThemeLifeMapRow(
-                theme,
                 (quiet ? ThemeScoreCalculator.NoMovementRowMark : "") + ThemeScoreCalculator.DisplayName(theme),
-                themeScores.Select(s => ThemeLifeMapCell.From(s, ages[s.Year])).ToList()));
+                themeScores.Select(ThemeLifeMapCell.From).ToList()));
         }
         FootnoteText = anyQuiet ? ThemeScoreCalculator.NoMovementRowFootnote : "";
         RefreshCompatibility();
@@ -175,11 +169,9 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
         var annualsA = BuildAnnuals(c.ChartA);
         var overlap = ThemeScoreCalculator.ComputeCompatibilityOverlap(
             c.ChartA, annualsA, nameA, c.ChartB, BuildAnnuals(c.ChartB), nameB);
-        var ages = annualsA.ToDictionary(a => a.Year, a => a.Age);
         CompatibilityRow = new ThemeLifeMapRow(
-            ThemeKind.Relationship,
             $"{nameA}様×{nameB}様（{ThemeScoreCalculator.DisplayName(ThemeKind.Relationship)}）",
-            overlap.Select(s => ThemeLifeMapCell.From(s, ages[s.Year])).ToList());
+            overlap.Select(ThemeLifeMapCell.From).ToList());
     }
 
     private IReadOnlyList<AnnualRow> BuildAnnuals(ZiweiChart chart)

@@ -42,7 +42,7 @@ public class ThemeScreenTests
             vm.SelectedRangeOption = option;
             var years = ExpectedYears(option.Mode, chart);
             Assert.Equal(years, vm.Years);
-            Assert.Equal(ThemeScoreCalculator.AllThemes, vm.Rows.Select(r => r.Theme));
+            Assert.Equal(ThemeScoreCalculator.AllThemes, vm.Rows.Select(r => r.Cells[0].Theme));
             Assert.Equal(Scores(chart, years).Select(s => (s.Theme, s.Year, s.Level)),
                 vm.Rows.SelectMany(r => r.Cells).Select(c => (c.Theme, c.Year, c.Level)));
             Assert.All(vm.Rows, r => Assert.Equal(r.Cells.All(c => c.Level == 0), r.Label.StartsWith('※')));
@@ -105,7 +105,7 @@ public class ThemeScreenTests
     [Fact]
     public void Without_a_chart_the_screens_are_empty_and_write_no_pdf()
     {
-        var map = new ThemeLifeMapViewModel(Engine, new LifeMapPdfExporter(Engine));
+        var map = new ThemeLifeMapViewModel(Engine, new LifeMapPdfExporter(Engine), (_, _) => { });
         map.SetChart(Chart());
         map.SetChart(null);
         var detail = new ThemeDetailViewModel(ThemeKind.Career, Engine, new ThemeDetailPdfExporter(Engine));
