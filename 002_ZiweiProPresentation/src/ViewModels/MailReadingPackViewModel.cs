@@ -19,16 +19,18 @@ namespace ZiweiPro.Presentation.ViewModels;
 /// <summary>メール鑑定パック画面。</summary>
 public sealed partial class MailReadingPackViewModel : ObservableObject
 {
-    public const int DefaultTargetChars = 1600;
-    public const int MinTargetChars = 200;
-    public const int MaxTargetChars = 6000;
+    private const int MinTargetChars = 200;
+    private const int MaxTargetChars = 6000;
 
     private readonly ExecuteReadingUseCase _executeReading;
     private readonly IMailTemplateStore _templateStore;
     private readonly IMailReadingPdfExporter _pdfExporter;
     private ZiweiChart? _chart;
     private ReadingRequest? _request;
-    private string _customerId = "";
+    private MailDraft? _draft;
+    private string _greeting = "";
+    private string _closing = "";
+    private string _disclaimer = "";
 
     public MailReadingPackViewModel(
         ExecuteReadingUseCase executeReading,
@@ -47,25 +49,13 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
     public partial MailCategory SelectedCategory { get; set; }
 
     [ObservableProperty]
-    public partial int TargetChars { get; set; } = DefaultTargetChars;
+    public partial int TargetChars { get; set; } = 1600;
 
     [ObservableProperty]
     public partial bool HasChart { get; set; }
 
     [ObservableProperty]
     public partial string CustomerName { get; set; } = "";
-
-    [ObservableProperty]
-    public partial MailDraft? Draft { get; set; }
-
-    [ObservableProperty]
-    public partial string Greeting { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string Closing { get; set; } = "";
-
-    [ObservableProperty]
-    public partial string Disclaimer { get; set; } = "";
 
     /// <summary>Greeting, body, closing and disclaimer as one mail text, for copying.</summary>
     [ObservableProperty]
@@ -74,14 +64,10 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
     [ObservableProperty]
     public partial string Status { get; set; } = "鑑定を実行すると、メール鑑定の下書きを作成できます。";
 
-    /// <summary>The customer the pack is for (empty when none is selected).</summary>
-    public string CustomerId => _customerId;
-
     /// <summary>Keeps the inputs and clears the draft; the category follows the intake theme.</summary>
     public void SetChart(ZiweiChart? chart, string customerId, ReadingRequest request)
     {
         _chart = chart;
-        _customerId = customerId ?? "";
         _request = request;
         ClearDraft();
         HasChart = chart is not null && AppEdition.IsPremium;
@@ -112,11 +98,11 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
         var templates = _templateStore.Load();
         string Fill(string? template) =>
             (template ?? "").Replace("{customerName}", input.DisplayName).Replace("{category}", category.Label);
-        Greeting = Fill(templates.Greeting);
-        Closing = Fill(templates.Closing);
-        Disclaimer = Fill(templates.Disclaimer);
-        Draft = draft;
-        MailText = string.Join("\n\n", Greeting, draft.Text, Closing, Disclaimer);
+        _greeting = Fill(templates.Greeting);
+        _closing = Fill(templates.Closing);
+        _disclaimer = Fill(templates.Disclaimer);
+        _draft = draft;
+        MailText = string.Join("\n\n", _greeting, draft.Text, _closing, _disclaimer);
         var within = draft.CharCount >= draft.LowerBound && draft.CharCount <= draft.UpperBound;
         Status = $"「{category.Label}」の下書き：{draft.CharCount:N0}字（目標 {draft.TargetChars:N0}字・{draft.LowerBound:N0}〜{draft.UpperBound:N0}字{(within ? "の範囲内" : "の範囲外")}）";
     }
@@ -124,25 +110,25 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
     /// <summary>Writes the pack, drafting it first if needed; null when there is no chart.</summary>
     public MailReadingPdfResult? ExportPdf(string outputDirectory, PractitionerProfile? profile, bool isTrial, string? designThemeId)
     {
-        if (Draft is null)
+        if (_draft is null)
         {
             BuildDraft();
         }
-        if (Draft is not { } draft || _chart is null)
+        if (_draft is not { } draft || _chart is null)
         {
             Status = "鑑定を実行するとメール鑑定PDFを作成できます。";
             return null;
         }
         var result = _pdfExporter.Export(new MailReadingPdfRequest(
             _chart.Input.DisplayName, SelectedCategory.Label, draft.TargetChars, draft.Text,
-            Greeting, Closing, Disclaimer, outputDirectory, profile, isTrial, designThemeId));
+            _greeting, _closing, _disclaimer, outputDirectory, profile, isTrial, designThemeId));
         Status = string.IsNullOrEmpty(result.OutputPath) ? result.Message : result.Message + "\n" + result.OutputPath;
         return result;
     }
 
     private void RedraftIfDrafted()
     {
-        if (Draft is not null)
+        if (_draft is not null)
         {
             BuildDraft();
         }
@@ -150,10 +136,10 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
 
     private void ClearDraft()
     {
-        Draft = null;
-        Greeting = "";
-        Closing = "";
-        Disclaimer = "";
+        _draft = null;
+        _greeting = "";
+        _closing = "";
+        _disclaimer = "";
         MailText = "";
     }
 }

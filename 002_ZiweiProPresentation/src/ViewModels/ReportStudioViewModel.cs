@@ -26,7 +26,7 @@ public sealed partial class ReportChapterItem(string key, string label, bool isE
 public sealed partial class ReportStudioViewModel : ObservableObject
 {
     /// <summary>The standard report's chapters in the exporter's default order; the last four appear only when their data exists.</summary>
-    public static readonly IReadOnlyList<(string Key, string Label)> StandardChapterCatalog =
+    private static readonly IReadOnlyList<(string Key, string Label)> StandardChapterCatalog =
     [
         ("basic-info", "基本情報と計算条件"),
         ("chart", "命盤（十二宮）"),
@@ -44,7 +44,7 @@ public sealed partial class ReportStudioViewModel : ObservableObject
     ];
 
     /// <summary>The lifetime report's chapters in the exporter's default order.</summary>
-    public static readonly IReadOnlyList<(string Key, string Label)> LifetimeChapterCatalog =
+    private static readonly IReadOnlyList<(string Key, string Label)> LifetimeChapterCatalog =
     [
         .. StandardChapterCatalog.Take(9),
         ("life-overview", "一生の見取り図"),

@@ -35,20 +35,19 @@ public class ScreenViewModelTests : IDisposable
         var vm = new MailReadingPackViewModel(ReadingUseCaseTests.UseCase(), new JsonMailTemplateStore(TempFile("mail.json")), new MailReadingPdfExporter());
         vm.SetChart(reading.Chart, "C-1", ReadingUseCaseTests.Request);
         Assert.Equal("work", vm.SelectedCategory.Id);
-        Assert.Null(vm.Draft);
+        Assert.Equal("", vm.MailText);
 
         vm.BuildDraftCommand.Execute(null);
-        var work = vm.Draft!;
-        Assert.InRange(work.CharCount, work.LowerBound, work.UpperBound);
-        Assert.StartsWith("山田花子様", vm.Greeting);
-        Assert.Contains("「仕事」", vm.Greeting);
+        var work = vm.MailText;
+        Assert.Contains("の範囲内", vm.Status);
+        Assert.StartsWith("山田花子様", work);
+        Assert.Contains("「仕事」", work);
 
         vm.TargetChars = 800;
         vm.SelectedCategory = vm.Categories.Single(c => c.Id == "love");
-        Assert.Contains("「恋愛」", vm.Greeting);
-        Assert.Equal(800, vm.Draft!.TargetChars);
-        Assert.NotEqual(work.UsedHeadings, vm.Draft.UsedHeadings);
-        Assert.Equal(string.Join("\n\n", vm.Greeting, vm.Draft.Text, vm.Closing, vm.Disclaimer), vm.MailText);
+        Assert.Contains("「恋愛」", vm.MailText);
+        Assert.Contains("目標 800字", vm.Status);
+        Assert.NotEqual(work, vm.MailText);
 
         var pdf = vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null)!;
         Assert.Contains("恋愛", string.Concat(PdfExporterTests.PageTexts(pdf.OutputPath)).Replace("\n", ""));
@@ -59,8 +58,8 @@ public class ScreenViewModelTests : IDisposable
     {
         var path = TempFile("layout.json");
         var studio = new ReportStudioViewModel(new JsonReportLayoutStore(path));
-        Assert.Equal(ReportStudioViewModel.StandardChapterCatalog.Select(c => c.Key), studio.StandardChapters.Select(c => c.Key));
         var annual = studio.StandardChapters.Single(c => c.Key == "annual");
+        Assert.Equal(7, studio.StandardChapters.IndexOf(annual));
         for (var i = 0; i < 7; i++) studio.MoveUpCommand.Execute(annual);
         studio.StandardChapters.Single(c => c.Key == "decades").IsEnabled = false;
         studio.CustomChapterTitle = "ご相談への補足";
