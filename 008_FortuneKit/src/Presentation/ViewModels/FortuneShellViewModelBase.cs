@@ -114,14 +114,14 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
 
     protected abstract PractitionerProfile DefaultProfile { get; }
 
-    public virtual string AssistantIntroText => "アプリの使い方や用語についてお答えします。";
+    public abstract string AssistantIntroText { get; }
 
-    public virtual string AssistantInputPlaceholder => "質問を入力";
+    public abstract string AssistantInputPlaceholder { get; }
 
     /// <summary>未認証でも体験版として使えるか（false なら認証まで手動認証画面に固定）。</summary>
-    protected virtual bool AllowTrialUsage => false;
+    protected abstract bool AllowTrialUsage { get; }
 
-    protected virtual bool IsAiEnabledForUser => IsActivated;
+    protected abstract bool IsAiEnabledForUser { get; }
 
     protected abstract void NavigateToActivation();
 
@@ -129,18 +129,17 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
 
     protected abstract void NavigateToDiagnostics();
 
-    protected virtual void OnActivationStateChanged() { }
+    protected abstract void OnActivationStateChanged();
 
-    protected virtual void OnDesignThemeChanged() { }
+    protected abstract void OnDesignThemeChanged();
 
-    protected virtual string? BuildSocialPostTopicSummary() => null;
+    protected abstract string? BuildSocialPostTopicSummary();
 
-    protected virtual IReadOnlyList<string> SocialPostHashtagSeeds => [];
+    protected abstract IReadOnlyList<string> SocialPostHashtagSeeds { get; }
 
-    protected virtual IReadOnlyList<string>? SocialPostForbiddenTerms => null;
+    protected abstract IReadOnlyList<string>? SocialPostForbiddenTerms { get; }
 
-    protected virtual string BuildAssistantSystemPrompt(string question) =>
-        $"あなたは『{ProductName}』に組み込まれた日本語アシスタントです。アプリの使い方と用語について、簡潔に敬体で答えてください。";
+    protected abstract string BuildAssistantSystemPrompt(string question);
 
     /// <summary>
     /// Runs the first-run diagnostics, reads the licence and applies it. The derived constructor
