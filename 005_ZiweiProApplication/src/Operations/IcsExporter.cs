@@ -17,7 +17,7 @@ public interface IIcsExporter
 
 public sealed record IcsExportRequest(IReadOnlyList<AppointmentDto> Appointments, DateOnly FromDate, int Days, string OutputDirectory);
 
-public sealed record IcsExportResult(string OutputPath, int EventCount, DateTimeOffset CreatedAt, string Message);
+public sealed record IcsExportResult(string OutputPath, int EventCount, string Message);
 
 public sealed class IcsExporter : IIcsExporter
 {
@@ -31,11 +31,11 @@ public sealed class IcsExporter : IIcsExporter
         string period = $"{request.FromDate:yyyy/M/d}〜{toDate.AddDays(-1):yyyy/M/d}";
         if (selected.Count == 0)
         {
-            return new IcsExportResult("", 0, DateTimeOffset.Now, $"{period} の予約はありません（.ics は作成していません）。");
+            return new IcsExportResult("", 0, $"{period} の予約はありません（.ics は作成していません）。");
         }
         if (string.IsNullOrWhiteSpace(request.OutputDirectory))
         {
-            return new IcsExportResult("", 0, DateTimeOffset.Now, "出力先フォルダが指定されていません。");
+            return new IcsExportResult("", 0, "出力先フォルダが指定されていません。");
         }
 
         string stamp = DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'");
@@ -66,9 +66,9 @@ public sealed class IcsExporter : IIcsExporter
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return new IcsExportResult("", 0, DateTimeOffset.Now, $".ics を書き出せませんでした：{ex.Message}");
+            return new IcsExportResult("", 0, $".ics を書き出せませんでした：{ex.Message}");
         }
-        return new IcsExportResult(path, selected.Count, DateTimeOffset.Now, $"{period} の予約 {selected.Count} 件を .ics に書き出しました。");
+        return new IcsExportResult(path, selected.Count, $"{period} の予約 {selected.Count} 件を .ics に書き出しました。");
     }
 
     /// <summary>RFC 5545 §3.3.11: backslash, semicolon and comma are escaped, newlines become \n.</summary>

@@ -31,7 +31,7 @@ public sealed record TextReportExportRequest(
     TextReportFormat Format,
     PractitionerProfile? Profile);
 
-public sealed record TextReportExportResult(string OutputPath, long BytesWritten, DateTimeOffset CreatedAt, string Message);
+public sealed record TextReportExportResult(string OutputPath, long BytesWritten, string Message);
 
 public sealed class TextReportExporter : ITextReportExporter
 {
@@ -39,7 +39,7 @@ public sealed class TextReportExporter : ITextReportExporter
     {
         if (string.IsNullOrWhiteSpace(request.OutputDirectory))
         {
-            return new TextReportExportResult("", 0, DateTimeOffset.Now, "出力先フォルダが指定されていません。");
+            return new TextReportExportResult("", 0, "出力先フォルダが指定されていません。");
         }
         var profile = request.Profile ?? ZiweiBranding.DefaultProfile;
         // Each block is (text, isHeading); the two formats only differ in how they write them.
@@ -79,10 +79,10 @@ public sealed class TextReportExporter : ITextReportExporter
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return new TextReportExportResult("", 0, DateTimeOffset.Now, $"鑑定文を書き出せませんでした：{ex.Message}");
+            return new TextReportExportResult("", 0, $"鑑定文を書き出せませんでした：{ex.Message}");
         }
         long bytes = new FileInfo(path).Length;
-        return new TextReportExportResult(path, bytes, DateTimeOffset.Now,
+        return new TextReportExportResult(path, bytes,
             $"鑑定文を{(rtf ? "RTF" : "テキスト")}形式で書き出しました（{bytes:N0}バイト）。");
     }
 
