@@ -16,24 +16,24 @@ namespace FortuneKit.Wpf;
 
 public static class ModelDownloadDialog
 {
-    public static bool EnsureModel(LocalAiOptions options)
+    public static void EnsureModel(LocalAiOptions options)
     {
         if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(options.DisableEnvVar)))
         {
-            return false;
+            return;
         }
 
         using (var host = new LlamaServerHost(options))
         {
             if (host.ModelPath is not null)
             {
-                return true;
+                return;
             }
         }
 
         if (!NetworkInterface.GetIsNetworkAvailable() || string.IsNullOrWhiteSpace(options.ModelDownloadUrl))
         {
-            return false;
+            return;
         }
 
         var sizeMb = options.ExpectedModelSizeBytes / (1024 * 1024);
@@ -42,12 +42,11 @@ public static class ModelDownloadDialog
             "軽量AIモデル", MessageBoxButton.YesNo, MessageBoxImage.Question);
         if (answer != MessageBoxResult.Yes)
         {
-            return false;
+            return;
         }
 
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), options.AppDataFolderName);
         _ = Task.Run(() => DownloadAsync(options, folder));
-        return false;
     }
 
     private static async Task DownloadAsync(LocalAiOptions options, string folder)
