@@ -107,8 +107,8 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
         Status = $"「{category.Label}」の下書き：{draft.CharCount:N0}字（目標 {draft.TargetChars:N0}字・{draft.LowerBound:N0}〜{draft.UpperBound:N0}字{(within ? "の範囲内" : "の範囲外")}）";
     }
 
-    /// <summary>Writes the pack, drafting it first if needed; null when there is no chart.</summary>
-    public MailReadingPdfResult? ExportPdf(string outputDirectory, PractitionerProfile? profile, bool isTrial, string? designThemeId)
+    /// <summary>Writes the pack, drafting it first if needed.</summary>
+    public void ExportPdf(string outputDirectory, PractitionerProfile? profile, bool isTrial, string? designThemeId)
     {
         if (_draft is null)
         {
@@ -117,13 +117,12 @@ public sealed partial class MailReadingPackViewModel : ObservableObject
         if (_draft is not { } draft || _chart is null)
         {
             Status = "鑑定を実行するとメール鑑定PDFを作成できます。";
-            return null;
+            return;
         }
         var result = _pdfExporter.Export(new MailReadingPdfRequest(
             _chart.Input.DisplayName, SelectedCategory.Label, draft.TargetChars, draft.Text,
             _greeting, _closing, _disclaimer, outputDirectory, profile, isTrial, designThemeId));
         Status = string.IsNullOrEmpty(result.OutputPath) ? result.Message : result.Message + "\n" + result.OutputPath;
-        return result;
     }
 
     private void RedraftIfDrafted()

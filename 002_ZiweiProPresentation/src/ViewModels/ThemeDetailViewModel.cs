@@ -93,18 +93,17 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
 
     partial void OnSelectedRangeOptionChanged(ThemeLifeMapRangeOption value) => Refresh();
 
-    /// <summary>Writes this theme over the current span; null when there is no chart.</summary>
-    public ThemeDetailPdfResult? ExportPdf(string outputDirectory, PractitionerProfile? profile, bool isTrial, string? designThemeId)
+    /// <summary>Writes this theme over the current span.</summary>
+    public void ExportPdf(string outputDirectory, PractitionerProfile? profile, bool isTrial, string? designThemeId)
     {
         if (_chart is null || !AppEdition.IsPremium || Bars.Count == 0)
         {
             PdfStatus = "鑑定を実行するとテーマ別PDFを作成できます。";
-            return null;
+            return;
         }
         var result = _pdfExporter.Export(new ThemeDetailPdfRequest(
             _chart.Input.DisplayName, _chart, Theme, Bars.Select(b => b.Year).ToList(), outputDirectory, profile, isTrial, designThemeId));
         PdfStatus = string.IsNullOrEmpty(result.OutputPath) ? result.Message : result.Message + "\n" + result.OutputPath;
-        return result;
     }
 
     private void Refresh()

@@ -109,18 +109,17 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
         _openThemeYear(cell.Theme, cell.Year);
     }
 
-    /// <summary>Writes the map of the current span; null when there is no chart.</summary>
-    public LifeMapPdfResult? ExportPdf(string outputDirectory, PractitionerProfile? profile, bool isTrial, string? designThemeId)
+    /// <summary>Writes the map of the current span.</summary>
+    public void ExportPdf(string outputDirectory, PractitionerProfile? profile, bool isTrial, string? designThemeId)
     {
         if (_chart is null || !AppEdition.IsPremium || Years.Count == 0)
         {
             PdfStatus = "鑑定を実行するとライフマップPDFを作成できます。";
-            return null;
+            return;
         }
         var result = _pdfExporter.Export(new LifeMapPdfRequest(
             _chart.Input.DisplayName, _chart, Years, outputDirectory, profile, isTrial, designThemeId));
         PdfStatus = string.IsNullOrEmpty(result.OutputPath) ? result.Message : result.Message + "\n" + result.OutputPath;
-        return result;
     }
 
     private void Refresh()

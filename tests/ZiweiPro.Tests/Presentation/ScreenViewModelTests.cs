@@ -49,8 +49,8 @@ public class ScreenViewModelTests : IDisposable
         Assert.Contains("目標 800字", vm.Status);
         Assert.NotEqual(work, vm.MailText);
 
-        var pdf = vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null)!;
-        Assert.Contains("恋愛", string.Concat(PdfExporterTests.PageTexts(pdf.OutputPath)).Replace("\n", ""));
+        vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null);
+        Assert.Contains("恋愛", string.Concat(PdfExporterTests.PageTexts(vm.Status.Split('\n')[^1])).Replace("\n", ""));
     }
 
     [Fact]

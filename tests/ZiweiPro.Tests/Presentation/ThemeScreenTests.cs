@@ -62,9 +62,10 @@ public class ThemeScreenTests
         vm.SetCompatibility(null, null, null);
         Assert.Null(vm.CompatibilityRow);
 
-        var pdf = vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null)!;
-        Assert.True(File.Exists(pdf.OutputPath));
-        Assert.Contains($"{ThisYear}-{ThisYear + 9}年", pdf.OutputPath);
+        vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null);
+        var pdf = vm.PdfStatus.Split('\n')[^1];
+        Assert.True(File.Exists(pdf));
+        Assert.Contains($"{ThisYear}-{ThisYear + 9}年", pdf);
     }
 
     [Theory]
@@ -96,10 +97,11 @@ public class ThemeScreenTests
         Assert.Equal(ThemeLifeMapRangeMode.TwentyYears, vm.SelectedRangeOption.Mode);
         Assert.Equal(ThisYear + 15, vm.SelectedBar!.Year);
 
-        var pdf = vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null)!;
-        Assert.True(File.Exists(pdf.OutputPath));
-        Assert.Contains($"_{ThemeScoreCalculator.DisplayName(theme)}_{ThisYear}-{ThisYear + 19}年", pdf.OutputPath);
-        Assert.Equal(3, pdf.PageCount);
+        vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null);
+        var pdf = vm.PdfStatus.Split('\n')[^1];
+        Assert.True(File.Exists(pdf));
+        Assert.Contains($"_{ThemeScoreCalculator.DisplayName(theme)}_{ThisYear}-{ThisYear + 19}年", pdf);
+        Assert.Equal(3, PdfExporterTests.PageTexts(pdf).Length);
     }
 
     [Fact]
@@ -113,7 +115,9 @@ public class ThemeScreenTests
 
         Assert.Empty(map.Rows);
         Assert.Empty(detail.Bars);
-        Assert.Null(map.ExportPdf(PdfExporterTests.TempDir(), null, false, null));
-        Assert.Null(detail.ExportPdf(PdfExporterTests.TempDir(), null, false, null));
+        map.ExportPdf(PdfExporterTests.TempDir(), null, false, null);
+        detail.ExportPdf(PdfExporterTests.TempDir(), null, false, null);
+        Assert.Equal("鑑定を実行するとライフマップPDFを作成できます。", map.PdfStatus);
+        Assert.Equal("鑑定を実行するとテーマ別PDFを作成できます。", detail.PdfStatus);
     }
 }
