@@ -1,3 +1,9 @@
+/*
+ * The views can't run here, so a renamed view-model property would only show as an empty screen.
+ * These tests read each view's XAML and resolve every {Binding} path against the type the view
+ * binds to: DataContext="{Binding X}" moves to X's type, ItemsSource="{Binding X}" makes the
+ * item type of X the context of the element's children (templates, columns).
+ */
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
@@ -6,10 +12,6 @@ using ZiweiPro.Presentation.ViewModels;
 
 namespace ZiweiPro.Tests.Views;
 
-// The views can't run here, so a renamed view-model property would only show as an empty screen.
-// These tests read each view's XAML and resolve every {Binding} path against the type the view
-// binds to: DataContext="{Binding X}" moves to X's type, ItemsSource="{Binding X}" makes the
-// item type of X the context of the element's children (templates, columns).
 public class BindingPathTests
 {
     private const string Desktop = "006_ZiweiProDesktop/src/";
