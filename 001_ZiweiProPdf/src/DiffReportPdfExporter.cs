@@ -52,85 +52,71 @@ public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
 
     private static void AddCoverPage(IDocumentContainer container, PdfReportContext ctx, DiffReportPdfRequest request)
     {
-        var p = ctx.Palette;
-        container.Page(page =>
+        ReportPdfParts.AddPage(container, ctx, "リピーター差分レポート", "前回からの変化と、これから半年の流れ", (column, p) =>
         {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
+            column.Item().PaddingTop(24).AlignCenter().Text(request.CustomerName + "　様").FontSize(20).Bold().FontColor(p.Navy);
+            column.Item().PaddingTop(20).Table(table =>
             {
-                PdfReportComponents.AddHeading(column, ctx, "リピーター差分レポート", "前回からの変化と、これから半年の流れ");
-                column.Item().PaddingTop(24).AlignCenter().Text(request.CustomerName + "　様").FontSize(20).Bold().FontColor(p.Navy);
-                column.Item().PaddingTop(20).Table(table =>
+                table.ColumnsDefinition(columns =>
                 {
-                    table.ColumnsDefinition(columns =>
-                    {
-                        columns.ConstantColumn(120);
-                        columns.RelativeColumn();
-                    });
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "前回の鑑定日",
-                        request.HasPrevious ? request.PreviousDate.ToString("yyyy年M月d日") : "記録なし");
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "今回の鑑定日", request.CurrentDate.ToString("yyyy年M月d日"));
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "現在の運気", request.PeriodLabel);
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "前回からの変化",
-                        request.HasPrevious ? $"{request.PreviousChanges.Count}件" : "－");
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "これから半年の変化", $"{request.CurrentChanges.Count}件");
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "作成日", DateTime.Now.ToString("yyyy年M月d日"));
+                    columns.ConstantColumn(120);
+                    columns.RelativeColumn();
                 });
-                column.Item().PaddingTop(20).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(12)
-                    .Text(request.HasPrevious
-                        ? "前回の鑑定日から今日までに切り替わった大限・流年・流月と、今日から半年のあいだに切り替わるものを、日付順に掲載しています。前回のお話と見比べながらご覧ください。"
-                        : "前回の鑑定日の記録がないため、前回からの変化は掲載していません。今日から半年のあいだに切り替わる大限・流年・流月を日付順に掲載しています。本書の作成日を、次回の比較の起点としてご利用ください。")
-                    .FontSize(9.8f).LineHeight(1.6f);
+                PdfReportComponents.AddKeyValueRow(table, ctx, "前回の鑑定日",
+                    request.HasPrevious ? request.PreviousDate.ToString("yyyy年M月d日") : "記録なし");
+                PdfReportComponents.AddKeyValueRow(table, ctx, "今回の鑑定日", request.CurrentDate.ToString("yyyy年M月d日"));
+                PdfReportComponents.AddKeyValueRow(table, ctx, "現在の運気", request.PeriodLabel);
+                PdfReportComponents.AddKeyValueRow(table, ctx, "前回からの変化",
+                    request.HasPrevious ? $"{request.PreviousChanges.Count}件" : "－");
+                PdfReportComponents.AddKeyValueRow(table, ctx, "これから半年の変化", $"{request.CurrentChanges.Count}件");
+                PdfReportComponents.AddKeyValueRow(table, ctx, "作成日", DateTime.Now.ToString("yyyy年M月d日"));
             });
-            PdfReportComponents.AddFooter(page, ctx);
+            column.Item().PaddingTop(20).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(12)
+                .Text(request.HasPrevious
+                    ? "前回の鑑定日から今日までに切り替わった大限・流年・流月と、今日から半年のあいだに切り替わるものを、日付順に掲載しています。前回のお話と見比べながらご覧ください。"
+                    : "前回の鑑定日の記録がないため、前回からの変化は掲載していません。今日から半年のあいだに切り替わる大限・流年・流月を日付順に掲載しています。本書の作成日を、次回の比較の起点としてご利用ください。")
+                .FontSize(9.8f).LineHeight(1.6f);
         });
     }
 
     private static void AddChangesPage(IDocumentContainer container, PdfReportContext ctx, string title, string period,
         IReadOnlyList<ZiweiChangeEvent> changes, string emptyText)
     {
-        var p = ctx.Palette;
-        container.Page(page =>
+        ReportPdfParts.AddPage(container, ctx, title, period, (column, p) =>
         {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
+            if (changes.Count == 0)
             {
-                PdfReportComponents.AddHeading(column, ctx, title, period);
-                if (changes.Count == 0)
+                column.Item().PaddingTop(14).Text(emptyText).FontSize(10.5f).LineHeight(1.6f);
+                return;
+            }
+            column.Item().PaddingTop(10).DefaultTextStyle(x => x.LineHeight(1.3f)).Table(table =>
+            {
+                table.ColumnsDefinition(columns =>
                 {
-                    column.Item().PaddingTop(14).Text(emptyText).FontSize(10.5f).LineHeight(1.6f);
-                    return;
-                }
-                column.Item().PaddingTop(10).DefaultTextStyle(x => x.LineHeight(1.3f)).Table(table =>
+                    columns.ConstantColumn(82);
+                    columns.ConstantColumn(38);
+                    columns.RelativeColumn(1.3f);
+                    columns.RelativeColumn();
+                });
+                table.Header(header =>
                 {
-                    table.ColumnsDefinition(columns =>
+                    foreach (var label in new[] { "日付", "区分", "内容", "詳細" })
                     {
-                        columns.ConstantColumn(82);
-                        columns.ConstantColumn(38);
-                        columns.RelativeColumn(1.3f);
-                        columns.RelativeColumn();
-                    });
-                    table.Header(header =>
-                    {
-                        foreach (var label in new[] { "日付", "区分", "内容", "詳細" })
-                        {
-                            header.Cell().Background(p.Navy).Padding(4).Text(label).FontColor(Colors.White).SemiBold().FontSize(8.8f);
-                        }
-                    });
-                    for (var i = 0; i < changes.Count; i++)
-                    {
-                        var e = changes[i];
-                        var fill = i % 2 == 1 ? p.Washi : "#FFFFFF";
-                        // Decade changes weigh most, so they stand out in Enji; monthly ones are muted.
-                        var categoryColor = e.Category switch { "大限" => p.Enji, "流年" => p.Navy, _ => p.SubInk };
-                        table.Cell().Background(fill).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(e.Date.ToString("yyyy/M/d")).FontSize(8.8f);
-                        table.Cell().Background(fill).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(e.Category).SemiBold().FontSize(8.8f).FontColor(categoryColor);
-                        table.Cell().Background(fill).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(e.Title).FontSize(8.8f);
-                        table.Cell().Background(fill).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(e.Detail).FontSize(8f).FontColor(p.SubInk);
+                        header.Cell().Background(p.Navy).Padding(4).Text(label).FontColor(Colors.White).SemiBold().FontSize(8.8f);
                     }
                 });
+                for (var i = 0; i < changes.Count; i++)
+                {
+                    var e = changes[i];
+                    var fill = i % 2 == 1 ? p.Washi : "#FFFFFF";
+                    // Decade changes weigh most, so they stand out in Enji; monthly ones are muted.
+                    var categoryColor = e.Category switch { "大限" => p.Enji, "流年" => p.Navy, _ => p.SubInk };
+                    table.Cell().Background(fill).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(e.Date.ToString("yyyy/M/d")).FontSize(8.8f);
+                    table.Cell().Background(fill).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(e.Category).SemiBold().FontSize(8.8f).FontColor(categoryColor);
+                    table.Cell().Background(fill).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(e.Title).FontSize(8.8f);
+                    table.Cell().Background(fill).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(e.Detail).FontSize(8f).FontColor(p.SubInk);
+                }
             });
-            PdfReportComponents.AddFooter(page, ctx);
         });
     }
 }

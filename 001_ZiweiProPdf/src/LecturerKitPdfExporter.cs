@@ -22,7 +22,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
 
         var document = Document.Create(container =>
         {
-            AddPage(container, ctx, request.Title, $"{levelLabel}　{ctx.Profile.Brand}", (column, p) =>
+            ReportPdfParts.AddPage(container, ctx, request.Title, $"{levelLabel}　{ctx.Profile.Brand}", (column, p) =>
             {
                 column.Item().PaddingTop(16).Table(table =>
                 {
@@ -40,7 +40,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
                     .Text("個人情報（生年月日時・年齢）は伏せ字（●）にしています。実際の鑑定では必ずご本人の同意を得たうえで命盤を扱ってください。")
                     .FontSize(9.8f).LineHeight(1.6f);
             });
-            AddPage(container, ctx, "読み解きの手順", "この命盤を順に読んでいきます", (column, p) =>
+            ReportPdfParts.AddPage(container, ctx, "読み解きの手順", "この命盤を順に読んでいきます", (column, p) =>
             {
                 foreach (var step in request.Steps)
                 {
@@ -50,7 +50,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
                     column.Item().PaddingTop(3).Text("ポイント：" + step.Point).FontSize(9.4f).FontColor(p.SubInk);
                 }
             });
-            AddPage(container, ctx, "小テスト", "正しいものを一つ選んでください", (column, p) =>
+            ReportPdfParts.AddPage(container, ctx, "小テスト", "正しいものを一つ選んでください", (column, p) =>
             {
                 foreach (var q in request.Quiz)
                 {
@@ -58,7 +58,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
                     column.Item().PaddingTop(4).Text(string.Join("　", q.Choices.Select((c, i) => $"（{i + 1}）{c}"))).FontSize(10.2f);
                 }
             });
-            AddPage(container, ctx, "解答と解説", "講師用（受講生への配布時は外してください）", (column, p) =>
+            ReportPdfParts.AddPage(container, ctx, "解答と解説", "講師用（受講生への配布時は外してください）", (column, p) =>
             {
                 foreach (var q in request.Quiz)
                 {
@@ -66,7 +66,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
                     column.Item().PaddingTop(3).Text(q.Explanation).FontSize(9.8f).LineHeight(1.6f);
                 }
             });
-            AddPage(container, ctx, "よくある質問", "用語の確認", (column, p) =>
+            ReportPdfParts.AddPage(container, ctx, "よくある質問", "用語の確認", (column, p) =>
             {
                 foreach (var faq in request.Faqs)
                 {
@@ -81,20 +81,5 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
         var (filePath, size, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"講師キット_{DateTime.Now:yyyyMMdd_HHmmss}_{levelLabel}.pdf");
         return new LecturerKitPdfResult(filePath, size, pageCount, DateTimeOffset.Now,
             $"講師キット（{levelLabel}）を作成しました。手順 {request.Steps.Count}・小テスト {request.Quiz.Count}問。");
-    }
-
-    private static void AddPage(IDocumentContainer container, PdfReportContext ctx, string title, string? subtitle,
-        Action<ColumnDescriptor, PdfPalette> content)
-    {
-        container.Page(page =>
-        {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
-            {
-                PdfReportComponents.AddHeading(column, ctx, title, subtitle);
-                content(column, ctx.Palette);
-            });
-            PdfReportComponents.AddFooter(page, ctx);
-        });
     }
 }

@@ -51,50 +51,43 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
     private static void AddMapPage(IDocumentContainer container, PdfReportContext ctx, IReadOnlyList<AnnualRow> annuals,
         IReadOnlyList<ThemeYearScore> scores, string period)
     {
-        var p = ctx.Palette;
         var themes = ThemeScoreCalculator.AllThemes;
         // A theme whose every year is ordinary is marked in its header and explained by the footnote.
         var quiet = themes.Where(t => ThemeScoreCalculator.IsAllNormal(scores.Where(s => s.Theme == t).ToList())).ToHashSet();
-        container.Page(page =>
+        ReportPdfParts.AddPage(container, ctx, "年ごとの流れ（全テーマ）", period, (column, p) =>
         {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
+            column.Item().PaddingTop(10).DefaultTextStyle(x => x.LineHeight(1.25f)).Table(table =>
             {
-                PdfReportComponents.AddHeading(column, ctx, "年ごとの流れ（全テーマ）", period);
-                column.Item().PaddingTop(10).DefaultTextStyle(x => x.LineHeight(1.25f)).Table(table =>
+                table.ColumnsDefinition(columns =>
                 {
-                    table.ColumnsDefinition(columns =>
+                    columns.ConstantColumn(58);
+                    foreach (var _ in themes) columns.RelativeColumn();
+                });
+                table.Header(header =>
+                {
+                    header.Cell().Background(p.Navy).Padding(4).Text("年").FontColor(Colors.White).SemiBold().FontSize(8.6f);
+                    foreach (var t in themes)
                     {
-                        columns.ConstantColumn(58);
-                        foreach (var _ in themes) columns.RelativeColumn();
-                    });
-                    table.Header(header =>
-                    {
-                        header.Cell().Background(p.Navy).Padding(4).Text("年").FontColor(Colors.White).SemiBold().FontSize(8.6f);
-                        foreach (var t in themes)
-                        {
-                            var label = ThemeScoreCalculator.DisplayName(t) + (quiet.Contains(t) ? " " + ThemeScoreCalculator.NoMovementRowMark : "");
-                            header.Cell().Background(p.Navy).Padding(4).Text(label).FontColor(Colors.White).SemiBold().FontSize(8.2f);
-                        }
-                    });
-                    foreach (var annual in annuals)
-                    {
-                        table.Cell().BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text($"{annual.Year}年\n{annual.Age}歳").FontSize(8.4f);
-                        foreach (var t in themes)
-                        {
-                            var level = scores.First(s => s.Theme == t && s.Year == annual.Year).Level;
-                            table.Cell().Background(ThemeLifeMapPdfPages.LevelColor(level)).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f)
-                                .AlignCenter().Text(ThemeLifeMapPdfPages.LevelLabel(level)).FontSize(8.8f).SemiBold().FontColor(level == ThemeScoreCalculator.LevelAdjust ? p.Enji : p.Navy);
-                        }
+                        var label = ThemeScoreCalculator.DisplayName(t) + (quiet.Contains(t) ? " " + ThemeScoreCalculator.NoMovementRowMark : "");
+                        header.Cell().Background(p.Navy).Padding(4).Text(label).FontColor(Colors.White).SemiBold().FontSize(8.2f);
                     }
                 });
-                if (quiet.Count > 0)
+                foreach (var annual in annuals)
                 {
-                    column.Item().PaddingTop(6).Text(ThemeScoreCalculator.NoMovementRowFootnote).FontSize(8.6f).FontColor(p.SubInk);
+                    table.Cell().BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text($"{annual.Year}年\n{annual.Age}歳").FontSize(8.4f);
+                    foreach (var t in themes)
+                    {
+                        var level = scores.First(s => s.Theme == t && s.Year == annual.Year).Level;
+                        table.Cell().Background(ThemeLifeMapPdfPages.LevelColor(level)).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f)
+                            .AlignCenter().Text(ThemeLifeMapPdfPages.LevelLabel(level)).FontSize(8.8f).SemiBold().FontColor(level == ThemeScoreCalculator.LevelAdjust ? p.Enji : p.Navy);
+                    }
                 }
-                column.Item().PaddingTop(10).Text(ThemeLifeMapPdfPages.LegendText).FontSize(8.6f).LineHeight(1.5f).FontColor(p.SubInk);
             });
-            PdfReportComponents.AddFooter(page, ctx);
+            if (quiet.Count > 0)
+            {
+                column.Item().PaddingTop(6).Text(ThemeScoreCalculator.NoMovementRowFootnote).FontSize(8.6f).FontColor(p.SubInk);
+            }
+            column.Item().PaddingTop(10).Text(ThemeLifeMapPdfPages.LegendText).FontSize(8.6f).LineHeight(1.5f).FontColor(p.SubInk);
         });
     }
 }
@@ -155,92 +148,78 @@ internal static class ThemeLifeMapPdfPages
     internal static void AddCoverPage(IDocumentContainer container, PdfReportContext ctx, string customerName, string title,
         string subtitle, string period, string themesText)
     {
-        var p = ctx.Palette;
-        container.Page(page =>
+        ReportPdfParts.AddPage(container, ctx, title, subtitle, (column, p) =>
         {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
+            column.Item().PaddingTop(24).AlignCenter().Text(customerName + "　様").FontSize(20).Bold().FontColor(p.Navy);
+            column.Item().PaddingTop(20).Table(table =>
             {
-                PdfReportComponents.AddHeading(column, ctx, title, subtitle);
-                column.Item().PaddingTop(24).AlignCenter().Text(customerName + "　様").FontSize(20).Bold().FontColor(p.Navy);
-                column.Item().PaddingTop(20).Table(table =>
+                table.ColumnsDefinition(columns =>
                 {
-                    table.ColumnsDefinition(columns =>
-                    {
-                        columns.ConstantColumn(120);
-                        columns.RelativeColumn();
-                    });
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "対象期間", period);
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "テーマ", themesText);
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "作成日", DateTime.Now.ToString("yyyy年M月d日"));
+                    columns.ConstantColumn(120);
+                    columns.RelativeColumn();
                 });
-                column.Item().PaddingTop(20).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(12).Column(box =>
-                {
-                    box.Item().Text("この資料の見方").FontSize(11f).SemiBold().FontColor(p.Navy);
-                    box.Item().PaddingTop(6).Text("各テーマに関わる宮へ、大限・流年の四化がどう重なるかを年ごとに整理しています。").FontSize(9.6f).LineHeight(1.5f);
-                    box.Item().PaddingTop(4).Text(LegendText).FontSize(9.2f).LineHeight(1.5f);
-                    box.Item().PaddingTop(4).Text(ThemeScoreCalculator.DisclaimerText).FontSize(9.2f).FontColor(p.SubInk);
-                });
+                PdfReportComponents.AddKeyValueRow(table, ctx, "対象期間", period);
+                PdfReportComponents.AddKeyValueRow(table, ctx, "テーマ", themesText);
+                PdfReportComponents.AddKeyValueRow(table, ctx, "作成日", DateTime.Now.ToString("yyyy年M月d日"));
             });
-            PdfReportComponents.AddFooter(page, ctx);
+            column.Item().PaddingTop(20).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(12).Column(box =>
+            {
+                box.Item().Text("この資料の見方").FontSize(11f).SemiBold().FontColor(p.Navy);
+                box.Item().PaddingTop(6).Text("各テーマに関わる宮へ、大限・流年の四化がどう重なるかを年ごとに整理しています。").FontSize(9.6f).LineHeight(1.5f);
+                box.Item().PaddingTop(4).Text(LegendText).FontSize(9.2f).LineHeight(1.5f);
+                box.Item().PaddingTop(4).Text(ThemeScoreCalculator.DisclaimerText).FontSize(9.2f).FontColor(p.SubInk);
+            });
         });
     }
 
     internal static void AddThemePage(IDocumentContainer container, PdfReportContext ctx, ZiweiChart chart, ThemeKind theme,
         IReadOnlyList<AnnualRow> annuals, IReadOnlyList<ThemeYearScore> scores, string period)
     {
-        var p = ctx.Palette;
         var label = ThemeScoreCalculator.DisplayName(theme);
         var profile = ThemeScoreCalculator.BuildProfile(chart, theme);
-        container.Page(page =>
+        ReportPdfParts.AddPage(container, ctx, label, period, (column, p) =>
         {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
+            column.Item().PaddingTop(10).Table(table =>
             {
-                PdfReportComponents.AddHeading(column, ctx, label, period);
-                column.Item().PaddingTop(10).Table(table =>
+                table.ColumnsDefinition(columns =>
                 {
-                    table.ColumnsDefinition(columns =>
-                    {
-                        columns.ConstantColumn(90);
-                        columns.RelativeColumn();
-                    });
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "関わる宮", profile.PalaceLabel);
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "主星", profile.MajorStarsText);
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "生年四化", profile.BirthSihuaText);
+                    columns.ConstantColumn(90);
+                    columns.RelativeColumn();
                 });
-                if (ThemeScoreCalculator.IsAllNormal(scores))
+                PdfReportComponents.AddKeyValueRow(table, ctx, "関わる宮", profile.PalaceLabel);
+                PdfReportComponents.AddKeyValueRow(table, ctx, "主星", profile.MajorStarsText);
+                PdfReportComponents.AddKeyValueRow(table, ctx, "生年四化", profile.BirthSihuaText);
+            });
+            if (ThemeScoreCalculator.IsAllNormal(scores))
+            {
+                column.Item().PaddingTop(10).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(10)
+                    .Text(ThemeScoreCalculator.NoMovementNoticeText(label)).FontSize(9.8f);
+            }
+            column.Item().PaddingTop(10).DefaultTextStyle(x => x.LineHeight(1.3f)).Table(table =>
+            {
+                table.ColumnsDefinition(columns =>
                 {
-                    column.Item().PaddingTop(10).Background(p.Washi).Border(1).BorderColor(p.Line).Padding(10)
-                        .Text(ThemeScoreCalculator.NoMovementNoticeText(label)).FontSize(9.8f);
-                }
-                column.Item().PaddingTop(10).DefaultTextStyle(x => x.LineHeight(1.3f)).Table(table =>
+                    columns.ConstantColumn(80);
+                    columns.ConstantColumn(44);
+                    columns.RelativeColumn();
+                });
+                table.Header(header =>
                 {
-                    table.ColumnsDefinition(columns =>
+                    foreach (var h in new[] { "年", "流れ", "理由" })
                     {
-                        columns.ConstantColumn(80);
-                        columns.ConstantColumn(44);
-                        columns.RelativeColumn();
-                    });
-                    table.Header(header =>
-                    {
-                        foreach (var h in new[] { "年", "流れ", "理由" })
-                        {
-                            header.Cell().Background(p.Navy).Padding(4).Text(h).FontColor(Colors.White).SemiBold().FontSize(8.8f);
-                        }
-                    });
-                    foreach (var s in scores)
-                    {
-                        var age = annuals.FirstOrDefault(a => a.Year == s.Year)?.Age;
-                        table.Cell().BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(age is null ? $"{s.Year}年" : $"{s.Year}年（{age}歳）").FontSize(8.6f);
-                        table.Cell().Background(LevelColor(s.Level)).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f)
-                            .AlignCenter().Text(LevelLabel(s.Level)).SemiBold().FontSize(8.8f).FontColor(s.Level == ThemeScoreCalculator.LevelAdjust ? p.Enji : p.Navy);
-                        table.Cell().BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(s.ReasonText).FontSize(8.4f);
+                        header.Cell().Background(p.Navy).Padding(4).Text(h).FontColor(Colors.White).SemiBold().FontSize(8.8f);
                     }
                 });
-                column.Item().PaddingTop(8).Text("※ " + ThemeDisclaimer(theme)).FontSize(8.6f).FontColor(p.SubInk);
+                foreach (var s in scores)
+                {
+                    var age = annuals.FirstOrDefault(a => a.Year == s.Year)?.Age;
+                    table.Cell().BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(age is null ? $"{s.Year}年" : $"{s.Year}年（{age}歳）").FontSize(8.6f);
+                    table.Cell().Background(LevelColor(s.Level)).BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f)
+                        .AlignCenter().Text(LevelLabel(s.Level)).SemiBold().FontSize(8.8f).FontColor(s.Level == ThemeScoreCalculator.LevelAdjust ? p.Enji : p.Navy);
+                    table.Cell().BorderBottom(0.6f).BorderColor(p.Line).Padding(3.5f).Text(s.ReasonText).FontSize(8.4f);
+                }
             });
-            PdfReportComponents.AddFooter(page, ctx);
+            column.Item().PaddingTop(8).Text("※ " + ThemeDisclaimer(theme)).FontSize(8.6f).FontColor(p.SubInk);
         });
     }
 }

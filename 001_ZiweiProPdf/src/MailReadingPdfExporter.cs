@@ -16,53 +16,46 @@ public sealed class MailReadingPdfExporter : IMailReadingPdfExporter
     public MailReadingPdfResult Export(MailReadingPdfRequest request)
     {
         var ctx = ReportPdfParts.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
-        var p = ctx.Palette;
 
         var document = Document.Create(container =>
         {
-            container.Page(page =>
+            ReportPdfParts.AddPage(container, ctx, "メール鑑定", $"{request.CategoryLabel}　{ctx.Profile.Brand}", (column, p) =>
             {
-                PdfReportComponents.ConfigurePage(page, ctx);
-                page.Content().Column(column =>
+                column.Item().PaddingTop(16).Table(table =>
                 {
-                    PdfReportComponents.AddHeading(column, ctx, "メール鑑定", $"{request.CategoryLabel}　{ctx.Profile.Brand}");
-                    column.Item().PaddingTop(16).Table(table =>
+                    table.ColumnsDefinition(columns =>
                     {
-                        table.ColumnsDefinition(columns =>
-                        {
-                            columns.ConstantColumn(120);
-                            columns.RelativeColumn();
-                        });
-                        PdfReportComponents.AddKeyValueRow(table, ctx, "お名前", $"{request.CustomerName} 様");
-                        PdfReportComponents.AddKeyValueRow(table, ctx, "ご相談テーマ", request.CategoryLabel);
-                        PdfReportComponents.AddKeyValueRow(table, ctx, "本文の目安", $"約{request.TargetChars}字");
-                        PdfReportComponents.AddKeyValueRow(table, ctx, "作成日", DateTime.Now.ToString("yyyy年M月d日"));
+                        columns.ConstantColumn(120);
+                        columns.RelativeColumn();
                     });
-                    if (!string.IsNullOrWhiteSpace(request.Greeting))
-                    {
-                        column.Item().PaddingTop(18).Text(request.Greeting).FontSize(10.5f).LineHeight(1.7f);
-                    }
-                    // Each 【…】 line becomes a small heading; the lines between stay one paragraph.
-                    foreach (var line in request.BodyText.Replace("\r\n", "\n").Split('\n'))
-                    {
-                        if (line.StartsWith('【'))
-                        {
-                            column.Item().PaddingTop(14).Text(line.Trim()).FontSize(11.5f).SemiBold().FontColor(p.Navy);
-                        }
-                        else if (line.Trim().Length > 0)
-                        {
-                            column.Item().PaddingTop(4).Text(line.Trim()).FontSize(10.5f).LineHeight(1.7f);
-                        }
-                    }
-                    if (!string.IsNullOrWhiteSpace(request.Closing))
-                    {
-                        column.Item().PaddingTop(18).Text(request.Closing).FontSize(10.5f).LineHeight(1.7f);
-                    }
-                    column.Item().PaddingTop(18).Text("免責事項").FontSize(11).FontColor(p.Enji).SemiBold();
-                    column.Item().PaddingTop(4).Text(string.IsNullOrWhiteSpace(request.Disclaimer) ? ctx.Profile.Disclaimer : request.Disclaimer)
-                        .FontSize(9.5f).LineHeight(1.6f);
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "お名前", $"{request.CustomerName} 様");
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "ご相談テーマ", request.CategoryLabel);
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "本文の目安", $"約{request.TargetChars}字");
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "作成日", DateTime.Now.ToString("yyyy年M月d日"));
                 });
-                PdfReportComponents.AddFooter(page, ctx);
+                if (!string.IsNullOrWhiteSpace(request.Greeting))
+                {
+                    column.Item().PaddingTop(18).Text(request.Greeting).FontSize(10.5f).LineHeight(1.7f);
+                }
+                // Each 【…】 line becomes a small heading; the lines between stay one paragraph.
+                foreach (var line in request.BodyText.Replace("\r\n", "\n").Split('\n'))
+                {
+                    if (line.StartsWith('【'))
+                    {
+                        column.Item().PaddingTop(14).Text(line.Trim()).FontSize(11.5f).SemiBold().FontColor(p.Navy);
+                    }
+                    else if (line.Trim().Length > 0)
+                    {
+                        column.Item().PaddingTop(4).Text(line.Trim()).FontSize(10.5f).LineHeight(1.7f);
+                    }
+                }
+                if (!string.IsNullOrWhiteSpace(request.Closing))
+                {
+                    column.Item().PaddingTop(18).Text(request.Closing).FontSize(10.5f).LineHeight(1.7f);
+                }
+                column.Item().PaddingTop(18).Text("免責事項").FontSize(11).FontColor(p.Enji).SemiBold();
+                column.Item().PaddingTop(4).Text(string.IsNullOrWhiteSpace(request.Disclaimer) ? ctx.Profile.Disclaimer : request.Disclaimer)
+                    .FontSize(9.5f).LineHeight(1.6f);
             });
         });
 

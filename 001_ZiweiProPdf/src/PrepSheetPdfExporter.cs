@@ -36,90 +36,76 @@ public sealed class PrepSheetPdfExporter : IPrepSheetPdfExporter
 
     private static void AddDayListPage(IDocumentContainer container, PdfReportContext ctx, DateOnly date, IReadOnlyList<PrepSheetInput> sheets)
     {
-        var p = ctx.Palette;
-        container.Page(page =>
+        ReportPdfParts.AddPage(container, ctx, "鑑定準備シート", $"{date:yyyy年M月d日}のご予約 {sheets.Count}件", (column, p) =>
         {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
+            if (sheets.Count == 0)
             {
-                PdfReportComponents.AddHeading(column, ctx, "鑑定準備シート", $"{date:yyyy年M月d日}のご予約 {sheets.Count}件");
-                if (sheets.Count == 0)
+                column.Item().PaddingTop(16).Text("この日のご予約はありません。").FontSize(10.5f);
+                return;
+            }
+            column.Item().PaddingTop(14).Table(table =>
+            {
+                table.ColumnsDefinition(columns =>
                 {
-                    column.Item().PaddingTop(16).Text("この日のご予約はありません。").FontSize(10.5f);
-                    return;
-                }
-                column.Item().PaddingTop(14).Table(table =>
+                    columns.ConstantColumn(56);
+                    columns.ConstantColumn(110);
+                    columns.RelativeColumn();
+                    columns.RelativeColumn();
+                });
+                table.Header(header =>
                 {
-                    table.ColumnsDefinition(columns =>
+                    foreach (var h in new[] { "時刻", "お名前", "テーマ", "顧客台帳" })
                     {
-                        columns.ConstantColumn(56);
-                        columns.ConstantColumn(110);
-                        columns.RelativeColumn();
-                        columns.RelativeColumn();
-                    });
-                    table.Header(header =>
-                    {
-                        foreach (var h in new[] { "時刻", "お名前", "テーマ", "顧客台帳" })
-                        {
-                            header.Cell().Background(p.Navy).Padding(3).Text(h).FontColor(Colors.White).FontSize(8.8f).SemiBold();
-                        }
-                    });
-                    foreach (var s in sheets)
-                    {
-                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(3).Text($"{s.ScheduledAt.ToLocalTime():HH:mm}").FontSize(9f);
-                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(3).Text(s.CustomerName + " 様").FontSize(9f);
-                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(3).Text(s.Theme).FontSize(9f);
-                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(3).Text(s.LinkStatus).FontSize(8.6f).FontColor(s.Customer is null ? p.Enji : p.Ink);
+                        header.Cell().Background(p.Navy).Padding(3).Text(h).FontColor(Colors.White).FontSize(8.8f).SemiBold();
                     }
                 });
+                foreach (var s in sheets)
+                {
+                    table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(3).Text($"{s.ScheduledAt.ToLocalTime():HH:mm}").FontSize(9f);
+                    table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(3).Text(s.CustomerName + " 様").FontSize(9f);
+                    table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(3).Text(s.Theme).FontSize(9f);
+                    table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(3).Text(s.LinkStatus).FontSize(8.6f).FontColor(s.Customer is null ? p.Enji : p.Ink);
+                }
             });
-            PdfReportComponents.AddFooter(page, ctx);
         });
     }
 
     private static void AddSheetPage(IDocumentContainer container, PdfReportContext ctx, PrepSheetInput sheet)
     {
-        var p = ctx.Palette;
-        container.Page(page =>
+        ReportPdfParts.AddPage(container, ctx, $"{sheet.CustomerName} 様", $"{sheet.ScheduledAt.ToLocalTime():yyyy年M月d日 HH:mm}　{sheet.Theme}", (column, p) =>
         {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
+            column.Item().PaddingTop(12).Table(table =>
             {
-                PdfReportComponents.AddHeading(column, ctx, $"{sheet.CustomerName} 様", $"{sheet.ScheduledAt.ToLocalTime():yyyy年M月d日 HH:mm}　{sheet.Theme}");
-                column.Item().PaddingTop(12).Table(table =>
+                table.ColumnsDefinition(columns =>
                 {
-                    table.ColumnsDefinition(columns =>
-                    {
-                        columns.ConstantColumn(110);
-                        columns.RelativeColumn();
-                    });
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "顧客台帳", sheet.LinkStatus);
-                    if (sheet.Customer is not null && sheet.ChartSummary.Length > 0)
-                    {
-                        PdfReportComponents.AddKeyValueRow(table, ctx, "生年月日",
-                            $"{sheet.Customer.BirthDate:yyyy年M月d日} {sheet.Customer.BirthTime:HH:mm}（数え{sheet.Age}歳）");
-                        PdfReportComponents.AddKeyValueRow(table, ctx, "命盤の骨格", sheet.ChartSummary);
-                        PdfReportComponents.AddKeyValueRow(table, ctx, "当日の巡り", sheet.PeriodLabel);
-                    }
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "前回の鑑定", sheet.LastSessionText);
-                    PdfReportComponents.AddKeyValueRow(table, ctx, "前回のメモ", sheet.LastNoteText);
-                    if (!string.IsNullOrWhiteSpace(sheet.Memo))
-                    {
-                        PdfReportComponents.AddKeyValueRow(table, ctx, "予約メモ", sheet.Memo);
-                    }
+                    columns.ConstantColumn(110);
+                    columns.RelativeColumn();
                 });
-                if (sheet.UpcomingEvents.Count > 0)
+                PdfReportComponents.AddKeyValueRow(table, ctx, "顧客台帳", sheet.LinkStatus);
+                if (sheet.Customer is not null && sheet.ChartSummary.Length > 0)
                 {
-                    column.Item().PaddingTop(12).Text("この先1か月の節目").FontSize(10.5f).SemiBold().FontColor(p.Navy);
-                    foreach (var e in sheet.UpcomingEvents)
-                    {
-                        column.Item().PaddingTop(3).Text($"・{e.Date:M月d日}［{e.Kind}］{e.Title}").FontSize(9.6f);
-                    }
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "生年月日",
+                        $"{sheet.Customer.BirthDate:yyyy年M月d日} {sheet.Customer.BirthTime:HH:mm}（数え{sheet.Age}歳）");
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "命盤の骨格", sheet.ChartSummary);
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "当日の巡り", sheet.PeriodLabel);
                 }
-                column.Item().PaddingTop(14).Text("準備メモ").FontSize(10.5f).SemiBold().FontColor(p.Navy);
-                column.Item().PaddingTop(4).Border(1).BorderColor(p.Line).Height(160).Padding(6).Text("").FontSize(9);
+                PdfReportComponents.AddKeyValueRow(table, ctx, "前回の鑑定", sheet.LastSessionText);
+                PdfReportComponents.AddKeyValueRow(table, ctx, "前回のメモ", sheet.LastNoteText);
+                if (!string.IsNullOrWhiteSpace(sheet.Memo))
+                {
+                    PdfReportComponents.AddKeyValueRow(table, ctx, "予約メモ", sheet.Memo);
+                }
             });
-            PdfReportComponents.AddFooter(page, ctx);
+            if (sheet.UpcomingEvents.Count > 0)
+            {
+                column.Item().PaddingTop(12).Text("この先1か月の節目").FontSize(10.5f).SemiBold().FontColor(p.Navy);
+                foreach (var e in sheet.UpcomingEvents)
+                {
+                    column.Item().PaddingTop(3).Text($"・{e.Date:M月d日}［{e.Kind}］{e.Title}").FontSize(9.6f);
+                }
+            }
+            column.Item().PaddingTop(14).Text("準備メモ").FontSize(10.5f).SemiBold().FontColor(p.Navy);
+            column.Item().PaddingTop(4).Border(1).BorderColor(p.Line).Height(160).Padding(6).Text("").FontSize(9);
         });
     }
 }
