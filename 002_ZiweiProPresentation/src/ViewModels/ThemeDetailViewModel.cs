@@ -38,7 +38,7 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         SelectedRangeOption = RangeOptions[0];
     }
 
-    public ThemeKind Theme { get; }
+    private ThemeKind Theme { get; }
     public string Title { get; }
     public string DisclaimerText { get; }
 

@@ -86,7 +86,7 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
         RefreshCompatibility();
     }
 
-    public void ApplySelectedYear(int year)
+    private void ApplySelectedYear(int year)
     {
         SelectedYear = year;
         SelectedYearCells.Clear();

@@ -49,9 +49,8 @@ public class ThemeScreenTests
         }
 
         vm.SelectedRangeOption = vm.RangeOptions[0];
-        vm.ApplySelectedYear(ThisYear + 3);
-        Assert.Equal(ThemeScoreCalculator.AllThemes.Select(t => (t, ThisYear + 3)), vm.SelectedYearCells.Select(c => (c.Theme, c.Year)));
         vm.OpenCellCommand.Execute(vm.Rows[1].Cells[5]);
+        Assert.Equal(ThemeScoreCalculator.AllThemes.Select(t => (t, ThisYear + 5)), vm.SelectedYearCells.Select(c => (c.Theme, c.Year)));
         Assert.Equal([(ThemeKind.Wealth, ThisYear + 5)], opened);
 
         var partner = Chart("佐藤一郎");
