@@ -78,8 +78,8 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
             });
         });
 
-        var (filePath, size, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"講師キット_{DateTime.Now:yyyyMMdd_HHmmss}_{levelLabel}.pdf");
-        return new LecturerKitPdfResult(filePath, size, pageCount, DateTimeOffset.Now,
+        var (filePath, _, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"講師キット_{DateTime.Now:yyyyMMdd_HHmmss}_{levelLabel}.pdf");
+        return new LecturerKitPdfResult(filePath, pageCount,
             $"講師キット（{levelLabel}）を作成しました。手順 {request.Steps.Count}・小テスト {request.Quiz.Count}問。");
     }
 }

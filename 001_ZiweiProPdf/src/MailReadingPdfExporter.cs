@@ -59,8 +59,8 @@ public sealed class MailReadingPdfExporter : IMailReadingPdfExporter
             });
         });
 
-        var (filePath, size, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_メール鑑定_{request.CategoryLabel}.pdf");
-        return new MailReadingPdfResult(filePath, size, pageCount, DateTimeOffset.Now,
+        var (filePath, _, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_メール鑑定_{request.CategoryLabel}.pdf");
+        return new MailReadingPdfResult(filePath, pageCount,
             $"メール鑑定パック（{request.CategoryLabel}）を作成しました。");
     }
 }

@@ -29,8 +29,8 @@ public sealed class PrepSheetPdfExporter : IPrepSheetPdfExporter
             }
         });
 
-        var (filePath, size, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"鑑定準備シート_{DateTime.Now:yyyyMMdd_HHmmss}_{request.TargetDate:yyyyMMdd}.pdf");
-        return new PrepSheetPdfResult(filePath, size, pageCount, DateTimeOffset.Now,
+        var (filePath, _, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"鑑定準備シート_{DateTime.Now:yyyyMMdd_HHmmss}_{request.TargetDate:yyyyMMdd}.pdf");
+        return new PrepSheetPdfResult(filePath, pageCount,
             $"{request.TargetDate:yyyy年M月d日}の鑑定準備シートを作成しました（予約 {sheets.Count} 件）。");
     }
 

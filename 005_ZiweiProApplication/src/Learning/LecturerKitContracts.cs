@@ -33,7 +33,7 @@ public sealed record LecturerKitPdfRequest(
     bool IsTrial,
     string? DesignThemeId);
 
-public sealed record LecturerKitPdfResult(string OutputPath, long FileSizeBytes, int PageCount, DateTimeOffset CreatedAt, string Message);
+public sealed record LecturerKitPdfResult(string OutputPath, int PageCount, string Message);
 
 public interface ILecturerKitPdfExporter
 {

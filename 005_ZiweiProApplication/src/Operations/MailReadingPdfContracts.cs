@@ -19,7 +19,7 @@ public sealed record MailReadingPdfRequest(
     bool IsTrial,
     string? DesignThemeId = null);
 
-public sealed record MailReadingPdfResult(string OutputPath, long FileSizeBytes, int PageCount, DateTimeOffset CreatedAt, string Message);
+public sealed record MailReadingPdfResult(string OutputPath, int PageCount, string Message);
 
 public interface IMailReadingPdfExporter
 {

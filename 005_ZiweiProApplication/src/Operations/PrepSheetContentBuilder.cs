@@ -38,7 +38,7 @@ public sealed record PrepSheetPdfRequest(
     bool IsTrial,
     string? DesignThemeId);
 
-public sealed record PrepSheetPdfResult(string OutputPath, long FileSizeBytes, int PageCount, DateTimeOffset CreatedAt, string Message);
+public sealed record PrepSheetPdfResult(string OutputPath, int PageCount, string Message);
 
 public interface IPrepSheetPdfExporter
 {
