@@ -15,29 +15,14 @@ namespace ZiweiPro.Pdf;
 /// <summary>「講師キット」のPDF生成実装。</summary>
 public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
 {
-    private const string FontName = "ZiweiMincho";
-    private static readonly string[] BundledFontFiles =
-    [
-        "ShipporiMincho-Medium.ttf",
-        "ShipporiMincho-SemiBold.ttf",
-        "ShipporiMincho-Bold.ttf",
-    ];
-
     public LecturerKitPdfResult Export(LecturerKitPdfRequest request)
     {
-        Directory.CreateDirectory(request.OutputDirectory);
-        PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
-        var ctx = new PdfReportContext(
-            request.Profile ?? ZiweiBranding.DefaultProfile,
-            request.IsTrial,
-            FontName,
-            ZiweiPremiumDesignThemes.Resolve(request.DesignThemeId),
-            "体験版　SAMPLE", "【体験版・SAMPLE】 ");
+        var ctx = ReportPdfParts.CreateContext(request.Profile, request.IsTrial, request.DesignThemeId);
         var levelLabel = request.Level == LecturerKitLevel.Intermediate ? "中級" : "初級";
 
         var document = Document.Create(container =>
         {
-            AddPage(container, ctx, request.Title, $"{levelLabel}　{ctx.Profile.Brand}", (column, p) =>
+            ReportPdfParts.AddPage(container, ctx, request.Title, $"{levelLabel}　{ctx.Profile.Brand}", (column, p) =>
             {
                 column.Item().PaddingTop(16).Table(table =>
                 {
@@ -55,7 +40,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
                     .Text("個人情報（生年月日時・年齢）は伏せ字（●）にしています。実際の鑑定では必ずご本人の同意を得たうえで命盤を扱ってください。")
                     .FontSize(9.8f).LineHeight(1.6f);
             });
-            AddPage(container, ctx, "読み解きの手順", "この命盤を順に読んでいきます", (column, p) =>
+            ReportPdfParts.AddPage(container, ctx, "読み解きの手順", "この命盤を順に読んでいきます", (column, p) =>
             {
                 foreach (var step in request.Steps)
                 {
@@ -65,7 +50,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
                     column.Item().PaddingTop(3).Text("ポイント：" + step.Point).FontSize(9.4f).FontColor(p.SubInk);
                 }
             });
-            AddPage(container, ctx, "小テスト", "正しいものを一つ選んでください", (column, p) =>
+            ReportPdfParts.AddPage(container, ctx, "小テスト", "正しいものを一つ選んでください", (column, p) =>
             {
                 foreach (var q in request.Quiz)
                 {
@@ -73,7 +58,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
                     column.Item().PaddingTop(4).Text(string.Join("　", q.Choices.Select((c, i) => $"（{i + 1}）{c}"))).FontSize(10.2f);
                 }
             });
-            AddPage(container, ctx, "解答と解説", "講師用（受講生への配布時は外してください）", (column, p) =>
+            ReportPdfParts.AddPage(container, ctx, "解答と解説", "講師用（受講生への配布時は外してください）", (column, p) =>
             {
                 foreach (var q in request.Quiz)
                 {
@@ -81,7 +66,7 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
                     column.Item().PaddingTop(3).Text(q.Explanation).FontSize(9.8f).LineHeight(1.6f);
                 }
             });
-            AddPage(container, ctx, "よくある質問", "用語の確認", (column, p) =>
+            ReportPdfParts.AddPage(container, ctx, "よくある質問", "用語の確認", (column, p) =>
             {
                 foreach (var faq in request.Faqs)
                 {
@@ -93,26 +78,8 @@ public sealed class LecturerKitPdfExporter : ILecturerKitPdfExporter
             });
         });
 
-        var fileName = PdfReportComponents.MakeSafeFileName($"講師キット_{DateTime.Now:yyyyMMdd_HHmmss}_{levelLabel}.pdf");
-        var filePath = Path.Combine(request.OutputDirectory, fileName);
-        document.GeneratePdf(filePath);
-        var pageCount = PdfPageCounter.Count(filePath);
-        return new LecturerKitPdfResult(filePath, new FileInfo(filePath).Length, pageCount, DateTimeOffset.Now,
+        var (filePath, _, pageCount) = ReportPdfParts.Write(document, request.OutputDirectory, $"講師キット_{DateTime.Now:yyyyMMdd_HHmmss}_{levelLabel}.pdf");
+        return new LecturerKitPdfResult(filePath, pageCount,
             $"講師キット（{levelLabel}）を作成しました。手順 {request.Steps.Count}・小テスト {request.Quiz.Count}問。");
-    }
-
-    private static void AddPage(IDocumentContainer container, PdfReportContext ctx, string title, string? subtitle,
-        Action<ColumnDescriptor, PdfPalette> content)
-    {
-        container.Page(page =>
-        {
-            PdfReportComponents.ConfigurePage(page, ctx);
-            page.Content().Column(column =>
-            {
-                PdfReportComponents.AddHeading(column, ctx, title, subtitle);
-                content(column, ctx.Palette);
-            });
-            PdfReportComponents.AddFooter(page, ctx);
-        });
     }
 }

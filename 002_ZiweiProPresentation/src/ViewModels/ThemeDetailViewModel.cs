@@ -7,7 +7,6 @@
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Operations;
 using ZiweiPro.Application.Operations;
 using ZiweiPro.Core.Domain;
@@ -39,7 +38,7 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         SelectedRangeOption = RangeOptions[0];
     }
 
-    public ThemeKind Theme { get; }
+    private ThemeKind Theme { get; }
     public string Title { get; }
     public string DisclaimerText { get; }
 
@@ -47,9 +46,6 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
 
     [ObservableProperty]
     public partial ThemeLifeMapRangeOption SelectedRangeOption { get; set; }
-
-    [ObservableProperty]
-    public partial bool HasChart { get; set; }
 
     [ObservableProperty]
     public partial string CustomerName { get; set; } = "";
@@ -95,23 +91,19 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         SelectedBar = Bars.FirstOrDefault(b => b.Year == year);
     }
 
-    [RelayCommand]
-    private void SelectBar(ThemeDetailBarPoint bar) => ApplySelectedYear(bar.Year);
-
     partial void OnSelectedRangeOptionChanged(ThemeLifeMapRangeOption value) => Refresh();
 
-    /// <summary>Writes this theme over the current span; null when there is no chart.</summary>
-    public ThemeDetailPdfResult? ExportPdf(string outputDirectory, PractitionerProfile? profile, bool isTrial, string? designThemeId)
+    /// <summary>Writes this theme over the current span.</summary>
+    public void ExportPdf(string outputDirectory, PractitionerProfile? profile, bool isTrial, string? designThemeId)
     {
         if (_chart is null || !AppEdition.IsPremium || Bars.Count == 0)
         {
             PdfStatus = "鑑定を実行するとテーマ別PDFを作成できます。";
-            return null;
+            return;
         }
         var result = _pdfExporter.Export(new ThemeDetailPdfRequest(
             _chart.Input.DisplayName, _chart, Theme, Bars.Select(b => b.Year).ToList(), outputDirectory, profile, isTrial, designThemeId));
         PdfStatus = string.IsNullOrEmpty(result.OutputPath) ? result.Message : result.Message + "\n" + result.OutputPath;
-        return result;
     }
 
     private void Refresh()
@@ -120,7 +112,6 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         Bars.Clear();
         Highlights.Clear();
         SelectedBar = null;
-        HasChart = _chart is not null;
         if (_chart is null || !AppEdition.IsPremium)
         {
             CustomerName = "";

@@ -42,16 +42,15 @@ public class ThemeScreenTests
             vm.SelectedRangeOption = option;
             var years = ExpectedYears(option.Mode, chart);
             Assert.Equal(years, vm.Years);
-            Assert.Equal(ThemeScoreCalculator.AllThemes, vm.Rows.Select(r => r.Theme));
+            Assert.Equal(ThemeScoreCalculator.AllThemes, vm.Rows.Select(r => r.Cells[0].Theme));
             Assert.Equal(Scores(chart, years).Select(s => (s.Theme, s.Year, s.Level)),
                 vm.Rows.SelectMany(r => r.Cells).Select(c => (c.Theme, c.Year, c.Level)));
             Assert.All(vm.Rows, r => Assert.Equal(r.Cells.All(c => c.Level == 0), r.Label.StartsWith('※')));
         }
 
         vm.SelectedRangeOption = vm.RangeOptions[0];
-        vm.ApplySelectedYear(ThisYear + 3);
-        Assert.Equal(ThemeScoreCalculator.AllThemes.Select(t => (t, ThisYear + 3)), vm.SelectedYearCells.Select(c => (c.Theme, c.Year)));
         vm.OpenCellCommand.Execute(vm.Rows[1].Cells[5]);
+        Assert.Equal(ThemeScoreCalculator.AllThemes.Select(t => (t, ThisYear + 5)), vm.SelectedYearCells.Select(c => (c.Theme, c.Year)));
         Assert.Equal([(ThemeKind.Wealth, ThisYear + 5)], opened);
 
         var partner = Chart("佐藤一郎");
@@ -62,9 +61,10 @@ public class ThemeScreenTests
         vm.SetCompatibility(null, null, null);
         Assert.Null(vm.CompatibilityRow);
 
-        var pdf = vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null)!;
-        Assert.True(File.Exists(pdf.OutputPath));
-        Assert.Contains($"{ThisYear}-{ThisYear + 9}年", pdf.OutputPath);
+        vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null);
+        var pdf = vm.PdfStatus.Split('\n')[^1];
+        Assert.True(File.Exists(pdf));
+        Assert.Contains($"{ThisYear}-{ThisYear + 9}年", pdf);
     }
 
     [Theory]
@@ -96,16 +96,17 @@ public class ThemeScreenTests
         Assert.Equal(ThemeLifeMapRangeMode.TwentyYears, vm.SelectedRangeOption.Mode);
         Assert.Equal(ThisYear + 15, vm.SelectedBar!.Year);
 
-        var pdf = vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null)!;
-        Assert.True(File.Exists(pdf.OutputPath));
-        Assert.Contains($"_{ThemeScoreCalculator.DisplayName(theme)}_{ThisYear}-{ThisYear + 19}年", pdf.OutputPath);
-        Assert.Equal(3, pdf.PageCount);
+        vm.ExportPdf(PdfExporterTests.TempDir(), null, false, null);
+        var pdf = vm.PdfStatus.Split('\n')[^1];
+        Assert.True(File.Exists(pdf));
+        Assert.Contains($"_{ThemeScoreCalculator.DisplayName(theme)}_{ThisYear}-{ThisYear + 19}年", pdf);
+        Assert.Equal(3, PdfExporterTests.PageTexts(pdf).Length);
     }
 
     [Fact]
     public void Without_a_chart_the_screens_are_empty_and_write_no_pdf()
     {
-        var map = new ThemeLifeMapViewModel(Engine, new LifeMapPdfExporter(Engine));
+        var map = new ThemeLifeMapViewModel(Engine, new LifeMapPdfExporter(Engine), (_, _) => { });
         map.SetChart(Chart());
         map.SetChart(null);
         var detail = new ThemeDetailViewModel(ThemeKind.Career, Engine, new ThemeDetailPdfExporter(Engine));
@@ -113,7 +114,9 @@ public class ThemeScreenTests
 
         Assert.Empty(map.Rows);
         Assert.Empty(detail.Bars);
-        Assert.Null(map.ExportPdf(PdfExporterTests.TempDir(), null, false, null));
-        Assert.Null(detail.ExportPdf(PdfExporterTests.TempDir(), null, false, null));
+        map.ExportPdf(PdfExporterTests.TempDir(), null, false, null);
+        detail.ExportPdf(PdfExporterTests.TempDir(), null, false, null);
+        Assert.Equal("鑑定を実行するとライフマップPDFを作成できます。", map.PdfStatus);
+        Assert.Equal("鑑定を実行するとテーマ別PDFを作成できます。", detail.PdfStatus);
     }
 }
