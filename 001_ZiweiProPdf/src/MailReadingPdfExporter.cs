@@ -1,7 +1,8 @@
 /*
- * Writes the mail-reading pack as a PDF: a cover with the customer, category and target length,
- * then the letter itself (greeting, the drafted body section by section, closing) and the
- * disclaimer. Headings of the draft (lines in 【…】) are set apart from their paragraphs.
+ * Writes the mail-reading pack as a PDF in one flow of pages: the heading (category and brand), a
+ * table of the customer, category, target length and date, then the letter itself (greeting, the
+ * drafted body section by section, closing) and the disclaimer (the request's, or else the
+ * practitioner's). Headings of the draft (lines in 【…】) are set apart from their paragraphs.
  */
 using FortuneKit.Pdf;
 using QuestPDF.Fluent;

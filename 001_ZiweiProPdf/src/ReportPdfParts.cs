@@ -1,9 +1,9 @@
 /*
- * Parts shared by the added report exporters (diff, rule-set comparison, theme life map, lecturer
- * kit, follow-up centre, preparation sheet, mail reading): the report context (the report font
- * registered first), a page with heading and footer around the caller's content, the closing page
- * (a note on how to read the report, then the practitioner's disclaimer) and writing the document
- * under a safe file name, with the page count read back from the written file.
+ * Parts shared by the diff, rule-set comparison, theme life map, theme detail, lecturer kit,
+ * follow-up centre, preparation sheet and mail reading report exporters: the report context (the
+ * report font registered first), a page with heading and footer around the caller's content, the
+ * closing page (a note on how to read the report, then the practitioner's disclaimer) and writing
+ * the document under a safe file name, with the page count read back from the written file.
  */
 using FortuneKit.Application.Operations;
 using FortuneKit.Pdf;

@@ -1,9 +1,10 @@
 /*
  * Extends the shared fortune shell view model with bindable state for the chart preview, the
  * reading editor, the presenter, mail drafts and the JSON export status, all as source-generated
- * observable properties (the other inputs are declared in ShellViewModel.cs). Change hooks tie navigation to the activation lock
- * and the screen policy. They also re-run the chart whenever the selected customer, rule set,
- * intake name or birth date changes, so the chart follows the current inputs.
+ * observable properties (the other inputs are declared in ShellViewModel.cs). Change hooks tie
+ * navigation to the activation lock and the screen policy. They also re-run the chart whenever the
+ * selected customer, rule set, intake name or birth date changes, so the chart follows the current
+ * inputs.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using FortuneKit.Presentation.ViewModels;

@@ -2,8 +2,8 @@
  * Draws a line chart of fortune energy on a private Canvas that the control hosts as its only
  * visual child. The Mode property picks the annual or decade point list from the DataContext's
  * presenter. Redraw rebuilds every line, dot and label from scratch whenever the mode, data
- * context, size or arrangement changes. Energy is read on a 0–100 scale and mapped onto the plot
- * height, and ChartColors supplies the fixed brushes.
+ * context (or its Presenter), size or arrangement changes. Energy is read on a 0–100 scale and
+ * mapped onto the plot height, and ChartColors supplies the fixed brushes.
  */
 using System.Windows;
 using System.Windows.Controls;

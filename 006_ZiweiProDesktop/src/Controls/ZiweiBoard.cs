@@ -1,8 +1,9 @@
 /*
  * Builds the palace chart as a 4×4 grid of equal cells and rebuilds it whenever the DataContext is
- * replaced or its Presenter changes. Redraw clears the grid and reads the ShellViewModel's Presenter. It adds one bordered
- * cell per PalaceCell at that cell's own GridRow and GridCol, then a summary block over the inner
- * 2×2 area. The grid is the control's only child, so the control measures and arranges it itself.
+ * replaced or its Presenter changes. Redraw clears the grid and reads the ShellViewModel's
+ * Presenter. It adds one bordered cell per PalaceCell at that cell's own GridRow and GridCol, then
+ * a summary block over the inner 2×2 area. The grid is the control's only child, so the control
+ * measures and arranges it itself.
  */
 using System.Windows;
 using System.Windows.Controls;

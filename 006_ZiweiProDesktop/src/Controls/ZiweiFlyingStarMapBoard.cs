@@ -1,10 +1,11 @@
 /*
  * Draws the flying-star map on a fixed 700×760 canvas, rebuilding it from Presenter.FlyingStarMap
- * whenever the DataContext is replaced or its Presenter changes. Painting order is ring, then arrows, then nodes with their
- * labels, so node circles cover arrow ends. NodeCenter gives every position on the ring. EdgePoint
- * pulls arrow endpoints inward from the node centres, and AddArrowHead aligns each head with the
- * curve's final direction. The text helpers measure each TextBlock before placing it so it can be
- * centred or side-aligned. Layout ignores constraints and always reports W×H.
+ * whenever the DataContext is replaced or its Presenter changes. Painting order is ring, then
+ * arrows, then nodes with their labels, so node circles cover arrow ends. NodeCenter gives every
+ * position on the ring. EdgePoint pulls arrow endpoints inward from the node centres, and
+ * AddArrowHead aligns each head with the curve's final direction. The text helpers measure each
+ * TextBlock before placing it so it can be centred or side-aligned. Layout ignores constraints and
+ * always reports W×H.
  */
 using System.Windows;
 using System.Windows.Controls;

@@ -1,8 +1,3 @@
-/*
- * ライブ鑑定コックピット: 鑑定中の要約行、テーマ別の読み物、経過時間のタイマー、鑑定メモと履歴。
- * The view model's timer text changes only when Tick runs, so the view calls it once a second
- * while it is shown.
- */
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ZiweiPro.Presentation.ViewModels;
@@ -11,6 +6,8 @@ namespace ZiweiPro.Desktop.Views;
 
 public partial class LiveCockpitView : UserControl
 {
+    // The view model's timer text changes only when Tick runs, so the view calls it once a second
+    // while it is shown.
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
 
     public LiveCockpitView()

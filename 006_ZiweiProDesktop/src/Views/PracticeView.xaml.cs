@@ -1,6 +1,3 @@
-/*
- * 予約・売上・択日: 0 = 予約と売上、1 = 択日（吉日）、2 = ツール（メール下書き・CSV一括鑑定・命盤JSON出力）。
- */
 using System.Windows.Controls;
 
 namespace ZiweiPro.Desktop.Views;

@@ -1,8 +1,3 @@
-/*
- * プレゼンモード: テーマ別の投影（命盤・今年・大限・四化）と、台本の章と経過時間のタイマー。
- * The view model's timer text changes only when Tick runs, so the view calls it once a second
- * while it is shown.
- */
 using System.Windows.Controls;
 using System.Windows.Threading;
 using ZiweiPro.Presentation.ViewModels;
@@ -11,6 +6,8 @@ namespace ZiweiPro.Desktop.Views;
 
 public partial class PresentationModeView : UserControl
 {
+    // The view model's timer text changes only when Tick runs, so the view calls it once a second
+    // while it is shown.
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
 
     public PresentationModeView()

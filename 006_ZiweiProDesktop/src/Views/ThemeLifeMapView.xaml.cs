@@ -1,6 +1,3 @@
-/*
- * テーマ別ライフマップ: テーマ×年の運気の表（相性の重なりを含む）。
- */
 using System.Windows.Controls;
 
 namespace ZiweiPro.Desktop.Views;

@@ -1,6 +1,6 @@
 /*
- * 手動認証（オフライン認証）の画面。 The bindings in ActivationView.xaml name members of
- * FortuneShellViewModelBase, which the window sets as the DataContext.
+ * The bindings in ActivationView.xaml name members of FortuneShellViewModelBase, which the window
+ * sets as the DataContext.
  */
 using System.Windows.Controls;
 

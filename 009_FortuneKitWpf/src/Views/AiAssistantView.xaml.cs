@@ -1,6 +1,6 @@
 /*
- * AIアシスタント（使い方・用語の案内）の画面。 The bindings in AiAssistantView.xaml name members of
- * FortuneShellViewModelBase, which the window sets as the DataContext.
+ * The bindings in AiAssistantView.xaml name members of FortuneShellViewModelBase, which the window
+ * sets as the DataContext.
  */
 using System.Windows.Controls;
 

@@ -1,6 +1,6 @@
 /*
- * 設定・バックアップ・ライセンスの画面。 The bindings in SettingsView.xaml name members of
- * FortuneShellViewModelBase, which the window sets as the DataContext.
+ * The bindings in SettingsView.xaml name members of FortuneShellViewModelBase, which the window
+ * sets as the DataContext.
  */
 using System.Windows.Controls;
 

@@ -1,6 +1,6 @@
 /*
- * SNS投稿下書きの画面。 The bindings in SocialPostView.xaml name members of
- * FortuneShellViewModelBase, which the window sets as the DataContext.
+ * The bindings in SocialPostView.xaml name members of FortuneShellViewModelBase, which the window
+ * sets as the DataContext.
  */
 using System.Windows.Controls;
 
