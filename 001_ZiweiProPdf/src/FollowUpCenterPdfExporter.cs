@@ -1,8 +1,9 @@
 /*
  * Writes the follow-up centre as a PDF: a dashboard page (period, customers scanned, letters,
- * events by kind, the full event list and the customers skipped for lack of a birth date), then
- * one letter page per customer with the filled greeting, the period label, that customer's events
- * and the closing, and the shared disclaimer at the foot of each letter.
+ * events by kind, the full event list or a line saying there is nothing to follow up, and the
+ * customers skipped for lack of a birth date), then one letter page per customer with the filled
+ * greeting, the period label, that customer's events and the closing, and the shared disclaimer at
+ * the foot of each letter.
  */
 using FortuneKit.Pdf;
 using QuestPDF.Fluent;
@@ -51,30 +52,37 @@ public sealed class FollowUpCenterPdfExporter : IFollowUpCenterPdfExporter
                 PdfReportComponents.AddKeyValueRow(table, ctx, "イベント",
                     string.Join("／", ZiweiFollowUpKinds.All.Select(k => $"{k} {events.Count(e => e.Kind == k)}件")));
             });
-            column.Item().PaddingTop(14).Table(table =>
+            if (events.Count == 0)
             {
-                table.ColumnsDefinition(columns =>
+                column.Item().PaddingTop(16).Text("この期間にフォローするお客様はいません。").FontSize(10.5f);
+            }
+            else
+            {
+                column.Item().PaddingTop(14).Table(table =>
                 {
-                    columns.ConstantColumn(80);
-                    columns.ConstantColumn(90);
-                    columns.ConstantColumn(44);
-                    columns.RelativeColumn();
-                });
-                table.Header(header =>
-                {
-                    foreach (var h in new[] { "日付", "お名前", "種別", "内容" })
+                    table.ColumnsDefinition(columns =>
                     {
-                        header.Cell().Background(p.Navy).Padding(3).Text(h).FontColor(Colors.White).FontSize(8.6f).SemiBold();
+                        columns.ConstantColumn(80);
+                        columns.ConstantColumn(90);
+                        columns.ConstantColumn(44);
+                        columns.RelativeColumn();
+                    });
+                    table.Header(header =>
+                    {
+                        foreach (var h in new[] { "日付", "お名前", "種別", "内容" })
+                        {
+                            header.Cell().Background(p.Navy).Padding(3).Text(h).FontColor(Colors.White).FontSize(8.6f).SemiBold();
+                        }
+                    });
+                    foreach (var e in events)
+                    {
+                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text($"{e.Date:yyyy/M/d}").FontSize(8.6f);
+                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text(e.CustomerName).FontSize(8.6f);
+                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text(e.Kind).FontSize(8.6f).FontColor(p.Enji);
+                        table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text($"{e.Title}　{e.Detail}").FontSize(8.6f);
                     }
                 });
-                foreach (var e in events)
-                {
-                    table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text($"{e.Date:yyyy/M/d}").FontSize(8.6f);
-                    table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text(e.CustomerName).FontSize(8.6f);
-                    table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text(e.Kind).FontSize(8.6f).FontColor(p.Enji);
-                    table.Cell().BorderBottom(0.7f).BorderColor(p.Line).Padding(2.6f).Text($"{e.Title}　{e.Detail}").FontSize(8.6f);
-                }
-            });
+            }
             if (request.SkippedCustomerNames.Count > 0)
             {
                 column.Item().PaddingTop(14).Text("生年月日が未登録のため対象外").FontSize(10).SemiBold().FontColor(p.Navy);

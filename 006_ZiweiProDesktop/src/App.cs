@@ -389,9 +389,14 @@ public partial class App : System.Windows.Application
         FortuneKit.Wpf.ModelDownloadDialog.EnsureModel(ZiweiAppPlatform.LocalAi);
         string? openScreen = TryGetArgValue(e.Args, "--open-screen");
         var shell = _serviceProvider.GetRequiredService<ShellViewModel>();
-        // --open-screen uses the same name mapping as RenderUi, so an unknown name lands on the
-        // workbench.
-        if (openScreen is not null) { ApplyScreen(shell, openScreen); }
+        // --open-screen starts work first, as the first-run screen's button does, so the menu is
+        // usable; a locked start or failed diagnostics stay where StartWork lands. The screen uses
+        // the same name mapping as RenderUi, so an unknown name lands on the workbench.
+        if (openScreen is not null)
+        {
+            shell.StartWorkCommand.Execute(null);
+            if (shell.IsNavigationEnabled) { ApplyScreen(shell, openScreen); }
+        }
         // MainWindow is a singleton built from the same container, so it binds to the shell
         // adjusted just above.
         var window = _serviceProvider.GetRequiredService<MainWindow>();

@@ -176,24 +176,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             }
         }
 
-        // The stored folder is the default and is also the picker's starting folder when
-        // AskPdfLocationEachTime is set.
-        string chosenFolder = PdfSaveFolderDisplay;
-        if (AskPdfLocationEachTime)
+        if (SettlePdfFolder() is not { } chosenFolder)
         {
-            var picked = SaveLocationPicker.PickFolder("PDF鑑定書の保存先を選択", chosenFolder);
-            // Cancelling returns before any folder is stored or any file is produced.
-            if (picked is null)
-            {
-                PdfStatusMessage = "PDF作成をキャンセルしました（保存先が選択されていません）。";
-                return;
-            }
-            chosenFolder = picked;
+            return;
         }
-        // The folder is remembered in both places before exporting, so it is kept even if the
-        // export then fails.
-        PdfSaveFolder = chosenFolder;
-        AppState.SetLastPdfFolder(chosenFolder);
         try
         {
             // Lifetime appends lifetime, lifetime deep-dive, four-transformation guide and domain
@@ -236,23 +222,54 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     }
 
     /// <summary>
+    /// Settles the PDF output folder and remembers it; null when the user cancels the picker.
+    /// </summary>
+    private string? SettlePdfFolder()
+    {
+        // The stored folder is the default and is also the picker's starting folder when
+        // AskPdfLocationEachTime is set.
+        string chosenFolder = PdfSaveFolderDisplay;
+        if (AskPdfLocationEachTime)
+        {
+            var picked = SaveLocationPicker.PickFolder("PDF鑑定書の保存先を選択", chosenFolder);
+            // Cancelling returns before any folder is stored or any file is produced.
+            if (picked is null)
+            {
+                PdfStatusMessage = "PDF作成をキャンセルしました（保存先が選択されていません）。";
+                StatusMessage = PdfStatusMessage;
+                return null;
+            }
+            chosenFolder = picked;
+        }
+        // The folder is remembered in both places before exporting, so it is kept even if the
+        // export then fails.
+        PdfSaveFolder = chosenFolder;
+        AppState.SetLastPdfFolder(chosenFolder);
+        return chosenFolder;
+    }
+
+    /// <summary>
     /// The PDF button of the life map, the five theme screens and the mail reading pack: the screen's
-    /// view model is the parameter and writes into the PDF folder with the current profile, trial
-    /// state and design theme; each screen shows its own PDF status.
+    /// view model is the parameter and writes into the settled PDF folder with the current profile,
+    /// trial state and design theme; each screen shows its own PDF status.
     /// </summary>
     [RelayCommand]
     private void ExportScreenPdf(object? screen)
     {
+        if (SettlePdfFolder() is not { } folder)
+        {
+            return;
+        }
         switch (screen)
         {
             case ThemeLifeMapViewModel lifeMap:
-                lifeMap.ExportPdf(PdfSaveFolderDisplay, CurrentProfile(), IsTrial, SelectedDesignThemeId);
+                lifeMap.ExportPdf(folder, CurrentProfile(), IsTrial, SelectedDesignThemeId);
                 break;
             case ThemeDetailViewModel detail:
-                detail.ExportPdf(PdfSaveFolderDisplay, CurrentProfile(), IsTrial, SelectedDesignThemeId);
+                detail.ExportPdf(folder, CurrentProfile(), IsTrial, SelectedDesignThemeId);
                 break;
             case MailReadingPackViewModel mail:
-                mail.ExportPdf(PdfSaveFolderDisplay, CurrentProfile(), IsTrial, SelectedDesignThemeId);
+                mail.ExportPdf(folder, CurrentProfile(), IsTrial, SelectedDesignThemeId);
                 break;
         }
     }

@@ -12,6 +12,9 @@ public sealed record ThemeLifeMapCell(ThemeKind Theme, int Year, int Level, stri
     public static ThemeLifeMapCell From(ThemeYearScore score) =>
         new(score.Theme, score.Year, score.Level, LabelOf(score.Level), score.ReasonText);
 
+    /// <summary>The theme's Japanese name, as the map's rows show it.</summary>
+    public string ThemeName => ThemeScoreCalculator.DisplayName(Theme);
+
     private static string LabelOf(int level) => level switch
     {
         ThemeScoreCalculator.LevelRising => "上昇",

@@ -1,6 +1,9 @@
 /*
  * Supplies one reading per major star and life domain (総合, 恋愛, 仕事, 金運, 健康, 対人), category
- * 主星×分野, key "star×domain". The bodies are put together once from ReadingMaster's star texts.
+ * 主星×分野, key "star×domain". The bodies are put together once from ReadingMaster's star texts,
+ * leaving out what the reading text already says of the theme's lead star: 恋愛, 仕事, 金運 and 健康
+ * read the star's advice in that domain, and 総合 (the life palace's star, whose essence and advice
+ * the reading gives) reads its work text.
  * Find returns the entry for a star and domain, or null for any other pair.
  */
 namespace ZiweiPro.Text.Library;
@@ -20,9 +23,11 @@ public static class StarDomainLibrary
 
     private static string Body(string star, string domain) => domain switch
     {
-        "総合" => $"{star}は{ReadingMaster.StarEssence(star)}を持つ星です。{ReadingMaster.StarAdvice(star)}。",
-        "恋愛" or "仕事" or "金運" => $"{star}を{domain}の面から読むと、{ReadingMaster.StarForTheme(star, domain)}。",
-        "健康" => $"{star}を健康の面から読むと、{ReadingMaster.HealthHint(star)}です。体質の目安であり医療診断ではありません。",
+        "総合" => $"{star}を総合の面から読むと、人生の軸となる仕事では{ReadingMaster.StarForTheme(star, "仕事")}。",
+        "恋愛" => $"{star}を恋愛の面から読むと、相手との関わりでも{ReadingMaster.StarAdvice(star)}。",
+        "仕事" => $"{star}を仕事の面から読むと、{ReadingMaster.StarAdvice(star)}。",
+        "金運" => $"{star}を金運の面から読むと、お金の扱いでも{ReadingMaster.StarAdvice(star)}。",
+        "健康" => $"{star}を健康の面から読むと、心身を整える上でも{ReadingMaster.StarAdvice(star)}。体質の目安であり医療診断ではありません。",
         _ => $"{star}を対人の面から読むと、{ReadingMaster.StarEssence(star)}が人との関わりに表れます。{ReadingMaster.StarAdvice(star)}。",
     };
 

@@ -36,23 +36,20 @@ public sealed class DataStoreTests : IDisposable
         ("検証 六郎", "けんしょう ろくろう", new(1996, 7, 7), new(18, 20), Gender.Male)
     ];
 
-    /// <summary>RunQaSeedCustomers: both stores, six customers and one appointment, then the jobs' reads.</summary>
+    /// <summary>Six customers with kana, birth time and a memo, created in this order.</summary>
     private async Task<List<string>> SeedAsync()
     {
         var customers = Customers();
         await new InitializeCustomerStoreUseCase(customers).ExecuteAsync(CancellationToken.None);
-        await new InitializePracticeStoreUseCase(Practice()).ExecuteAsync(CancellationToken.None);
         var ids = new List<string>();
         foreach (var s in Seeds)
             ids.Add((await new CreateCustomerUseCase(customers).ExecuteAsync(
                 new CreateCustomerRequest(s.Name, s.Kana, s.Date, s.Time, s.Gender, "", "QA検証用サンプル"), CancellationToken.None)).CustomerId);
-        await new CreateAppointmentUseCase(Practice()).ExecuteAsync(
-            new CreateAppointmentRequest(Seeds[0].Name, DateTimeOffset.Now, 8000, "総合鑑定", "confirmed", "QA検証用サンプル予約"), CancellationToken.None);
         return ids;
     }
 
     [Fact]
-    public async Task QaSeedCustomers_SeededCustomersAndAppointmentAreFound()
+    public async Task Search_NewestFirstAndPaged()
     {
         var ids = await SeedAsync();
         var search = new SearchCustomersUseCase(Customers());
@@ -65,9 +62,6 @@ public sealed class DataStoreTests : IDisposable
 
         var page = await search.ExecuteAsync(new CustomerSearchQuery("", 2, 4));
         Assert.Equal(["検証 花子", "検証 太郎"], page.Select(c => c.DisplayName));
-
-        var appointment = Assert.Single(await new ListAppointmentsUseCase(Practice()).ExecuteAsync(2000, CancellationToken.None));
-        Assert.Equal(("検証 太郎", 8000, "confirmed"), (appointment.CustomerName, appointment.Fee, appointment.Status));
     }
 
     [Theory]

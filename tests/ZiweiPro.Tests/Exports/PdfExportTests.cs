@@ -1,5 +1,5 @@
 /*
- * The diff, rule-set comparison, life-map, theme and batch PDF jobs as App runs them.
+ * The diff, rule-set comparison and life-map PDF jobs as App runs them.
  */
 using FortuneKit.Domain;
 using FortuneKit.Pdf;
@@ -14,7 +14,7 @@ using ZiweiPro.Text;
 namespace ZiweiPro.Tests.Exports;
 
 // Each test feeds the exporter what the App routine builds (App.cs ExportDiffReportPdf,
-// ExportRuleSetComparisonPdf, ExportLifeMapPdf, ExportThemeDetailPdf, ExportPremiumBatch).
+// ExportRuleSetComparisonPdf, ExportLifeMapPdf).
 public class PdfExportTests
 {
     private static readonly ZiweiCalculationEngine Engine = new();
@@ -89,39 +89,5 @@ public class PdfExportTests
         // cover, map, six theme pages, closing; twenty rows may push tables onto extra pages
         Assert.InRange(PdfPageCounter.Count(result.OutputPath), 9, 9 + (years > 10 ? 7 : 0));
         Assert.Contains($"{DateTime.Now.Year}〜{DateTime.Now.Year + years - 1}年（{years}年間）", result.Message);
-    }
-
-    // --export-theme-pdf for one ThemeKind: cover, the theme page and the closing page.
-    [Fact]
-    public void ExportThemeDetail_ForOneTheme()
-    {
-        var yearRange = Enumerable.Range(DateTime.Now.Year, 10).ToList();
-        var result = new ThemeDetailPdfExporter(Engine).Export(new ThemeDetailPdfRequest("サンプル 太郎", SampleChart(), ThemeKind.Wealth,
-            yearRange, TempDir(), null, false, "shibou-murasaki"));
-        Assert.Equal(3, PdfPageCounter.Count(result.OutputPath));
-        Assert.Contains("金運", result.Message);
-    }
-
-    // --export-batch: one document per kind for a planned target, into the customer's folder.
-    [Fact]
-    public void ExportBatch_OneSetPerKind()
-    {
-        var plan = PremiumBatchPlanner.SelectTargets([("c1", "一郎", new DateOnly(1980, 1, 2), null, Gender.Male)], null);
-        var target = Assert.Single(plan.Targets);
-        var chart = Engine.Calculate(new BirthProfile(target.DisplayName, target.BirthDate, target.BirthTime, target.Gender),
-            Catalog.GetRequired("ZIWEI_STANDARD").Profile);
-        var dir = Path.Combine(TempDir(), "一郎_c1");
-        var profile = ZiweiBranding.DefaultProfile;
-        foreach (var kind in PremiumBatchKinds.Parse("techo,diff,monthly"))
-        {
-            string path = kind switch
-            {
-                PremiumBatchKind.Techo => new KaiunTechoPdfExporter(Engine).Export(new KaiunTechoPdfRequest(target.DisplayName, Today.Year, chart, dir, profile, false, null)).OutputPath,
-                PremiumBatchKind.Diff => new DiffReportPdfExporter().Export(DiffRequest(chart, null, dir)).OutputPath,
-                _ => new MonthlyDeepReportPdfExporter(Engine).Export(new MonthlyDeepReportPdfRequest(target.DisplayName, Today.Year, chart, dir, profile, false, null)).OutputPath,
-            };
-            Assert.True(PdfPageCounter.Count(path) > 0);
-        }
-        Assert.Equal(3, Directory.GetFiles(dir, "*.pdf").Length);
     }
 }

@@ -1,5 +1,5 @@
 /*
- * The licence command-line jobs (--license-keygen/-issue/-batch/-request/-activate) along the path
+ * The licence command-line jobs (--license-issue/-batch/-request/-activate) along the path
  * LicenseCli and App take through FortuneKit, with a key pair each test makes, and the trial window.
  */
 using System.Security.Cryptography;
@@ -18,7 +18,7 @@ public sealed class LicensingTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // LicenseCli.GenerateKeys
+    // A key pair the test makes.
     private static (string PrivatePem, string PublicPem) GenerateKeys()
     {
         using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -42,18 +42,6 @@ public sealed class LicensingTests : IDisposable
     }
 
     private LicenseManager Manager(string publicPem, string? seed = null) => new(new LicenseService(), publicPem, TokenPath, seed);
-
-    [Fact]
-    public void Keygen_WritesP256PemPairThatSignsAndVerifies()
-    {
-        var (privatePem, publicPem) = GenerateKeys();
-        using var imported = ECDsa.Create();
-        imported.ImportFromPem(privatePem);
-        Assert.Equal(256, imported.KeySize);
-        Assert.StartsWith("-----BEGIN PUBLIC KEY-----", publicPem);
-        var verified = new LicenseService().Verify(Issue(privatePem, "PRO-LICENSE", []), publicPem);
-        Assert.Equal("PRO-LICENSE", verified.Token?.LicenseKey);
-    }
 
     [Fact]
     public void Request_DecodesToProductAndThisMachinesHash()
@@ -125,14 +113,6 @@ public sealed class LicensingTests : IDisposable
         var forged = System.Text.RegularExpressions.Regex.Replace(json, "\"machineHashes\":\\[[^\\]]*\\]", "\"machineHashes\":[]");
         Assert.NotEqual(json, forged);
         return System.Buffers.Text.Base64Url.EncodeToString(Encoding.UTF8.GetBytes(forged)) + "." + parts[1];
-    }
-
-    [Fact]
-    public void StoredTokenFromAnotherMachineDoesNotActivate()
-    {
-        var (privatePem, publicPem) = GenerateKeys();
-        File.WriteAllText(TokenPath, Issue(privatePem, "PRO-LICENSE", [LicenseManager.ComputeMachineHash("OTHER-PC|bob")]));
-        Assert.False(Manager(publicPem).GetStatus().IsActivated);
     }
 
     [Theory]

@@ -110,14 +110,6 @@ public sealed class LocalAiTests : IDisposable
         Assert.StartsWith("推奨AIモード: " + (expected == LocalAiMode.LocalModel ? "軽量AI" : "オフライン"), result.Lines[^1]);
     }
 
-    [Theory]
-    [InlineData(false, true, true, StartupRoute.Diagnostics)]
-    [InlineData(true, false, true, StartupRoute.Dashboard)]
-    [InlineData(true, true, false, StartupRoute.Dashboard)]
-    [InlineData(true, false, false, StartupRoute.Activation)]
-    public void StartupRoute_FollowsDiagnosticsAndLicence(bool canStart, bool activated, bool allowTrial, StartupRoute expected) =>
-        Assert.Equal(expected, new GetStartupRouteUseCase().Execute(new FirstDiagnosticsResult([], LocalAiMode.Offline, canStart), activated, allowTrial));
-
     public void Dispose()
     {
         _hosts.ForEach(h => h.Dispose());

@@ -40,6 +40,7 @@ public sealed class ShellHost : IDisposable, IConfirmationDialog, ISaveLocationP
     {
         Folder = Path.Combine(Path.GetTempPath(), "ziwei-shell-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Folder);
+        PickedFolder = Folder;
         var services = new ServiceCollection();
         services.AddSingleton<IEnvironmentProbe>(_ => new SystemEnvironmentProbe("ZiweiPro"));
         services.AddSingleton<IDiagnosticsService, DiagnosticsService>();
@@ -145,7 +146,10 @@ public sealed class ShellHost : IDisposable, IConfirmationDialog, ISaveLocationP
 
     public bool Confirm(string title, string message) => true;
 
-    public string? PickFolder(string title, string initialFolder) => Folder;
+    /// <summary>What the folder picker answers; null is a cancel.</summary>
+    public string? PickedFolder { get; set; }
+
+    public string? PickFolder(string title, string initialFolder) => PickedFolder;
 
     public void Dispose()
     {

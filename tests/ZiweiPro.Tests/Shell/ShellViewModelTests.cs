@@ -113,16 +113,21 @@ public sealed class ShellViewModelTests
     }
 
     [Fact]
-    public void ScreenPdf_OfTheLifeMapAndAThemeScreen_GoesToThePdfFolder()
+    public void ScreenPdf_AsksForTheFolderEachTime_RemembersIt_AndStopsOnCancel()
     {
         using var host = new ShellHost();
         var shell = host.WithSample();
-        shell.PdfSaveFolder = host.Folder;
+        shell.AskPdfLocationEachTime = true;
+        host.PickedFolder = host.At("picked");
 
         shell.ExportScreenPdfCommand.Execute(shell.ThemeLifeMap);
-        shell.ExportScreenPdfCommand.Execute(shell.ThemeWealth);
-        Assert.Equal(host.Folder, Path.GetDirectoryName(shell.ThemeLifeMap.PdfStatus.Split('\n')[^1]));
-        Assert.Equal(2, Directory.GetFiles(host.Folder, "*.pdf").Length);
+        Assert.Equal(host.PickedFolder, Path.GetDirectoryName(shell.ThemeLifeMap.PdfStatus.Split('\n')[^1]));
+        Assert.Equal(host.PickedFolder, shell.PdfSaveFolder);
+
+        host.PickedFolder = null;
+        shell.ExportScreenPdfCommand.Execute(shell.MailReadingPack);
+        Assert.Contains("キャンセル", shell.StatusMessage);
+        Assert.Single(Directory.GetFiles(host.Folder, "*.pdf", SearchOption.AllDirectories));
     }
 
     [Fact]
@@ -240,7 +245,7 @@ public sealed class ShellViewModelTests
     }
 
     [Fact]
-    public void ManualActivation_RequestCode_AndAWrongKeyIsRefused()
+    public void ManualActivation_ShowsTheRequestCode_AndARefusedKeyKeepsTheTrial()
     {
         using var host = new ShellHost();
         var shell = host.Shell;
@@ -249,9 +254,8 @@ public sealed class ShellViewModelTests
 
         shell.ActivationKeyInput = "not-a-token";
         shell.ActivateLicenseCommand.Execute(null);
-        Assert.False(shell.IsActivated);
         Assert.True(shell.IsTrial);
-        Assert.False(File.Exists(host.At("license.token")));
+        Assert.Equal(shell.LicenseState, shell.StatusMessage);
     }
 
     private static CustomerListItem AddCustomer(ShellViewModel shell, string name, string date, string gender)

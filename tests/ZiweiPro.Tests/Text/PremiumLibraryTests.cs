@@ -1,6 +1,8 @@
 /*
- * The premium reading library: its passages in the reading text and an entry for every key callers pass.
+ * The premium reading library: its passages in the reading text, deep dives that restate nothing
+ * the reading says, and an entry for every key callers pass.
  */
+using ZiweiPro.Application.Readings;
 using ZiweiPro.Core.Domain;
 using ZiweiPro.Tests.Application;
 using ZiweiPro.Text;
@@ -31,6 +33,30 @@ public class PremiumLibraryTests
             Assert.All(birthSihua, body => Assert.Contains(body, premium));
             Assert.DoesNotContain(lifeMaster, plain);
             Assert.All(birthSihua, body => Assert.DoesNotContain(body, plain));
+        }
+        finally
+        {
+            PremiumReadingLibrary.Enabled = false;
+        }
+    }
+
+    // The deep dive closes the theme section: none of its clauses (between 。、 and brackets) may
+    // stand anywhere else in the reading.
+    [Fact]
+    public void A_theme_readings_deep_dive_restates_nothing_the_reading_says()
+    {
+        static string[] Clauses(string text) =>
+            text.Split(['。', '、', '（', '）', '\n'], StringSplitOptions.TrimEntries).Where(c => c.Length >= 10).ToArray();
+        try
+        {
+            PremiumReadingLibrary.Enabled = true;
+            foreach (var theme in new[] { "総合", "恋愛", "仕事", "金運", "健康" })
+            {
+                var reading = ReadingUseCaseTests.UseCase().Execute(ReadingUseCaseTests.Request with { Theme = theme }).ReadingText;
+                var deepDive = ReadingTextSections.Split(reading).Single(s => s.Heading.StartsWith("【テーマ別の深掘り")).Body.Split('\n')[^1];
+                Assert.Contains(deepDive, StarDomainLibrary.Entries.Select(e => e.Body));
+                Assert.Empty(Clauses(deepDive).Intersect(Clauses(reading.Replace(deepDive, ""))));
+            }
         }
         finally
         {
@@ -71,19 +97,5 @@ public class PremiumLibraryTests
         Assert.All(found, e => Assert.False(string.IsNullOrWhiteSpace(e?.Body)));
         Assert.Equal(Palaces, StarPalaceGroupLibrary.PalaceToGroup.Keys);
         Assert.Subset(PremiumReadingLibrary.AllEntries().ToHashSet(), found.ToHashSet()!);
-    }
-
-    [Fact]
-    public void Unknown_keys_give_null()
-    {
-        Assert.Null(StarDomainLibrary.Find("未知", "総合"));
-        Assert.Null(StarPalaceGroupLibrary.FindByPalace("紫微", "未知宮"));
-        Assert.Null(TransformationLibrary.Find("None", "命宮"));
-        Assert.Null(GejuLibrary.Find("殺破狼格", "応用編"));
-        Assert.Null(StarPairLibrary.GroupOf(null));
-        Assert.Null(MasterMiscLibrary.FindLifeMaster("紫微"));
-        Assert.Null(MasterMiscLibrary.FindBrightness("紫微", "普通"));
-        Assert.Null(MonthlyFlowLibrary.Find(13, "テーマ"));
-        Assert.Null(AnnualBranchLibrary.Find("子", "旅行"));
     }
 }

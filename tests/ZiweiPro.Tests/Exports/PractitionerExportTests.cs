@@ -19,11 +19,11 @@ using ZiweiPro.Pdf;
 using ZiweiPro.Rulesets;
 using ZiweiPro.Text;
 
-namespace ZiweiPro.Tests.Exports8;
+namespace ZiweiPro.Tests.Exports;
 
-public sealed class Exports8Tests : IDisposable
+public sealed class PractitionerExportTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "ziwei-exp8-" + Guid.NewGuid().ToString("N"));
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "ziwei-practice-" + Guid.NewGuid().ToString("N"));
     private static readonly ZiweiCalculationEngine Engine = new();
     private static readonly ExecuteReadingUseCase Reading = new(Engine, new DefaultRuleSetCatalog(), new ProfessionalReadingTextGenerator());
     private static readonly ReadingRequest Sample = new("サンプル 太郎", new(1985, 6, 15), new(10, 30), Gender.Male, "ZIWEI_STANDARD", "総合鑑定", null);
@@ -109,6 +109,15 @@ public sealed class Exports8Tests : IDisposable
         Assert.Contains("誕生 花子様", text);
         Assert.Contains("不明 次郎 様", text);
         Assert.Contains("40歳の誕生日", text);
+    }
+
+    [Fact]
+    public void ExportFollowUp_NoCustomerDue_SaysThereIsNothingToFollowUp()
+    {
+        var today = new DateOnly(2026, 4, 1);
+        var result = new FollowUpCenterPdfExporter().Export(new FollowUpCenterPdfRequest(today, today.AddMonths(1), 1, 0,
+            [], [], "", _dir, null, false, null));
+        Assert.Contains("この期間にフォローするお客様はいません。", PdfText(result.OutputPath));
     }
 
     [Fact]
