@@ -1,12 +1,12 @@
 /*
- * The licence command-line jobs (--license-issue/-batch/-request/-activate) along the path
- * LicenseCli and App take through FortuneKit, with a key pair each test makes, and the trial window.
+ * The licence command-line jobs (--license-keygen/-issue/-batch/-request/-activate) through
+ * LicenseCli itself and the FortuneKit use cases App calls, with keys each test makes, and the
+ * trial window.
  */
-using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using FortuneKit.Application.Startup;
 using FortuneKit.Licensing;
+using ZiweiPro.Desktop;
 
 namespace ZiweiPro.Tests.Licensing;
 
@@ -18,50 +18,33 @@ public sealed class LicensingTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // A key pair the test makes.
-    private static (string PrivatePem, string PublicPem) GenerateKeys()
+    // --license-keygen into a folder of its own; gives the private key's path and the public PEM.
+    private (string PrivatePath, string PublicPem) GenerateKeys(string name = "keys")
     {
-        using var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        return (ecdsa.ExportPkcs8PrivateKeyPem(), ecdsa.ExportSubjectPublicKeyInfoPem());
+        var dir = Path.Combine(_dir, name);
+        LicenseCli.GenerateKeys(dir);
+        return (Path.Combine(dir, "license-private-key.pem"), File.ReadAllText(Path.Combine(dir, "license-public-key.pem")));
     }
 
-    // LicenseCli.IssueToken / GenerateBatch: import the private key PEM, sign with LicenseService(null).
-    private static string Issue(string privatePem, string licenseKey, string[] machineHashes, string reason = "purchase")
+    // --license-request on the given machine, then --license-issue for that request code.
+    private string Issue(string privatePath, string seed)
     {
-        using var ecdsa = ECDsa.Create();
-        ecdsa.ImportFromPem(privatePem);
-        return new LicenseService(null).IssueToken(licenseKey, machineHashes, ecdsa, reason).Compact;
-    }
-
-    // LicenseCli.DecodeRequest
-    private static (string LicenseKey, string MachineHash) DecodeRequest(string code)
-    {
-        var s = code.Replace('-', '+').Replace('_', '/');
-        using var doc = JsonDocument.Parse(Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '=')));
-        return (doc.RootElement.GetProperty("licenseKey").GetString()!, doc.RootElement.GetProperty("machineHash").GetString()!);
+        var code = new CreateManualActivationRequestUseCase().Execute("PRO-LICENSE", seed).RequestCode;
+        var outPath = Path.Combine(_dir, "issued.token");
+        LicenseCli.IssueToken(privatePath, code, "purchase", outPath);
+        return File.ReadAllText(outPath);
     }
 
     private LicenseManager Manager(string publicPem, string? seed = null) => new(new LicenseService(), publicPem, TokenPath, seed);
 
     [Fact]
-    public void Request_DecodesToProductAndThisMachinesHash()
+    public void KeygenRequestIssue_TokenActivatesThisMachineAndIsStatusOnNextStart()
     {
-        var code = new CreateManualActivationRequestUseCase().Execute("PRO-LICENSE", ThisMachineSeed).RequestCode;
-        Assert.DoesNotContain('=', code);
-        var (licenseKey, machineHash) = DecodeRequest(code);
-        Assert.Equal("PRO-LICENSE", licenseKey);
-        Assert.Equal(LicenseManager.ComputeMachineHash(ThisMachineSeed), machineHash);
-    }
-
-    [Fact]
-    public void Issue_TokenForRequestActivatesThisMachineAndIsStatusOnNextStart()
-    {
-        var (privatePem, publicPem) = GenerateKeys();
+        var (privatePath, publicPem) = GenerateKeys();
         Assert.False(new GetLicenseStatusUseCase(Manager(publicPem)).Execute().IsActivated);
-        var (licenseKey, machineHash) = DecodeRequest(
-            new CreateManualActivationRequestUseCase().Execute("PRO-LICENSE", ThisMachineSeed).RequestCode);
+        Assert.DoesNotContain('=', new CreateManualActivationRequestUseCase().Execute("PRO-LICENSE", ThisMachineSeed).RequestCode);
 
-        var result = new ActivateLicenseUseCase(Manager(publicPem)).Execute(Issue(privatePem, licenseKey, [machineHash]) + "\n");
+        var result = new ActivateLicenseUseCase(Manager(publicPem)).Execute(Issue(privatePath, ThisMachineSeed) + "\n");
 
         Assert.True(result.IsActivated, result.Detail);
         Assert.Contains("PRO-LICENSE", result.Detail);
@@ -72,10 +55,15 @@ public sealed class LicensingTests : IDisposable
     [Fact]
     public void Batch_GenericTokenActivatesAnyMachine()
     {
-        var (privatePem, publicPem) = GenerateKeys();
-        var token = Issue(privatePem, "ZWP-00001", [], "batch");
+        var (privatePath, publicPem) = GenerateKeys();
+        var tsv = Path.Combine(_dir, "keys.tsv");
+        LicenseCli.GenerateBatch(privatePath, 2, tsv, "ZWP");
+        var rows = File.ReadAllLines(tsv);
+        Assert.Equal(3, rows.Length);
+        var token = rows[2].Split('\t')[1];
         var result = new ActivateLicenseUseCase(Manager(publicPem, "OTHER-PC|someone")).Execute(token);
         Assert.True(result.IsActivated, result.Detail);
+        Assert.Contains("ZWP-00002", result.Detail);
         Assert.True(File.Exists(TokenPath));
     }
 
@@ -87,13 +75,12 @@ public sealed class LicensingTests : IDisposable
     [InlineData("blank", "入力されていません")]
     public void Activate_RefusesBadTokensAndSaysWhy(string kind, string reason)
     {
-        var (privatePem, publicPem) = GenerateKeys();
-        var thisHash = LicenseManager.ComputeMachineHash(ThisMachineSeed);
+        var (privatePath, publicPem) = GenerateKeys();
         string token = kind switch
         {
-            "otherKey" => Issue(GenerateKeys().PrivatePem, "PRO-LICENSE", [thisHash]),
-            "tampered" => Tamper(Issue(privatePem, "PRO-LICENSE", [thisHash])),
-            "otherMachine" => Issue(privatePem, "PRO-LICENSE", [LicenseManager.ComputeMachineHash("OTHER-PC|bob")]),
+            "otherKey" => Issue(GenerateKeys("other").PrivatePath, ThisMachineSeed),
+            "tampered" => Tamper(Issue(privatePath, ThisMachineSeed)),
+            "otherMachine" => Issue(privatePath, "OTHER-PC|bob"),
             "garbage" => "not-a-token",
             _ => " ",
         };
