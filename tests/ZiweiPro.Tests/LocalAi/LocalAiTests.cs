@@ -1,7 +1,7 @@
 /*
  * The local AI jobs (--ai-test, --chat-test, --social-test) and the first-run diagnostics, through
  * the classes as App wires them. Each host gets its own env var names and LocalAppData folder, so
- * no test sees another's settings; "with model" puts a placeholder model file and the
+ * no test sees another's settings; "with model" puts a placeholder model file and a link to the
  * stubs/llama-server stand-in side by side in a temp folder, where the host finds and starts it.
  */
 using FortuneKit.Application.Operations;
@@ -29,7 +29,7 @@ public sealed class LocalAiTests : IDisposable
             File.WriteAllText(Path.Combine(folder, options.ModelFileName), "GGUF placeholder");
             var stub = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(stub, "stubs", "llama-server", "llama-server"))) stub = Path.GetDirectoryName(stub)!;
-            File.Copy(Path.Combine(stub, "stubs", "llama-server", "llama-server"), Path.Combine(folder, "llama-server"));
+            File.CreateSymbolicLink(Path.Combine(folder, "llama-server"), Path.Combine(stub, "stubs", "llama-server", "llama-server"));
             Environment.SetEnvironmentVariable(options.ModelFileEnvVar, Path.Combine(folder, options.ModelFileName));
         }
         if (disabled) Environment.SetEnvironmentVariable(options.DisableEnvVar, "1");
