@@ -433,9 +433,8 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         {
             sb.AppendLine("夫妻宮に煞星が同座するため、関係の温度差や行き違いが出やすい面があります。言葉にして埋める習慣が安定の鍵です。");
         }
-        // 化禄 is checked only on minor stars here. 化忌 below is checked on both minor and major
-        // stars.
-        if (minors.Any(s => s.Transformation == SihuaKind.化禄))
+        // 化禄 and 化忌 are each checked on both minor and major stars.
+        if (minors.Any(s => s.Transformation == SihuaKind.化禄) || spouse.MajorStars.Any(s => s.Transformation == SihuaKind.化禄))
         {
             sb.AppendLine("夫妻宮に化禄が入り、配偶者運に追い風があります。");
         }

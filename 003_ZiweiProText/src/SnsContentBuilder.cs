@@ -1,7 +1,7 @@
 /*
- * Turns a chart and a date into three post cards. The date is converted to a lunar month and day,
- * which pick entries from the engine's monthly and daily fortune lists. When no entry matches, the
- * list's first entry is used instead. The daily card's tagline depends on the month's
+ * Turns a chart and a date into three post cards. The date is converted to a lunar year, month and
+ * day, which pick entries from the engine's monthly and daily fortune lists. When no entry matches,
+ * the list's first entry is used instead. The daily card's tagline depends on the month's
  * transformations, while the star card uses only the date.
  */
 using ZiweiPro.Core.Domain;
@@ -16,11 +16,11 @@ public static class SnsContentBuilder
     public static SnsTodayFlowCard BuildTodayFlow(IZiweiCalculationEngine engine, ZiweiChart chart, DateOnly date)
     {
         var lunar = ZiweiCalendarBridge.ToLunar(date);
-        var months = engine.BuildMonthlyFortunes(chart, date.Year);
+        var months = engine.BuildMonthlyFortunes(chart, lunar.Year);
         var month = months.FirstOrDefault(m => m.Month == lunar.Month) ?? months[0];
         // Daily fortunes are requested for the matched month's number, so a fallback month also
         // changes which days are read.
-        var days = engine.BuildDailyFortunes(chart, date.Year, month.Month);
+        var days = engine.BuildDailyFortunes(chart, lunar.Year, month.Month);
         var day = days.FirstOrDefault(d => d.Day == lunar.Day) ?? days[0];
 
         var isLuFlow = month.FlowTransformations.Any(t => t.Kind == SihuaKind.化禄 && t.Branch == day.Branch);
@@ -34,13 +34,13 @@ public static class SnsContentBuilder
     public static SnsMonthlyThemeCard BuildMonthlyTheme(IZiweiCalculationEngine engine, ZiweiChart chart, DateOnly date)
     {
         var lunar = ZiweiCalendarBridge.ToLunar(date);
-        var months = engine.BuildMonthlyFortunes(chart, date.Year);
+        var months = engine.BuildMonthlyFortunes(chart, lunar.Year);
         var month = months.FirstOrDefault(m => m.Month == lunar.Month) ?? months[0];
         var transformLabel = month.FlowTransformations.Count == 0
             ? "なし"
             : string.Join("・", month.FlowTransformations.Select(t => $"{t.Kind}→{t.PalaceName}"));
 
-        return new SnsMonthlyThemeCard(date.Year, month.Month, month.PalaceName, month.MonthStemBranch, transformLabel);
+        return new SnsMonthlyThemeCard(lunar.Year, month.Month, month.PalaceName, month.MonthStemBranch, transformLabel);
     }
 
     private static readonly (string Name, string Hint)[] MajorStars =

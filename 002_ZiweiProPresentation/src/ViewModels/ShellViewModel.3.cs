@@ -80,6 +80,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // refresh.
             IsPreviewBusy = false;
         }
+        // A theme change made during the render was dropped above, so the new theme is drawn now.
+        if (request.DesignThemeId != SelectedDesignThemeId) await RefreshPreviewAsync(_previewKind);
     }
 
     /// <summary>

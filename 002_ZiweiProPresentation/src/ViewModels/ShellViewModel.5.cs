@@ -279,8 +279,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     string.IsNullOrWhiteSpace(c.LastReadingTheme) ? "未実行" : c.LastReadingTheme));
             }
         }
-        catch
+        catch (Exception ex)
         {
+            StatusMessage = $"顧客一覧の読み込みに失敗しました: {ex.Message}";
         }
         // 診断起動（引数あり）でのみ見本を表示する。
         if (Customers.Count == 0 && IsDiagnosticLaunch())
@@ -338,7 +339,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         IntakeDisplayName = customer.DisplayName;
         // This format is one that TryParseDate accepts, so a customer's date parses back to the
         // same value.
-        IntakeBirthDateText = customer.BirthDate.ToString("yyyy/MM/dd");
+        IntakeBirthDateText = customer.BirthDate.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture);
         // A missing birth time shows as 12:00, matching the noon default used when building a
         // request.
         IntakeBirthTimeText = customer.BirthTime?.ToString("HH:mm") ?? "12:00";

@@ -198,13 +198,13 @@ public static class ThemeScoreCalculator
         }
 
         // A 化忌 side counts as -1 and any other side counts as its level. One 化忌 with Normal gives
-        // -1, which maps to Rising. One 化忌 with Rising gives 0, which maps to Normal. Without 化忌,
+        // -1, which maps to Adjust. One 化忌 with Rising gives 0, which maps to Normal. Without 化忌,
         // Rising and Rising give 2, which maps to Strong, and Strong and Strong give 4, which
         // falls to the default arm, Strong.
         var combined = (aJi ? -1 : a.Level) + (bJi ? -1 : b.Level);
         var level = combined switch
         {
-            -1 => LevelRising,
+            -1 => LevelAdjust,
             0 => LevelNormal,
             1 => LevelRising,
             _ => LevelStrong,

@@ -1,7 +1,7 @@
 /*
- * Converts a Gregorian date to a lunar month and day with ChineseLunisolarCalendar, folding leap
- * months into ordinary month numbers and flagging dates outside the calendar's range instead of
- * throwing.
+ * Converts a Gregorian date to a lunar year, month and day with ChineseLunisolarCalendar, folding
+ * leap months into ordinary month numbers and flagging dates outside the calendar's range instead
+ * of throwing.
  */
 using System.Globalization;
 
@@ -17,6 +17,7 @@ public static class ZiweiCalendarBridge
     private static readonly ChineseLunisolarCalendar Calendar = new();
 
     public sealed record LunarDateComponents(
+        int Year,
         int Month,
         int Day,
         bool IsLeapMonth,
@@ -30,6 +31,7 @@ public static class ZiweiCalendarBridge
         if (dt < Calendar.MinSupportedDateTime || dt > Calendar.MaxSupportedDateTime)
         {
             return new LunarDateComponents(
+                Year: date.Year,
                 Month: Math.Clamp(date.Month, 1, 12),
                 Day: Math.Clamp(date.Day, 1, 30),
                 IsLeapMonth: false,
@@ -56,6 +58,7 @@ public static class ZiweiCalendarBridge
 
         // NearYearBoundary marks dates whose lunar year differs from the Gregorian year.
         return new LunarDateComponents(
+            Year: lunarYear,
             Month: lunarMonth,
             Day: lunarDay,
             IsLeapMonth: isLeap,

@@ -61,15 +61,15 @@ public static class ZiweiChangeTimelineBuilder
 
         var cache = new Dictionary<int, IReadOnlyList<MonthlyRow>>();
         // Days are scanned one by one and only lunar day 1 is kept; monthly rows are cached per
-        // Gregorian year, so the engine runs once per year.
+        // lunar year, so the engine runs once per year.
         for (var date = fromDate.AddDays(1); date <= toDate; date = date.AddDays(1))
         {
             var lunar = ZiweiCalendarBridge.ToLunar(date);
             if (lunar.Day != 1) { continue; }
-            if (!cache.TryGetValue(date.Year, out var months))
+            if (!cache.TryGetValue(lunar.Year, out var months))
             {
-                months = engine.BuildMonthlyFortunes(chart, date.Year);
-                cache[date.Year] = months;
+                months = engine.BuildMonthlyFortunes(chart, lunar.Year);
+                cache[lunar.Year] = months;
             }
             var monthRow = months.FirstOrDefault(m => m.Month == lunar.Month) ?? months[0];
             var monthlySihua = SummarizeSihua(monthRow.FlowTransformations);

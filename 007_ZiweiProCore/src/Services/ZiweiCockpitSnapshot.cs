@@ -23,7 +23,7 @@ public static class ZiweiCockpitSnapshotBuilder
         var decade = chart.Decades.FirstOrDefault(d => age >= d.StartAge && age <= d.EndAge);
         var annual = engine.BuildAnnualRange(chart, asOf.Year, 1).First();
         var lunar = ZiweiCalendarBridge.ToLunar(asOf);
-        var months = engine.BuildMonthlyFortunes(chart, asOf.Year);
+        var months = engine.BuildMonthlyFortunes(chart, lunar.Year);
         // A lunar month missing from the rows falls back to the first row.
         var monthly = months.FirstOrDefault(m => m.Month == lunar.Month) ?? months[0];
         return new ZiweiCockpitSnapshot(decade, annual, monthly, age);

@@ -58,15 +58,15 @@ public static class ZiweiTakujitsuScanner
         {
             var date = fromDate.AddDays(i);
             var lunar = ZiweiCalendarBridge.ToLunar(date);
-            // The cache key is the Gregorian year, which is also the year passed to the engine.
-            if (!monthCache.TryGetValue(date.Year, out var months))
+            // The cache key is the lunar year, which is also the year passed to the engine.
+            if (!monthCache.TryGetValue(lunar.Year, out var months))
             {
-                months = engine.BuildMonthlyFortunes(chart, date.Year);
-                monthCache[date.Year] = months;
+                months = engine.BuildMonthlyFortunes(chart, lunar.Year);
+                monthCache[lunar.Year] = months;
             }
             // When no monthly row has the lunar month, the first row is used.
             var month = months.FirstOrDefault(x => x.Month == lunar.Month) ?? months[0];
-            var days2 = engine.BuildDailyFortunes(chart, date.Year, month.Month);
+            var days2 = engine.BuildDailyFortunes(chart, lunar.Year, month.Month);
             // The lunar day picks its row, clamped to the rows present: lunar day 30 in a 29-row
             // month takes index 28. With no rows, the branch and palace name below fall back to
             // the month's.

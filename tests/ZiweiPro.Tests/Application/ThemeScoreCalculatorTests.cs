@@ -53,7 +53,7 @@ public class ThemeScoreCalculatorTests
 
     [Theory]
     [InlineData("化忌@夫妻宮", "化忌@子女宮", 3, "BOTH_JI;")]
-    [InlineData("化忌@夫妻宮", "", 1, "ONE_JI;")]
+    [InlineData("化忌@夫妻宮", "", 3, "ONE_JI;")]
     [InlineData("化禄@夫妻宮", "化禄@夫妻宮", 2, "A:ANNUAL")]
     public void Compatibility_overlap_merges_both_partners_levels(string a, string b, int level, string codePrefix)
     {

@@ -83,6 +83,9 @@ public class ZiweiChartTests
         var d = ZiweiTakujitsuScanner.Scan(Engine, Chart(), new DateOnly(2025, 6, 1), 0).Single();
         Assert.Equal((EarthBranch.卯, "福徳宮", "△"), (d.Branch, d.PalaceName, d.Mark));
         Assert.Contains(d.Reasons, x => x.Contains("地劫"));
+        // 2025-01-15 = 十二月十六 of lunar 2024: 流月12 = 巳 + 11 = 辰; day 16 = 辰 + 15 = 未 (遷移宮).
+        var jan = ZiweiTakujitsuScanner.Scan(Engine, Chart(), new DateOnly(2025, 1, 15), 0).Single();
+        Assert.Equal((EarthBranch.未, "遷移宮"), (jan.Branch, jan.PalaceName));
     }
 
     [Fact]
@@ -93,6 +96,8 @@ public class ZiweiChartTests
         Assert.Equal([("流月", new DateOnly(2025, 12, 20)), ("流年", new DateOnly(2026, 1, 1)), ("流月", new DateOnly(2026, 1, 19))],
             ev.Select(e => (e.Category, e.Date)));
         Assert.Contains("交友宮", ev[1].Title);
+        // 十二月 of lunar 2025 (乙巳): 五虎遁 戊寅 → 己丑, 流月命宮 = 午 + 11 = 巳 (官禄宮).
+        Assert.Contains("官禄宮（己丑）", ev[2].Title);
     }
 
     [Fact]
@@ -106,14 +111,15 @@ public class ZiweiChartTests
     }
 
     [Theory]
-    [InlineData(2025, 6, 1, 31, "亥", 5)]
-    [InlineData(1997, 6, 1, 3, null, 4)]
-    public void CockpitSnapshot_PicksDecadeAnnualAndLunarMonth(int y, int m, int d, int age, string? decade, int lunarMonth)
+    [InlineData(2025, 6, 1, 31, "亥", 5, 2025)]
+    [InlineData(1997, 6, 1, 3, null, 4, 1997)]
+    [InlineData(2025, 1, 15, 31, "亥", 12, 2024)]
+    public void CockpitSnapshot_PicksDecadeAnnualAndLunarMonth(int y, int m, int d, int age, string? decade, int lunarMonth, int lunarYear)
     {
         var s = ZiweiCockpitSnapshotBuilder.Build(Engine, Chart(), new DateOnly(y, m, d));
         Assert.Equal(age, s.Age);
         Assert.Equal(decade, s.CurrentDecade?.Branch.ToString());
         Assert.Equal(y, s.CurrentAnnual.Year);
-        Assert.Equal(lunarMonth, s.CurrentMonthly.Month);
+        Assert.Equal((lunarYear, lunarMonth), (s.CurrentMonthly.Year, s.CurrentMonthly.Month));
     }
 }

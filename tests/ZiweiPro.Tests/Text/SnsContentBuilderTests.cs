@@ -10,22 +10,24 @@ namespace ZiweiPro.Tests.Text;
 
 public class SnsContentBuilderTests
 {
-    [Fact]
-    public void Cards_read_the_engine_rows_of_the_lunar_month_and_day()
+    [Theory]
+    [InlineData(8, 20, 2025)]
+    [InlineData(1, 15, 2024)]
+    public void Cards_read_the_engine_rows_of_the_lunar_month_and_day(int gregorianMonth, int gregorianDay, int lunarYear)
     {
         var engine = new ZiweiCalculationEngine();
         var chart = ReadingUseCaseTests.UseCase().ComputeChart(ReadingUseCaseTests.Request);
-        var date = new DateOnly(2025, 8, 20);
+        var date = new DateOnly(2025, gregorianMonth, gregorianDay);
         var lunar = ZiweiCalendarBridge.ToLunar(date);
-        var month = engine.BuildMonthlyFortunes(chart, 2025).Single(m => m.Month == lunar.Month);
-        var day = engine.BuildDailyFortunes(chart, 2025, month.Month).Single(d => d.Day == lunar.Day);
+        var month = engine.BuildMonthlyFortunes(chart, lunarYear).Single(m => m.Month == lunar.Month);
+        var day = engine.BuildDailyFortunes(chart, lunarYear, month.Month).Single(d => d.Day == lunar.Day);
 
         var today = SnsContentBuilder.BuildTodayFlow(engine, chart, date);
         var monthly = SnsContentBuilder.BuildMonthlyTheme(engine, chart, date);
 
         Assert.Equal(new SnsTodayFlowCard(date, day.PalaceName, day.Branch.Kanji(), today.Note), today);
         Assert.Contains(today.Note, new[] { "当月の化禄が巡っています", "当月の化忌が巡っています", "特に強い作用はありません" });
-        Assert.Equal(new SnsMonthlyThemeCard(2025, month.Month, month.PalaceName, month.MonthStemBranch, monthly.SihuaSummary), monthly);
+        Assert.Equal(new SnsMonthlyThemeCard(lunarYear, month.Month, month.PalaceName, month.MonthStemBranch, monthly.SihuaSummary), monthly);
         Assert.Equal(month.FlowTransformations.Count == 0 ? "なし" : $"{month.FlowTransformations[0].Kind}→{month.FlowTransformations[0].PalaceName}",
             monthly.SihuaSummary.Split('・')[0]);
     }
