@@ -62,7 +62,7 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
     /// 12 before use. baseYear only picks the window of yearly rows and does not affect the natal
     /// chart.
     /// </summary>
-    public ZiweiPro.Core.Domain.ZiweiChart Calculate(ZiweiPro.Core.Domain.BirthProfile profile, ZiweiPro.Core.Domain.CalculationProfile calc, int? baseYear = null)
+    public ZiweiChart Calculate(BirthProfile profile, CalculationProfile calc, int? baseYear = null)
     {
         ArgumentNullException.ThrowIfNull(profile);
         ArgumentNullException.ThrowIfNull(calc);
@@ -274,13 +274,13 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
             }
 
             // 自化（宮干四化）
-            var (slLu, slQuan, slKe, slJi) = ResolveSihua(stem, calc, warnings: null!);
+            var (slLu, slQuan, slKe, slJi) = ResolveSihua(stem, calc, warnings: null);
             var selfT = new List<SelfTransform>();
             void CheckSelf(string? star, SihuaKind kind)
             {
                 if (string.IsNullOrEmpty(star)) return;
                 if (major.Any(x => x.Name == star) || minor.Any(x => x.Name == star))
-                    selfT.Add(new SelfTransform(kind, star!));
+                    selfT.Add(new SelfTransform(kind, star));
             }
             CheckSelf(slLu, SihuaKind.化禄);
             CheckSelf(slQuan, SihuaKind.化権);
@@ -288,9 +288,8 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
             CheckSelf(slJi, SihuaKind.化忌);
 
             var ds = decadeStart[i];
-            var pName = perBranchName[i];
             palaces.Add(new Palace(
-                pName,
+                perBranchName[i],
                 perBranchAlt[i],
                 branch,
                 gongGan,
@@ -332,7 +331,7 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
         // self-transformations.
         foreach (var src in palaces)
         {
-            var (flLu, flQuan, flKe, flJi) = ResolveSihua(ZiweiCodes.StemAt(Stem(ZiweiCodes.Index(src.Branch))), calc, warnings: null!);
+            var (flLu, flQuan, flKe, flJi) = ResolveSihua(ZiweiCodes.StemAt(Stem(ZiweiCodes.Index(src.Branch))), calc, warnings: null);
             void AddFly(string? star, SihuaKind kind)
             {
                 if (string.IsNullOrEmpty(star)) return;
@@ -350,15 +349,14 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
         var geju = DetectGeju(palaces, mingIdx, birthTransforms);
 
         // 大限
-        var effective = lunarRes.EffectiveDateTime;
-        var birthYear = effective.Year;
+        var birthYear = lunarRes.EffectiveDateTime.Year;
         var decades = new List<DecadeRow>(12);
         // Decade rows are ordered by starting age, so the first row is the life palace's decade
         // whatever the direction.
         foreach (var p in palaces.OrderBy(p => p.DecadeStartAge))
         {
             var gStem = ZiweiCodes.StemAt(Stem(ZiweiCodes.Index(p.Branch)));
-            var (dLu, dQuan, dKe, dJi) = ResolveSihua(gStem, calc, warnings: null!);
+            var (dLu, dQuan, dKe, dJi) = ResolveSihua(gStem, calc, warnings: null);
             var dTransforms = new List<SihuaEntry>();
             void AddD(string? star, SihuaKind kind)
             {
@@ -417,8 +415,7 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
         ArgumentNullException.ThrowIfNull(chart);
         // Zero or negative counts give an empty list rather than an error.
         if (years <= 0) return Array.Empty<AnnualRow>();
-        var effective = chart.EffectiveDateTime;
-        var birthYear = effective.Year;
+        var birthYear = chart.EffectiveDateTime.Year;
         var rows = new List<AnnualRow>(years);
         for (var k = 0; k < years; k++)
         {
@@ -429,7 +426,7 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
             var branch = ZiweiCodes.BranchAt(branchIdx);
             var palace = chart.Palaces.FirstOrDefault(p => p.Branch == branch);
             var stem = ZiweiCodes.StemAt(((y - 4) % 10 + 10) % 10);
-            var (fLu, fQuan, fKe, fJi) = ResolveSihua(stem, chart.Profile, warnings: null!);
+            var (fLu, fQuan, fKe, fJi) = ResolveSihua(stem, chart.Profile, warnings: null);
             var flows = new List<SihuaEntry>();
             void AddF(string? star, SihuaKind kind)
             {
@@ -479,7 +476,7 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
             var monthPillar = ZiweiCodes.Kanji(monthGan) + ZiweiCodes.Kanji(monthZhi);
 
             // 月四化（月干ベース）
-            var (mlu, mquan, mke, mji) = ResolveSihua(monthGan, chart.Profile, warnings: null!);
+            var (mlu, mquan, mke, mji) = ResolveSihua(monthGan, chart.Profile, warnings: null);
             var flows = new List<SihuaEntry>();
             void AddM(string? star, SihuaKind kind)
             {
