@@ -449,12 +449,12 @@ public sealed class ZiweiCalculationEngine : IZiweiCalculationEngine
     {
         ArgumentNullException.ThrowIfNull(chart);
         // 流年宮支インデックス（子=0,丑=1,…,亥=11）
-        var ybi = ((year - 4) % 12 + 12) % 12;
+        var yearBranchIdx = ((year - 4) % 12 + 12) % 12;
         var baseMonth = chart.Lunar.Month;
         var hourBranch = chart.Lunar.HourBranch;
         var hbIdx = ZiweiCodes.Index(hourBranch);
         // 流月命宮の起点（流年支から生月を逆に、生時を順に数える）
-        var startIdx = ((ybi - (baseMonth - 1) + hbIdx) % 12 + 12) % 12;
+        var startIdx = ((yearBranchIdx - (baseMonth - 1) + hbIdx) % 12 + 12) % 12;
         // 流年干の五虎遁で寅月の月干を求める
         var tigerStem = ZiweiStarTables.TigerLeadStemIndex(ZiweiCodes.StemAt(((year - 4) % 10 + 10) % 10));
         // The year stem's 寅 stem is the stem of lunar month 1, and each later month adds one stem.

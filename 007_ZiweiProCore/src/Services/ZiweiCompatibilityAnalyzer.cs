@@ -192,8 +192,8 @@ internal static class ZiweiCompatibilityAnalyzer
 
         // All four keys exist because the loop covers every entry of SihuaCrossKinds, so these
         // lookups and those in BuildSummary cannot miss.
-        var huokeLu = mingCross[SihuaKind.化禄];
-        var huokeJi = mingCross[SihuaKind.化忌];
+        var mingHuaLu = mingCross[SihuaKind.化禄];
+        var mingHuaJi = mingCross[SihuaKind.化忌];
         var spouseHuaLu = spouseCross[SihuaKind.化禄];
         var spouseHuaQuan = spouseCross[SihuaKind.化権];
         var spouseHuaKe = spouseCross[SihuaKind.化科];
@@ -226,28 +226,28 @@ internal static class ZiweiCompatibilityAnalyzer
         {
             new("総合", score, Grade(score), score >= 70 ? "自然に寄り添える好相性" : score >= 50 ? "工夫次第で安定する相性" : "違いを尊重する努力が要る相性"),
             new("恋愛・結婚", Clamp((spouseFit ? 6 : 0) + (liuhe ? 3 : 0)
-                + (huokeLu ? 3 : 0) + (spouseHuaLu ? 5 : 0) + (spouseHuaKe ? 3 : 0) + (spouseHuaQuan ? 1 : 0)
+                + (mingHuaLu ? 3 : 0) + (spouseHuaLu ? 5 : 0) + (spouseHuaKe ? 3 : 0) + (spouseHuaQuan ? 1 : 0)
                 - (spouseHuaJi ? 5 : 0) - (chong ? 3 : 0)), Grade(Clamp((spouseFit ? 6 : 0) + (liuhe ? 3 : 0)
-                + (huokeLu ? 3 : 0) + (spouseHuaLu ? 5 : 0) + (spouseHuaKe ? 3 : 0) + (spouseHuaQuan ? 1 : 0)
+                + (mingHuaLu ? 3 : 0) + (spouseHuaLu ? 5 : 0) + (spouseHuaKe ? 3 : 0) + (spouseHuaQuan ? 1 : 0)
                 - (spouseHuaJi ? 5 : 0) - (chong ? 3 : 0))),
                 spouseHuaLu || spouseHuaKe ? "夫妻宮に相手の吉い四化が入り、恋愛・結婚運に追い風がある配置（参考）"
                 : spouseHuaJi ? "夫妻宮に化忌が入り、感情面の行き違いに配慮が要る配置（参考）"
                 : spouseFit ? "夫妻宮が符合し求める相手像に近い"
                 : chong ? "対冲があり生活リズムの調整が鍵" : "縁を丁寧に育てると安定"),
             new("仕事・協力", Clamp((trineFound ? 6 : -2) + (chong ? 2 : 0) + (shared.Count > 0 ? 2 : 0) + (spouseHuaQuan ? 1 : 0)), Grade(Clamp((trineFound ? 6 : -2) + (chong ? 2 : 0) + (shared.Count > 0 ? 2 : 0) + (spouseHuaQuan ? 1 : 0))), trineFound ? "三合で目的を共有すると強い" : chong ? "対冲は推進力・刺激にもなる" : "役割分担で力を発揮"),
-            new("家庭・生活", Clamp((liuhe ? 6 : -2) - (huokeJi ? 4 : 0) - (spouseHuaJi ? 3 : 0) + (same ? 2 : 0)), Grade(Clamp((liuhe ? 6 : -2) - (huokeJi ? 4 : 0) - (spouseHuaJi ? 3 : 0) + (same ? 2 : 0))), liuhe ? "六合で日々の歩調が合う" : huokeJi || spouseHuaJi ? "化忌交差があり距離感の調整を" : "互いの領分を尊重しやすい"),
-            new("価値観", Clamp((same || shared.Count > 0 ? 4 : -2) + (huokeLu ? 2 : 0) + (mingCross[SihuaKind.化科] ? 2 : 0)), Grade(Clamp((same || shared.Count > 0 ? 4 : -2) + (huokeLu ? 2 : 0) + (mingCross[SihuaKind.化科] ? 2 : 0))), same || shared.Count > 0 ? "命宮の気質が近く価値観が揃いやすい" : "価値観の差を尊重すると噛み合う")
+            new("家庭・生活", Clamp((liuhe ? 6 : -2) - (mingHuaJi ? 4 : 0) - (spouseHuaJi ? 3 : 0) + (same ? 2 : 0)), Grade(Clamp((liuhe ? 6 : -2) - (mingHuaJi ? 4 : 0) - (spouseHuaJi ? 3 : 0) + (same ? 2 : 0))), liuhe ? "六合で日々の歩調が合う" : mingHuaJi || spouseHuaJi ? "化忌交差があり距離感の調整を" : "互いの領分を尊重しやすい"),
+            new("価値観", Clamp((same || shared.Count > 0 ? 4 : -2) + (mingHuaLu ? 2 : 0) + (mingCross[SihuaKind.化科] ? 2 : 0)), Grade(Clamp((same || shared.Count > 0 ? 4 : -2) + (mingHuaLu ? 2 : 0) + (mingCross[SihuaKind.化科] ? 2 : 0))), same || shared.Count > 0 ? "命宮の気質が近く価値観が揃いやすい" : "価値観の差を尊重すると噛み合う")
         };
 
         // Any one of these positive flags selects the first text. The same-branch and shared-star
         // flags are not part of this test.
-        var strengths = (liuhe || huokeLu || spouseHuaLu || mingCross[SihuaKind.化権] || spouseHuaQuan || mingCross[SihuaKind.化科] || spouseHuaKe || trineFound || spouseFit)
+        var strengths = (liuhe || mingHuaLu || spouseHuaLu || mingCross[SihuaKind.化権] || spouseHuaQuan || mingCross[SihuaKind.化科] || spouseHuaKe || trineFound || spouseFit)
             ? "命宮の位相や夫妻宮の符合、四化（化禄・化権・化科）の交差など、互いを補い支え合う配置が見られます。"
             : "際立った補完は控えめですが、互いの領分を尊重することで安定しやすい組み合わせです。";
 
         // A life-palace clash or either 化忌 cross selects the caution text. A body-palace clash
         // does not.
-        var cautions = (chong || huokeJi || spouseHuaJi)
+        var cautions = (chong || mingHuaJi || spouseHuaJi)
             ? "命宮の対冲や化忌の交差（命宮・夫妻宮）があり、刺激や課題が出やすい配置です。距離感やタイミングの配慮が安定につながります。"
             : "目立った沖・化忌交差はなく、大きな衝突は起きにくい配置です。";
 

@@ -131,14 +131,14 @@ public static class ZiweiFollowUpDetector
     /// </summary>
     private static DateOnly NextBirthday(DateOnly birthDate, DateOnly today)
     {
-        var thisYear = Math.Min(birthDate.Day, DateTime.DaysInMonth(today.Year, birthDate.Month));
-        var candidate = new DateOnly(today.Year, birthDate.Month, thisYear);
+        var dayThisYear = Math.Min(birthDate.Day, DateTime.DaysInMonth(today.Year, birthDate.Month));
+        var candidate = new DateOnly(today.Year, birthDate.Month, dayThisYear);
         // A birthday that falls on today moves to next year, since only dates after today count. A
         // 29 February birth gives 28 February in a common year.
         if (candidate <= today)
         {
-            var nextYear = Math.Min(birthDate.Day, DateTime.DaysInMonth(today.Year + 1, birthDate.Month));
-            candidate = new DateOnly(today.Year + 1, birthDate.Month, nextYear);
+            var dayNextYear = Math.Min(birthDate.Day, DateTime.DaysInMonth(today.Year + 1, birthDate.Month));
+            candidate = new DateOnly(today.Year + 1, birthDate.Month, dayNextYear);
         }
         return candidate;
     }

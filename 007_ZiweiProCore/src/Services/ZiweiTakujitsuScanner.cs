@@ -66,11 +66,11 @@ public static class ZiweiTakujitsuScanner
             }
             // When no monthly row has the lunar month, the first row is used.
             var month = months.FirstOrDefault(x => x.Month == lunar.Month) ?? months[0];
-            var days2 = engine.BuildDailyFortunes(chart, lunar.Year, month.Month);
+            var dayRows = engine.BuildDailyFortunes(chart, lunar.Year, month.Month);
             // The lunar day picks its row, clamped to the rows present: lunar day 30 in a 29-row
             // month takes index 28. With no rows, the branch and palace name below fall back to
             // the month's.
-            var dayRow = days2.Count > 0 ? days2[Math.Clamp(lunar.Day, 1, days2.Count) - 1] : null;
+            var dayRow = dayRows.Count > 0 ? dayRows[Math.Clamp(lunar.Day, 1, dayRows.Count) - 1] : null;
 
             var branch = dayRow?.Branch ?? month.Branch;
             var palaceName = dayRow?.PalaceName ?? month.PalaceName;
