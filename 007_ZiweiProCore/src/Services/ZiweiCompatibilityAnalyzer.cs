@@ -115,7 +115,7 @@ internal static class ZiweiCompatibilityAnalyzer
             relations.Add(new CompatibilityRelation(
                 "命宮同宮",
                 "似た気質",
-                ZiweiCodes.Kanji(a.MingBranch) ?? "",
+                ZiweiCodes.Kanji(a.MingBranch),
                 "命宮が同じ地支。価値観や気質が近く、安心しやすい一方で刺激は控えめ"));
         }
 
