@@ -12,19 +12,19 @@ public static class PremiumReadingLibrary
     /// A Lazy&lt;T&gt; created from a delegate runs BuildAllEntries at most once, even when threads
     /// race on the first call. Every caller then receives the same list.
     /// </summary>
-    private static readonly System.Lazy<System.Collections.Generic.IReadOnlyList<PremiumReadingEntry>> AllEntriesLazy =
+    private static readonly Lazy<IReadOnlyList<PremiumReadingEntry>> AllEntriesLazy =
         new(BuildAllEntries);
 
     // 秘伝（プレミアム）読みオプションの ON/OFF。既定値は無効。
     public static bool Enabled { get; set; }
 
-    public static System.Collections.Generic.IEnumerable<PremiumReadingEntry> AllEntries() => AllEntriesLazy.Value;
+    public static IEnumerable<PremiumReadingEntry> AllEntries() => AllEntriesLazy.Value;
 
-    private static System.Collections.Generic.IReadOnlyList<PremiumReadingEntry> BuildAllEntries()
+    private static IReadOnlyList<PremiumReadingEntry> BuildAllEntries()
     {
         // The order follows the AddRange calls, so entries from earlier libraries come first;
         // entries repeated across libraries are kept, not merged.
-        var list = new System.Collections.Generic.List<PremiumReadingEntry>();
+        var list = new List<PremiumReadingEntry>();
         list.AddRange(StarDomainLibrary.Entries);
         list.AddRange(StarPalaceGroupLibrary.Entries);
         list.AddRange(TransformationLibrary.Entries);

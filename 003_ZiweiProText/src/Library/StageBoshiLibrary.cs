@@ -18,7 +18,7 @@ public static class StageBoshiLibrary
     /// no Add or Remove through it. The stage entries come first, then the boshi entries, in the
     /// order written in BuildEntries.
     /// </summary>
-    public static System.Collections.Generic.IReadOnlyList<PremiumReadingEntry> Entries => All;
+    public static IReadOnlyList<PremiumReadingEntry> Entries => All;
 
     /// <summary>
     /// Scans the list in order and returns the first entry whose category and key both match, or
@@ -28,9 +28,7 @@ public static class StageBoshiLibrary
     /// every stored key is a non-null literal.
     /// </summary>
     public static PremiumReadingEntry? FindStage(string stageName)
-        => System.Linq.Enumerable.FirstOrDefault(
-            All,
-            e => e.Category == "十二長生" && e.Key == stageName);
+        => All.FirstOrDefault(e => e.Category == "十二長生" && e.Key == stageName);
 
     /// <summary>
     /// Runs the same scan for the 博士十二神 category. The twelve stage entries fail the category test
@@ -39,22 +37,20 @@ public static class StageBoshiLibrary
     /// name written with a different form of that character finds nothing.
     /// </summary>
     public static PremiumReadingEntry? FindBoshi(string boshiName)
-        => System.Linq.Enumerable.FirstOrDefault(
-            All,
-            e => e.Category == "博士十二神" && e.Key == boshiName);
+        => All.FirstOrDefault(e => e.Category == "博士十二神" && e.Key == boshiName);
 
     /// <summary>
     /// Builds a fresh list on every call, but it is called only from the initializer of All, so the
     /// entries are created once. Each key is unique within its category, which is why the finders
     /// can treat the first match as the only one.
     /// </summary>
-    private static System.Collections.Generic.List<PremiumReadingEntry> BuildEntries()
+    private static List<PremiumReadingEntry> BuildEntries()
     {
         // The constructor arguments are Category, Key, Title, Body. Stage entries run from 長生
         // through 養, then boshi entries from 博士 through 官府. Every title follows the pattern
         // 大限×category「key」の深読み. Every body ends with the same closing sentence naming its key,
         // except the 死 entry, whose body and closing refer to it only as この十二長生.
-        return new System.Collections.Generic.List<PremiumReadingEntry>
+        return new List<PremiumReadingEntry>
         {
             new("十二長生", "長生",
                 "大限×十二長生「長生」の深読み",
@@ -136,5 +132,5 @@ public static class StageBoshiLibrary
     /// only static field, so placing it after the methods does not change when it is ready.
     /// Entries, FindStage and FindBoshi all read this one list.
     /// </summary>
-    private static readonly System.Collections.Generic.IReadOnlyList<PremiumReadingEntry> All = BuildEntries();
+    private static readonly IReadOnlyList<PremiumReadingEntry> All = BuildEntries();
 }
