@@ -245,24 +245,24 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         {
             // The search covers every palace, not just the life palace, and stops at the first
             // palace holding 禄存. If no palace holds it, the whole block is skipped.
-            var luLink = chart.Palaces.FirstOrDefault(p => p.AllStars.Any(s => s.Name == "禄存"));
-            if (luLink is not null)
+            var luPalace = chart.Palaces.FirstOrDefault(p => p.AllStars.Any(s => s.Name == "禄存"));
+            if (luPalace is not null)
             {
                 // The two 禄存 passages are fetched separately. The location sentence is written
                 // even when neither passage exists.
-                var luD = AssistStarLibrary.Find("禄存", "本質");
-                var luU = AssistStarLibrary.Find("禄存", "活かし方");
+                var luEssence = AssistStarLibrary.Find("禄存", "本質");
+                var luUse = AssistStarLibrary.Find("禄存", "活かし方");
                 sb.AppendLine();
-                sb.AppendLine($"命盤全体を見渡すと、財禄の星である禄存は{luLink.Name}（{ZiweiCodes.Kanji(luLink.Branch)}の宮）に位置しています。");
-                if (luD is not null)
+                sb.AppendLine($"命盤全体を見渡すと、財禄の星である禄存は{luPalace.Name}（{ZiweiCodes.Kanji(luPalace.Branch)}の宮）に位置しています。");
+                if (luEssence is not null)
                 {
                     sb.AppendLine();
-                    sb.AppendLine(luD.Body);
+                    sb.AppendLine(luEssence.Body);
                 }
-                if (luU is not null)
+                if (luUse is not null)
                 {
                     sb.AppendLine();
-                    sb.AppendLine(luU.Body);
+                    sb.AppendLine(luUse.Body);
                 }
             }
         }
@@ -540,7 +540,6 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
     {
         var palace = FindPalace(chart, palaceName);
         if (palace is null) return;
-        var modern = palace.Name;
 
         if (palace.MajorStars.Count > 0)
         {
@@ -548,9 +547,9 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
             // The marker is appended when any star in the palace, major or minor, carries a
             // transformation other than None.
             var marker = palace.AllStars.Any(
-                s => s.Transformation != Core.Domain.SihuaKind.None) ? "（四化が絡み、この領域が人生の重点になります）" : "";
+                s => s.Transformation != SihuaKind.None) ? "（四化が絡み、この領域が人生の重点になります）" : "";
             sb.AppendLine(
-                $"・{modern}（{role}）＝{string.Join("・", palace.MajorStars.Select(s => s.Label))}："
+                $"・{palace.Name}（{role}）＝{string.Join("・", palace.MajorStars.Select(s => s.Label))}："
                 + $"{ReadingMaster.StarEssence(lead.Name)}が、{clause}ます{marker}。");
         }
         else
@@ -562,7 +561,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
             var detail = lend is null
                 ? "対宮の星を借りて読む空宮で、相手や環境の影響を受けやすい領域です"
                 : $"空宮のため対宮の{lend.Name}を借りて読み、{ReadingMaster.StarEssence(lend.Name)}の色が{clause}ます";
-            sb.AppendLine($"・{modern}（{role}）＝{detail}。");
+            sb.AppendLine($"・{palace.Name}（{role}）＝{detail}。");
         }
     }
 
@@ -576,9 +575,9 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         // list produces only the introduction.
         foreach (var t in chart.BirthTransformations)
         {
-            var modernPalace = ReadingMaster.PalaceMeaning(t.PalaceName);
+            var palaceMeaning = ReadingMaster.PalaceMeaning(t.PalaceName);
             sb.AppendLine(
-                $"・{t.Kind}：{t.StarName}が{t.PalaceName}（{modernPalace}）に入ります。{ReadingMaster.SihuaEffect(t.Kind)}。");
+                $"・{t.Kind}：{t.StarName}が{t.PalaceName}（{palaceMeaning}）に入ります。{ReadingMaster.SihuaEffect(t.Kind)}。");
         }
 
         // Only the first 化忌 entry gets the emphasis sentence. If there is none, the sentence is
@@ -676,14 +675,14 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
                 $"現在は{current.StartAge}〜{current.EndAge}歳の{current.PalaceName}の大限。{guide}。");
             if (PremiumReadingLibrary.Enabled)
             {
-                var cm = ReadingMaster.NormalizePalace(current.PalaceName);
-                var decadeMeta = DecadeThemeLibrary.Find(cm, "意味");
-                if (decadeMeta is not null)
+                var modern = ReadingMaster.NormalizePalace(current.PalaceName);
+                var decadeMeaning = DecadeThemeLibrary.Find(modern, "意味");
+                if (decadeMeaning is not null)
                 {
                     sb.AppendLine();
-                    sb.AppendLine(decadeMeta.Body);
+                    sb.AppendLine(decadeMeaning.Body);
                 }
-                var decadeUse = DecadeThemeLibrary.Find(cm, "過ごし方");
+                var decadeUse = DecadeThemeLibrary.Find(modern, "過ごし方");
                 if (decadeUse is not null)
                 {
                     sb.AppendLine();
@@ -697,11 +696,11 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
                     sb.AppendLine();
                     sb.AppendLine(stage.Body);
                 }
-                var bs02 = StageBoshiLibrary.FindBoshi(p.BoshiStar);
-                if (bs02 is not null)
+                var boshi = StageBoshiLibrary.FindBoshi(p.BoshiStar);
+                if (boshi is not null)
                 {
                     sb.AppendLine();
-                    sb.AppendLine(bs02.Body);
+                    sb.AppendLine(boshi.Body);
                 }
             }
         }
@@ -916,8 +915,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         // tier bracket is left out entirely.
         var tier = ReadingMaster.ToThreeTier(star.Brightness);
         var brightnessNote = tier == "—" ? "" : $"（廟旺={tier}）";
-        var starLine = $"・{star.Label}{brightnessNote}{suffix}：{ReadingMaster.StarEssence(star.Name)}。{ReadingMaster.StarAdvice(star.Name)}。";
-        sb.AppendLine(starLine);
+        sb.AppendLine($"・{star.Label}{brightnessNote}{suffix}：{ReadingMaster.StarEssence(star.Name)}。{ReadingMaster.StarAdvice(star.Name)}。");
 
         // The tone sentence is dropped when its text starts with the no-record phrase, so the
         // reading does not repeat a missing-data notice under every star.
