@@ -160,19 +160,18 @@ public static class ReadingMaster
         // Any label that contains an element character selects that element's sentence, so both
         // 水二局 and a bare 水 give the water reading. A null className throws at the first Contains
         // call and never reaches the fallback.
-        var c = className;
         // The checks run in a fixed order and the first hit returns. A label containing two
         // element characters therefore takes the earlier one: a string holding both 木 and 火 gets
         // the wood sentence, because 木 is tested before 火. Reordering these lines changes such
         // results.
-        if (c.Contains('水')) return "水二局。星の安置が早く、感受性が高く流れに乗る柔軟さを持つ土台";
+        if (className.Contains('水')) return "水二局。星の安置が早く、感受性が高く流れに乗る柔軟さを持つ土台";
         // Each returned sentence begins with its full class name, from 水二局 to 火六局. The output
         // therefore states the number even when the input label carried only the element
         // character.
-        if (c.Contains('木')) return "木三局。伸びやかな成長力と向上心を土台に持つ局";
-        if (c.Contains('金')) return "金四局。けじめと実行力、物事を仕上げる堅さを土台に持つ局";
-        if (c.Contains('土')) return "土五局。安定感と現実を支える堅実さを土台に持つ局";
-        if (c.Contains('火')) return "火六局。情熱と瞬発力、人を照らす華やかさを土台に持つ局";
+        if (className.Contains('木')) return "木三局。伸びやかな成長力と向上心を土台に持つ局";
+        if (className.Contains('金')) return "金四局。けじめと実行力、物事を仕上げる堅さを土台に持つ局";
+        if (className.Contains('土')) return "土五局。安定感と現実を支える堅実さを土台に持つ局";
+        if (className.Contains('火')) return "火六局。情熱と瞬発力、人を照らす華やかさを土台に持つ局";
         // This line is reached when no element character appears, for example with an empty
         // string, and it gives a neutral sentence instead of an error.
         return "五行局を土台に持つ命盤";
