@@ -55,7 +55,7 @@ public sealed class JsonUserRuleSetStore : IUserRuleSetStore
     public JsonUserRuleSetStore(string? path = null)
     {
         _path = path ?? Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "ZiweiPro", "user-ruleset.json");
     }
 
