@@ -5,10 +5,10 @@
  */
 namespace ZiweiPro.Application.Readings;
 
-/// <summary>動脈判定: プレゼン原稿の4章分割と時間配分（H1解消）。
+/// <summary>プレゼン原稿の4章分割と時間配分。
 /// ExecuteReadingUseCase が返す鑑定テキスト文字列は【見出し】グルーピングの平坦な文字列であり、
 /// その再パースや再計算を行わず、見出しセクションを4章に振り分けるだけの薄い変換。
-/// 時間配分は動脈ではないため 30/60分の固定係数とする。</summary>
+/// 時間配分は 30/60分の固定係数とする。</summary>
 public static class PresentationScriptBuilder
 {
     /// <summary>

@@ -4,7 +4,7 @@
  */
 namespace ZiweiPro.Application.Readings;
 
-/// <summary>動脈判定: ExecuteReadingUseCase が生成する【見出し】グルーピングの平坦な鑑定テキストを
+/// <summary>ExecuteReadingUseCase が生成する【見出し】グルーピングの平坦な鑑定テキストを
 /// 見出しごとの (Heading, Body) に分割する共通変換（モーダル・プレゼン原稿で共用）。</summary>
 public static class ReadingTextSections
 {
