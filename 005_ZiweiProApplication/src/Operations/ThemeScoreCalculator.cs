@@ -134,7 +134,7 @@ public static class ThemeScoreCalculator
                 // its annual layer can score.
                 var covering = FindCoveringDecade(chart, annual.Year);
                 var decadeMatches = covering is null
-                    ? (IReadOnlyList<SihuaEntry>)Array.Empty<SihuaEntry>()
+                    ? Array.Empty<SihuaEntry>()
                     : MatchesInPalaces(covering.Transformations, targetNames);
                 var annualMatches = MatchesInPalaces(annual.FlowTransformations, targetNames);
 
@@ -171,9 +171,7 @@ public static class ThemeScoreCalculator
         var rows = new List<ThemeYearScore>(sharedYears.Count);
         foreach (var year in sharedYears)
         {
-            var sa = a[year];
-            var sb = b[year];
-            rows.Add(BuildOverlapScore(year, sa, sb, labelA, labelB));
+            rows.Add(BuildOverlapScore(year, a[year], b[year], labelA, labelB));
         }
 
         return rows;
@@ -216,13 +214,13 @@ public static class ThemeScoreCalculator
             // so the text names the right person.
             var j = aJi ? a : b;
             var n = aJi ? b : a;
-            var jᵥ = aJi ? labelA : labelB;
-            var nᵥ = aJi ? labelB : labelA;
+            var jLabel = aJi ? labelA : labelB;
+            var nLabel = aJi ? labelB : labelA;
             var reasonCode = "ONE_JI;A:" + a.ReasonCode + ";B:" + b.ReasonCode;
             // The wording depends on whether the non-化忌 side has its own movement (level above 0).
             var reasonText = n.Level > 0
-                ? $"{jᵥ}様に整えたい兆しがある一方、{nᵥ}様は恋愛・結婚運に動きが見られ、整えたい面と動きやすい面が同時に出やすい年です（{jᵥ}様: {j.ReasonText} / {nᵥ}様: {n.ReasonText}）"
-                : $"{jᵥ}様の側に負荷が寄りやすい年です（{jᵥ}様: {j.ReasonText}）。{nᵥ}様はこの年、恋愛・結婚運に目立った四化の重なりが見られません。";
+                ? $"{jLabel}様に整えたい兆しがある一方、{nLabel}様は恋愛・結婚運に動きが見られ、整えたい面と動きやすい面が同時に出やすい年です（{jLabel}様: {j.ReasonText} / {nLabel}様: {n.ReasonText}）"
+                : $"{jLabel}様の側に負荷が寄りやすい年です（{jLabel}様: {j.ReasonText}）。{nLabel}様はこの年、恋愛・結婚運に目立った四化の重なりが見られません。";
 
             return new ThemeYearScore(
                 ThemeKind.Relationship,
