@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace ZiweiPro.Presentation.Models;
 
 /// <summary>
-/// 合盤の双方選択ダイアログでチェックボックス行にバインドされる家族メンバー（PS-05・P6-8）。
+/// 合盤の双方選択ダイアログでチェックボックス行にバインドされる家族メンバー。
 /// 選択状態（IsSelected）はここで持ち、選択ウィンドウ側でトグルする。
 /// </summary>
 public sealed partial class SelectableMember : ObservableObject
