@@ -4,7 +4,6 @@
  * first table entry, so entry order decides the default.
  */
 using ZiweiPro.Core.Domain;
-using ModelBrightnessTableMode = ZiweiPro.Core.Domain.BrightnessTableMode;
 
 namespace ZiweiPro.Presentation.Models;
 
@@ -61,10 +60,10 @@ public static class RuleSetAxisLabels
         ("陽男陰女=順行／陰男陽女=逆行", FireBellDirectionMode.YinYangGender),
     ];
 
-    public static readonly (string Label, ModelBrightnessTableMode Value)[] BrightnessTable =
+    public static readonly (string Label, BrightnessTableMode Value)[] BrightnessTable =
     [
-        ("廟旺利陥を表示（iztro準拠・標準）", ModelBrightnessTableMode.IztroStandard),
-        ("強弱を表示しない", ModelBrightnessTableMode.None),
+        ("廟旺利陥を表示（iztro準拠・標準）", BrightnessTableMode.IztroStandard),
+        ("強弱を表示しない", BrightnessTableMode.None),
     ];
 
     public static readonly (string Label, PalaceNamingMode Value)[] PalaceNaming =
