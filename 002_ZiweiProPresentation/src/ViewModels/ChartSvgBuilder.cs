@@ -81,10 +81,10 @@ public static class ChartSvgBuilder
             sb.Append($"<text x='{F(x + 10)}' y='{F(y + cell - 12)}' font-size='12' fill='{Enji}'>{Esc(c.Branch)} {Esc(c.PalaceName)} {Esc(marker)}</text>");
         }
         // 中央の命盤概要（6 行を 300 四方に収める）
-        var mx = 8 + 150;
+        var mx = margin + cell;
         // The summary box starts at the inner corner of the first cell (8 + 150) and is 300
         // square, so it covers exactly the central 2×2 block of grid positions.
-        var my = 8 + 150;
+        var my = margin + cell;
         sb.Append($"<rect x='{F(mx)}' y='{F(my)}' width='{F(300)}' height='{F(300)}' fill='{Soft}' stroke='{Purple}' stroke-width='1.5'/>");
         string[] lines =
         [
@@ -128,16 +128,16 @@ public static class ChartSvgBuilder
         var step = (width - padX * 2) / Math.Max(1, points.Count - 1);
         // The path is collected in its own builder so the line is emitted before the dots and
         // labels, which then paint on top of it.
-        var sb2 = new StringBuilder();
+        var pathData = new StringBuilder();
         for (var i = 0; i < points.Count; i++)
         {
             var x = padX + i * step;
             // Energy is clamped to 0–100 before scaling, so 50 maps to 168 − 69 = 99 and
             // out-of-range values pin to the band edges.
             var y = bottom - usable * Math.Clamp(points[i].Energy, 0, 100) / 100.0;
-            sb2.Append(i == 0 ? $"M{F(x)},{F(y)}" : $" L{F(x)},{F(y)}");
+            pathData.Append(i == 0 ? $"M{F(x)},{F(y)}" : $" L{F(x)},{F(y)}");
         }
-        sb.Append($"<path d='{sb2}' fill='none' stroke='{Navy}' stroke-width='2.2'/>");
+        sb.Append($"<path d='{pathData}' fill='none' stroke='{Navy}' stroke-width='2.2'/>");
         // This second pass repeats the x/y formula of the path loop. The two must stay identical
         // or the dots drift off the line.
         for (var i = 0; i < points.Count; i++)
