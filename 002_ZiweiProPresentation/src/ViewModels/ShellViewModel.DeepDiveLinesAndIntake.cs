@@ -63,9 +63,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             string theme = themes[i % themes.Length];
             // The annual library is keyed by the branch's kanji, so the enum is converted before
             // lookup and the kanji is reused in the label.
-            string jisshi = ZiweiCodes.Kanji(annual.Branch);
-            if (ZiweiPro.Text.Library.AnnualBranchLibrary.Find(jisshi, theme) is { } entry)
-                lines.Add(new ReadingLineDto("流年支深読み", $"{annual.Year}年（{jisshi}）｜{theme}", entry.Title, entry.Body));
+            string branchKanji = ZiweiCodes.Kanji(annual.Branch);
+            if (ZiweiPro.Text.Library.AnnualBranchLibrary.Find(branchKanji, theme) is { } entry)
+                lines.Add(new ReadingLineDto("流年支深読み", $"{annual.Year}年（{branchKanji}）｜{theme}", entry.Title, entry.Body));
         }
         // Palace-depth lines go between the annual and monthly sections, and they are gated by the
         // same premium check.
