@@ -275,7 +275,7 @@ public sealed class ZiweiPdfReportExporter : IReadingReportExporter, IReadingRep
         }
         // Flying-star, complete-guide and domain chapters are appended after the deep-dive
         // chapter, again only when their data exists.
-        AddPass2SihuaChapters(descriptors, request, ctx);
+        AddSihuaAndDomainChapters(descriptors, request, ctx);
         // The standard report uses StandardChapters and the lifetime report uses LifetimeChapters,
         // so the two orders are saved and applied separately.
         var ordered = ApplyChapterLayout(descriptors, layoutSettings?.StandardChapters);
@@ -383,14 +383,14 @@ public sealed class ZiweiPdfReportExporter : IReadingReportExporter, IReadingRep
                 c => PdfReportComponents.AddGroupTablePage(c, ctx, "流月深読み", "一年を通した月ごとの過ごし方をより深く読み解く（プロプレミアム解説文庫）", request.SummaryLines, "流月深読み")));
         }
         // Appended last, after the lifetime deep-dives, so their default position is at the end.
-        AddPass2SihuaChapters(descriptors, request, ctx);
+        AddSihuaAndDomainChapters(descriptors, request, ctx);
         return descriptors;
     }
 
     /// <summary>
     /// 四化飛星マップ・四化完全ガイド・領域リーディングの各章を、データがある場合に標準・一生の鑑定書へ追加する。
     /// </summary>
-    private static void AddPass2SihuaChapters(List<ChapterDescriptor> descriptors, ReportExportRequest request, PdfReportContext ctx)
+    private static void AddSihuaAndDomainChapters(List<ChapterDescriptor> descriptors, ReportExportRequest request, PdfReportContext ctx)
     {
         // 四化飛星マップは4図目（chart[3]）がある場合のみ追加。
         if (request.ChartSvgs is { Count: > 3 })
