@@ -146,11 +146,11 @@ public sealed class TakujitsuReportPdfExporter : ITakujitsuReportPdfExporter
 
                     table.Header(header =>
                     {
-                        foreach (var header_label in new[] { "日付", "曜日", "宮", "評価", "根拠" })
+                        foreach (var label in new[] { "日付", "曜日", "宮", "評価", "根拠" })
                         {
                             header.Cell().Background(p.Navy)
                                 .Padding(4)
-                                .Text(header_label).FontColor(Colors.White).SemiBold().FontSize(8.8f);
+                                .Text(label).FontColor(Colors.White).SemiBold().FontSize(8.8f);
                         }
                     });
 
