@@ -231,11 +231,11 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
                         var d = daily[i];
                         // A day is marked when a Lu or Ji entry in the month's flow
                         // transformations shares the day's branch; other kinds are not shown.
-                        var hasTransformation = mr.FlowTransformations.Any(t => t.Kind == SihuaKind.化禄 && t.Branch == d.Branch);
-                        var avoid = mr.FlowTransformations.Any(t => t.Kind == SihuaKind.化忌 && t.Branch == d.Branch);
+                        var hasFlowProsper = mr.FlowTransformations.Any(t => t.Kind == SihuaKind.化禄 && t.Branch == d.Branch);
+                        var hasFlowResistance = mr.FlowTransformations.Any(t => t.Kind == SihuaKind.化忌 && t.Branch == d.Branch);
                         // Lu takes precedence: a day whose branch carries both Lu and Ji shows
                         // only 化禄.
-                        var note = hasTransformation ? "化禄" : (avoid ? "化忌" : "");
+                        var note = hasFlowProsper ? "化禄" : (hasFlowResistance ? "化忌" : "");
                         // Alternating fill: rows at index 1, 3, 5 get Washi, the rest white.
                         var fill = i % 2 == 1 ? p.Washi : "#FFFFFF";
 
