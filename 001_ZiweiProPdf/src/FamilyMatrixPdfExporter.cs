@@ -7,7 +7,6 @@
  * the file, the page count and file size are read back from disk.
  */
 using System.Linq;
-using System.Runtime.InteropServices;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
@@ -45,7 +44,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
         int n = request.Members.Count;
         // Allowing three to six members keeps the pair count between 3 (for 3 members) and 15 (for
         // 6 members), since n members give n(n-1)/2 pairs.
-        if (n < 3 || n > 6) throw new ArgumentOutOfRangeException(nameof(request), $"家族相性マトリクスは{3}〜{6}名に対応しています（{request.Members.Count}名が指定されました）。");
+        if (n < 3 || n > 6) throw new ArgumentOutOfRangeException(nameof(request), $"家族相性マトリクスは3〜6名に対応しています（{request.Members.Count}名が指定されました）。");
         // Directory.CreateDirectory creates any missing parent folders and does nothing when the
         // folder already exists.
         Directory.CreateDirectory(request.OutputDirectory);
