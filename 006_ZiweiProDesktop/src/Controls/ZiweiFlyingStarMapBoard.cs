@@ -78,21 +78,21 @@ public sealed class ZiweiFlyingStarMapBoard : Control
             // outside the source circle, and the tip stops 9 px outside the target circle.
             var (fromX, fromY) = EdgePoint(a.FromIndex, NodeR + 3);
             var (tipX, tipY) = EdgePoint(a.ToIndex, NodeR + 9);
-            var bright = ChartColors.Sihua(a.Kind);
+            var color = ChartColors.Sihua(a.Kind);
             // The control point equals the centre plus 0.32 times the chord midpoint's offset from
             // the centre, so curves bow inward. For example, a midpoint x of 500 gives 350 + 0.16
             // × 300 = 398. Arrows between opposite nodes have a midpoint near the centre and come
             // out almost straight.
-            var cxl = Cx + (fromX + tipX - W) * 0.16;
-            var cyl = Cy + (fromY + tipY - Cy * 2) * 0.16;
+            var controlX = Cx + (fromX + tipX - W) * 0.16;
+            var controlY = Cy + (fromY + tipY - Cy * 2) * 0.16;
             var geometry = new PathGeometry();
             var figure = new PathFigure { StartPoint = new Point(fromX, fromY), IsClosed = false };
-            figure.Segments.Add(new QuadraticBezierSegment(new Point(cxl, cyl), new Point(tipX, tipY), true));
+            figure.Segments.Add(new QuadraticBezierSegment(new Point(controlX, controlY), new Point(tipX, tipY), true));
             geometry.Figures.Add(figure);
-            _canvas.Children.Add(new Path { Data = geometry, Stroke = bright, StrokeThickness = 1.3, Opacity = 0.55 });
+            _canvas.Children.Add(new Path { Data = geometry, Stroke = color, StrokeThickness = 1.3, Opacity = 0.55 });
             // A quadratic Bézier ends tangent to the control→end line, so building the head from
             // the control point lines it up with the curve.
-            AddArrowHead(cxl, cyl, tipX, tipY, bright);
+            AddArrowHead(controlX, controlY, tipX, tipY, color);
         }
 
         foreach (var n in model.Nodes)
