@@ -77,7 +77,7 @@ public static class SnsCardElementBuilder
         content.HorizontalAlignment = HorizontalAlignment.Center;
         // With DownOnly, content that fits keeps its designed size. Only content larger than the
         // row is scaled, and it is scaled uniformly, so text and width shrink together.
-        var box = new Viewbox
+        return new Viewbox
         {
             Child = content,
             Stretch = System.Windows.Media.Stretch.Uniform,
@@ -85,7 +85,6 @@ public static class SnsCardElementBuilder
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch
         };
-        return box;
     }
 
     /// <summary>
