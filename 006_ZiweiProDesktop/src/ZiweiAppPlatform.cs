@@ -81,7 +81,7 @@ internal static class ZiweiAppPlatform
 
     /// <summary>軽量AI（Qwen2.5 GGUF）の配置契約。</summary>
     public static LocalAiOptions LocalAi { get; } = new LocalAiOptions(
-        AppDataFolderName: "ZiweiPro",
+        AppDataFolderName: AppDataFolderName,
         DisableEnvVar: "ZIWEI_PRO_DISABLE_LLM",
         ModelFileEnvVar: "ZIWEI_PRO_LLM_MODEL",
         ModelFileName: "qwen2.5-1.5b-instruct-q4_k_m.gguf",
