@@ -46,7 +46,7 @@ internal static class ChartColors
 
 /// <summary>
 /// 大限/流年の吉凶エネルギーを、白地の線グラフで読ませる簡易チャート。
-/// 案の「大限の線グラフで山谷を見せる」（テキスト羅列より概観しやすい）。
+/// 「大限の線グラフで山谷を見せる」（テキスト羅列より概観しやすい）。
 /// </summary>
 public sealed class FortuneCurve : Control
 {

@@ -10,7 +10,7 @@ using System.Windows.Media;
 namespace ZiweiPro.Desktop.Converters;
 
 /// <summary>
-/// 時期の重さ(ThemeLevel: 0=普通/1=上昇/2=強い/3=調整)を淡いカード背景色に変換する（案の強弱視線誘導）。
+/// 時期の重さ(ThemeLevel: 0=普通/1=上昇/2=強い/3=調整)を淡いカード背景色に変換する（強弱視線誘導）。
 /// </summary>
 public sealed class ThemeLevelToBrushConverter : IValueConverter
 {
